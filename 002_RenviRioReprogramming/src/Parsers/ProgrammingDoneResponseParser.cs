@@ -1,0 +1,56 @@
+using RenviRio.Protocol;
+using System;
+
+namespace RenviRio.Reprogramming.Parsers
+{
+    /// <summary>
+    /// Parses payload in a programming done response packet
+    /// </summary>
+    public class ProgrammingDoneResponseParser
+    {
+        /// <summary>
+        /// Offset within the payload where result is located. 
+        /// </summary>
+        public const int ResultOffset = 0;
+
+        /// <summary>
+        /// The size of result field in the packet.
+        /// </summary>
+        public const int ResultSize = 1;
+
+        /// <summary>
+        /// Extracts result from a programming done response packet. 
+        /// </summary>
+        /// <param name="packet">packet to be parsed</param>
+        /// <returns>
+        /// result result code
+        /// </returns>
+        public static byte GetResultCode(Packet packet)
+        {
+            // Ensure what we have is what we expected
+            ConfirmPacketType(packet);
+
+            // Get the payload data
+            var payloadSegment = packet.GetPayload();
+
+            // The raw byte is returned, and the caller casts it to ProgramDoneResultCode and
+            // checks whether it is defined.
+            byte result = payloadSegment.Array[payloadSegment.Offset];
+
+            return result;
+        }
+
+        private static void ConfirmPacketType(Packet packet)
+        {
+            if (packet == null)
+            {
+                throw new ArgumentNullException("packet");
+            }
+
+            if (packet.Type != PacketType.ProgramDoneResponse)
+            {
+                throw new ArgumentException("Unexpected packet type found in the validation");
+            }
+        }
+    }
+}
