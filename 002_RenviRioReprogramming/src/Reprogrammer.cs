@@ -306,7 +306,7 @@ namespace RenviRio.Reprogramming
                     break;
 
                 case ReprogramState.ErasingSector:
-                    if (e.ReceivedPacket.Packet.Type == PacketType.EraseSectorResponse)
+                    if (e.ReceivedPacket.Packet.Type == PacketType.SectorEraseResponse)
                     {
                         _sectorEraseResult = SectorEraseResultParser.GetResult(e.ReceivedPacket.Packet);
                         if (_sectorEraseResult == EraseSectorResultCode.Success)

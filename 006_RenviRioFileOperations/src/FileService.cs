@@ -55,7 +55,7 @@ namespace RenviRio.FileOperations
                         // replaces any value set earlier through OperationTimeoutMs. USB
                         // connections and connections with a nonzero address wait 9000 ms; all
                         // others wait 3000 ms.
-                        OperationTimeoutMs = DeviceConnection.ConnectionType == DeviceConnectionType.Usb || DeviceConnection.Address != 0
+                        OperationTimeoutMs = DeviceConnection.ConnectionType == DeviceConnectionType.Serial || DeviceConnection.Address != 0
                             ? 9000
                             : BaseOperationTimeOutMs;
                     }
@@ -1121,7 +1121,7 @@ namespace RenviRio.FileOperations
             switch (p.Packet.Type)
             {
                 // FileManager responses serve open, close, remove, listing and format requests.
-                case PacketType.FileManager:
+                case PacketType.FileOperationResponse:
                     // packet requests are not handled here, but FileOperationResponse packets are routed to the opertion issuing the file managment request
                     handlePacket |= (f == RequestedFileOperation.OpenToRead);
                     handlePacket |= (f == RequestedFileOperation.OpenToWrite);
@@ -1130,10 +1130,10 @@ namespace RenviRio.FileOperations
                     handlePacket |= (f == RequestedFileOperation.DirectoryListing);
                     handlePacket |= (f == RequestedFileOperation.FormatNand);
                     break;
-                case PacketType.FirmwareFileTransferResponse:
+                case PacketType.FileWriteResponse:
                     handlePacket |= (f == RequestedFileOperation.Write);
                     break;
-                case PacketType.FirmwareFileRequestResponse:
+                case PacketType.FileReadResponse:
                     handlePacket |= (f == RequestedFileOperation.Read);
                     break;
             }

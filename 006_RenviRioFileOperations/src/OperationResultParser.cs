@@ -26,7 +26,7 @@ namespace RenviRio.FileOperations
             {
                 throw new ArgumentNullException(nameof(packet));
             }
-            else if (packet.Type != PacketType.FileOperationData)
+            else if (packet.Type != PacketType.FileOperationResponse)
             {
                 throw new ArgumentException("Unexpected packet type found in the validation");
             }

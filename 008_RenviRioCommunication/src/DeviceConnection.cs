@@ -205,12 +205,12 @@ namespace RenviRio.Communication
                 return;
 
             // Any other packet type leaves the info and the connection status untouched.
-            if (packet.Packet.Type != PacketType.GetDevice && packet.Packet.Type != PacketType.GetVerboseDevice)
+            if (packet.Packet.Type != PacketType.DeviceInfoResponse && packet.Packet.Type != PacketType.DeviceInfoVerboseResponse)
                 return;
 
             DeviceInfo info = null;
 
-            if (packet.Packet.Type == PacketType.GetDevice)
+            if (packet.Packet.Type == PacketType.DeviceInfoResponse)
             {
                 info = DeviceInfoUnpacker.GetDeviceInfo(packet.Packet);
             }

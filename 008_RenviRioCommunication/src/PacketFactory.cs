@@ -16,7 +16,7 @@ namespace RenviRio.Communication
         {
             // The order matters: header, then command byte, then the length update, and only then
             // the CRC. Changing the packet after the CRC is appended would invalidate it.
-            var packet = new Packet(PacketType.InputCommand);
+            var packet = new Packet(PacketType.DeviceInfoRequest);
             packet.InitializeHeader();
             // Get the device identification and version
             if (pollSlaves)

@@ -133,7 +133,7 @@ namespace RenviRio.Communication.ConnectionManager
             _bluetoothCConnectionManager.ConnectedDevicesUpdated += DeviceConnectionManager_ConnectedDevicesUpdated;
         }
 
-        public DeviceConnectionType ConnectionType => DeviceConnectionType.MultiType;
+        public DeviceConnectionType ConnectionType => DeviceConnectionType.Many;
 
         /// <summary>
         /// This manager spans several links and has no single main connection, so callers must not

@@ -22,7 +22,7 @@ namespace RenviRio.Communication.J1939
 
         public J1939DeviceConnection(ILogProvider logProvider, Ij1939Client client, byte sourceAddress, TimeSpan? timeout, IDateTimeProvider dateTime)
         {
-            ConnectionType = DeviceConnectionType.J1939;
+            ConnectionType = DeviceConnectionType.CAN;
 
             _logger = logProvider.GetLogger<J1939DeviceConnection>();
             _client = client;
@@ -41,17 +41,63 @@ namespace RenviRio.Communication.J1939
             LastReceived = _dateTime.MinValue;
         }
 
+        /// <summary>
+        /// The connection rides on the shared J1939 client, so it is open until disposed.
+        /// </summary>
+        public override bool IsOpened => !_disposed;
+
+        /// <summary>
+        /// The J1939 client is already connected to the bus, so there is nothing to open.
+        /// </summary>
+        public override bool Open(params object[] args)
+        {
+            return true;
+        }
+
+        public override bool Read(byte[] data)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// Sends raw bytes in one proprietary A message, after the protocol byte.
+        /// </summary>
+        public override bool Send(byte[] data)
+        {
+            return Send(data != null ? new ArraySegment<byte>(data) : (ArraySegment<byte>?)null);
+        }
+
+        /// <summary>
+        /// Packets arrive through the J1939 enumerator, so there is no receiver to start.
+        /// </summary>
+        public override void StartReceiver()
+        {
+            return;
+        }
+
+        public override void RegisterFilter(IPacketFilter filter, IDeviceConnection receiver)
+        {
+            _logger.WarnFormat("{0} not available for {1}", "RegisterFilter", "J1939DeviceConnection");
+        }
+
+        public override void UnregisterFilter(IPacketFilter filter)
+        {
+            _logger.WarnFormat("{0} not available for {1}", "UnregisterFilter", "J1939DeviceConnection");
+        }
+
         public override bool Send(Packet data)
         {
-            ArraySegment<Byte>? payload = null;
+            return Send(data?.GetCompletePortion());
+        }
+
+        private bool Send(ArraySegment<Byte>? payload)
+        {
             byte[] message = null;
 
             bool retVal = false;
 
-            if (data != null)
+            if (payload != null)
             {
-                payload = data.GetCompletePortion();
-
                 // Message contains a protocol byte at the beginning, then the packet.
                 message = new byte[payload.Value.Count + 1];
 

@@ -42,7 +42,7 @@ namespace RenviRio.Communication.J1939
             _poller.StartPolling();
         }
 
-        public DeviceConnectionType ConnectionType { get { return DeviceConnectionType.J1939_USB_CAN; } }
+        public DeviceConnectionType ConnectionType { get { return DeviceConnectionType.CAN; } }
         public IDeviceConnection MainDeviceConnection => _enumerator.MainDeviceConnection;
 
         private void _enumerator_ConnectedDevicesUpdated(object sender, IList<IDeviceConnection> connectedDevices)

@@ -8,7 +8,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 
-using ConnectionMapping = System.Collections.Concurrent.ConcurrentDictionary<byte, IDeviceConnection>;
+using ConnectionMapping = System.Collections.Concurrent.ConcurrentDictionary<byte, RenviRio.Communication.IDeviceConnection>;
 
 namespace RenviRio.Communication.J1939
 {

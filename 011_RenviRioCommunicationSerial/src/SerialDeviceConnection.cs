@@ -194,6 +194,14 @@ namespace RenviRio.Communication.Serial
         }
 
         /// <summary>
+        /// Received data arrives through the receiver poll, not through reads.
+        /// </summary>
+        public override bool Read(byte[] data)
+        {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
         /// Sends a given Packet object to the serial port.
         /// </summary>
         /// <param name="data">The data to send.</param>
@@ -385,7 +393,7 @@ namespace RenviRio.Communication.Serial
                     {
                         // The port can be closed by another thread while this loop runs, so it is
                         // checked again before delivering.
-                        if (_serialPort == null || !_serialPort?.IsOpen ?? false)
+                        if (_serialPort == null || !(_serialPort?.IsOpen ?? false))
                         {
                             return false;
                         }

@@ -25,7 +25,7 @@ namespace RenviRio.Communication.Wifi
 
         public DeviceConnectionType ConnectionType
         {
-            get { return DeviceConnectionType.Tcp; }
+            get { return DeviceConnectionType.TCP; }
         }
 
         public bool PollSlaves

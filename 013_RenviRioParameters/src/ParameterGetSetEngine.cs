@@ -8,7 +8,6 @@ namespace RenviRio.Parameters
     using System.Linq;
     using System.Threading;
     using Common.Logging;
-    using RenviRio.Parameters.Lookup;
     using Common.Tools;
     using Common.Tools.Background;
     using RenviRio.Protocol;
@@ -442,16 +441,16 @@ namespace RenviRio.Parameters
         private void DeviceConnection_PacketReceived(IDeviceConnection device, PacketReceivedEventArgs e)
         {
             // only interested in a subset of packet types
-            if (!(e.ReceivedPacket.Packet.Type == PacketType.ParameterReadResult || e.ReceivedPacket.Packet.Type == PacketType.ParameterSetResult))
+            if (!(e.ReceivedPacket.Packet.Type == PacketType.ReadParameterResult || e.ReceivedPacket.Packet.Type == PacketType.SetParameterResult))
             {
                 return;
             }
 
-            if (e.ReceivedPacket.Packet.Type == PacketType.ParameterReadResult)
+            if (e.ReceivedPacket.Packet.Type == PacketType.ReadParameterResult)
             {
                 PacketReceivedReadParameterResult(device, e);
             }
-            else if (e.ReceivedPacket.Packet.Type == PacketType.ParameterSetResult)
+            else if (e.ReceivedPacket.Packet.Type == PacketType.SetParameterResult)
             {
                 PacketReceivedSetParameterResult(device, e);
             }

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using RenviRio.Communication;
 using RenviRio.Parameters.ApplicationConfig.AppConfigProvider;
-using RenviRio.Parameters.ParameterGetSetEngine.Events;
 using RenviRio.Protocol;
 
 namespace RenviRio.Parameters
@@ -57,7 +56,7 @@ namespace RenviRio.Parameters
                         object outValue = null;
                         // The ?? keeps an earlier failure reported by the fail handler from being
                         // overwritten by a later success.
-                        matchingResult.ControllerResult = matchingResult.ControllerResult ?? ParameterResultCode.Success;
+                        matchingResult.ControllerResult = matchingResult.ControllerResult ?? ParameterResultCode.Okay;
                         matchingResult.LocalResult = matchingResult.LocalResult ?? controllerResult.TryGetObject(out outValue);
                         // Value is overwritten on every matching event, even when LocalResult was
                         // already set.

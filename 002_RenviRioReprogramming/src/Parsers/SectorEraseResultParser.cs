@@ -47,7 +47,7 @@ namespace RenviRio.Reprogramming.Parsers
                 throw new ArgumentNullException("packet");
             }
 
-            if (packet.Type != PacketType.EraseSectorResponse)
+            if (packet.Type != PacketType.SectorEraseResponse)
             {
                 throw new ArgumentException("Unexpected packet type found in the validation");
             }
