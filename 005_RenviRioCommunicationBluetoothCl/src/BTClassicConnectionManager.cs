@@ -13,31 +13,13 @@ namespace RenviRio.Communication.BluetoothClassic
 	/// Facade over an enumerator; it mirrors the enumerator's lists into its own copies and
 	/// re-raises the enumerator's events with itself as the sender.
 	/// </summary>
-	public class BTClassicConnectionManager : IBTClassicDeviceConnectionManager, IBaseDeviceConnectionManager
+	public class BTClassicConnectionManager : IBaseDeviceConnectionManager
 	{
 		private ILog _logger;
-		private IBTClassicDeviceEnumerator _enumerator;
+		private BTClassicDeviceEnumerator _enumerator;
 		private bool _pollSlaves;
-		private List<BTClassicDeviceConnectionCommon> _connectedBluetoothDevices;
-		private List<BTClassicDeviceInfo> _availableDevices;
 
 		public event EventHandler<IList<IDeviceConnection>> ConnectedDevicesUpdated;
-
-		public event EventHandler<IList<BTClassicDeviceInfo>> AvailableDevicesUpdated;
-
-		public bool IsConnected { get; }
-
-		public bool IsConnectionActive { get; }
-
-		/// <summary>
-		/// Returns a copy, so callers can iterate while the enumerator event handler clears and
-		/// refills the backing list.
-		/// </summary>
-		public List<BTClassicDeviceConnectionCommon> ConnectedBluetoothDevices { get { return _connectedBluetoothDevices.ToList(); } private set { _connectedBluetoothDevices = value; } }
-
-		public List<BTClassicDeviceInfo> AvailableDevices { get { return _availableDevices.ToList(); } private set { _availableDevices = value; } }
-
-		public BTClassicDeviceInfo BluetoothDeviceInfo { get; private set; }
 
 		public ConcurrentList<IDeviceConnection> ConnectedDevices { get; private set; }
 
@@ -46,39 +28,18 @@ namespace RenviRio.Communication.BluetoothClassic
 		public IDeviceConnection MainDeviceConnection { get { return _enumerator.MainDeviceConnection; } }
 
 		/// <summary>
-		/// The poll factory and the device info period are accepted but not stored or used here;
-		/// polling is driven by the enumerator and each connection.
+		/// Builds the enumerator over the adapter's paired devices. The second flag is accepted for
+		/// the callers' signature; polling is driven by the enumerator and each connection.
 		/// </summary>
-		public BTClassicConnectionManager(IBTClassicDeviceEnumerator enumerator, ILogProvider logProvider, IBackgroundPollFactory backgroundPollFactory, bool pollSlaves = true, int deviceInfoPeriodMilliseconds = 4000)
+		public BTClassicConnectionManager(IBluetoothClassicAdapter bluetoothClassicAdapter, ILogProvider logProvider, IBackgroundPollFactory backgroundPollFactory, bool pollSlaves, bool discover, int enumerateTimeMs, int timeOutTimeMs)
 		{
 			ConnectedDevices = new ConcurrentList<IDeviceConnection>();
-			AvailableDevices = new List<BTClassicDeviceInfo>();
-			ConnectedBluetoothDevices = new List<BTClassicDeviceConnectionCommon>();
 
 			_logger = logProvider.GetLogger<BTClassicConnectionManager>();
 			_pollSlaves = pollSlaves;
-			_enumerator = enumerator;
-			_enumerator.AvailableDevicesUpdated += Enumerator_AvailableDevicesUpdated;
+			_enumerator = new BTClassicDeviceEnumerator(bluetoothClassicAdapter, logProvider, backgroundPollFactory, new DateTimeWrapper(), enumerateTimeMs, timeOutTimeMs);
+			_enumerator.PollSlaves = pollSlaves;
 			_enumerator.ConnectedDevicesUpdated += Enumerator_ConnectedDevicesUpdated;
-			_enumerator.ConnectedBluetoothDevicesUpdated += Enumerator_ConnectedBluetoothDevicesUpdated;
-		}
-
-		/// <summary>
-		/// Replaces the whole mirror on every update rather than diffing, so the list always
-		/// matches the enumerator's latest snapshot.
-		/// </summary>
-		private void Enumerator_ConnectedBluetoothDevicesUpdated(object sender, IList<BTClassicDeviceConnectionCommon> bluetoothCComms)
-		{
-			_connectedBluetoothDevices.Clear();
-			_connectedBluetoothDevices.AddRange(bluetoothCComms);
-		}
-
-		private void Enumerator_AvailableDevicesUpdated(object sender, IList<BTClassicDeviceInfo> availableDevices)
-		{
-			_availableDevices.Clear();
-			_availableDevices.AddRange(availableDevices);
-			// Subscribers receive a copy taken after the refill, not the backing list.
-			this.AvailableDevicesUpdated?.Invoke(this, this.AvailableDevices);
 		}
 
 		private void Enumerator_ConnectedDevicesUpdated(object sender, IList<IDeviceConnection> connectedDevices)
@@ -104,29 +65,30 @@ namespace RenviRio.Communication.BluetoothClassic
 			}
 		}
 
-		public bool ConnectToDevice(BTClassicDeviceInfo btDevice)
+		/// <summary>
+		/// The filter limits which paired devices the enumerator connects to.
+		/// </summary>
+		public void UpdateExpectedDevices(BluetoothClassicConnectionFilter filter)
 		{
-			bool status = false;
+			_enumerator.Filter = filter;
+		}
 
-			// A device with only a name or only an address is still attempted; a null device skips
-			// the call and returns false.
-			if (!string.IsNullOrEmpty(btDevice?.Name) || !string.IsNullOrEmpty(btDevice?.Id))
-			{
-				status = _enumerator.ConnectToDevice(btDevice);
-				_logger.Debug(string.Format("Device {0} address {1} connection status : {2}", btDevice.Name, btDevice.Id, status));
-			}
-
-			return status;
+		/// <summary>
+		/// All paired devices, each marked with whether it matches the filter.
+		/// </summary>
+		public IList<BluetoothClassicDeviceInfo> GetAllPairedDevices()
+		{
+			return _enumerator.GetAvailablePairedDevices();
 		}
 
 		public bool DisconnectDevice(BTClassicDeviceConnectionCommon bluetoothCDevice)
 		{
 			bool status = false;
 
-			if (!string.IsNullOrEmpty(bluetoothCDevice?.PairedDevice) || !string.IsNullOrEmpty(bluetoothCDevice?.PairedAddress))
+			if (!string.IsNullOrEmpty(bluetoothCDevice?.BluetoothName) || !string.IsNullOrEmpty(bluetoothCDevice?.MacAddress))
 			{
 				status = _enumerator.DisconnectDevice(bluetoothCDevice);
-				_logger.Debug(string.Format("Device {0} address {1} disconnection status : {2}", bluetoothCDevice.PairedDevice, bluetoothCDevice.PairedAddress, status));
+				_logger.Debug(string.Format("Device {0} address {1} disconnection status : {2}", bluetoothCDevice.BluetoothName, bluetoothCDevice.MacAddress, status));
 			}
 
 			return status;
@@ -135,21 +97,18 @@ namespace RenviRio.Communication.BluetoothClassic
 		public void Start()
 		{
 		   _enumerator.EnableDevice();
+		   _enumerator.StartEnumeration();
 		}
 
 		public void Stop()
 		{
+		   _enumerator.StopEnumeration();
 		   _enumerator.DisableDevice();
 		}
 
 		public void StopNoWait()
 		{
 		   _enumerator.StopEnumeration();
-		}
-
-		public void DiscoverBluetoothDevices()
-		{
-			_enumerator.DiscoverBluetoothDevices();
 		}
 	}
 }

@@ -1,5 +1,6 @@
 using Common.Logging;
 using RenviRio.Protocol;
+using Common.Tools;
 using Common.Tools.Background;
 using System;
 using System.Collections.Generic;
@@ -12,7 +13,7 @@ namespace RenviRio.Communication.BluetoothClassic
 	/// One link to a single paired device, driven by three background polls: byte receiver,
 	/// periodic info request and silence watchdog.
 	/// </summary>
-	public class BTClassicDeviceConnectionCommon : DeviceConnection, IBTClassicDeviceConnection
+	public class BTClassicDeviceConnectionCommon : DeviceConnection
 	{
 		#region Events
 
@@ -30,6 +31,8 @@ namespace RenviRio.Communication.BluetoothClassic
 
 		private readonly int _timeOut;
 		private readonly bool _pollSlaves;
+		private readonly ILogProvider _logProvider;
+		private readonly IDateTimeProvider _dateTimeProvider;
 		private readonly IBackgroundPoll _pollerReceiver;
 		private IBackgroundPoll _watchPoller;
 		private ReceivedPacket _currentPacket;
@@ -55,7 +58,7 @@ namespace RenviRio.Communication.BluetoothClassic
 		{
 			get
 			{
-				return BluetoothCComm.Connected;
+				return BluetoothConnection.Connected;
 			}
 		}
 
@@ -65,37 +68,44 @@ namespace RenviRio.Communication.BluetoothClassic
 
 		public short MaxConnectionAttempts { get; private set; }
 
-		public string PairedDevice // paired android device name 
+		public string BluetoothName // paired device name
 		{
 			get
 			{
-				return this.BluetoothCComm.PairedDevice;
+				return this.BluetoothConnection.BluetoothName;
 			}
 			set
 			{
-				this.BluetoothCComm.PairedDevice = value;
+				this.BluetoothConnection.BluetoothName = value;
 
 			}
 		}
 
-		public string PairedAddress
+		public string MacAddress
 		{
 			get
 			{
-				return this.BluetoothCComm.PairedAddress;
+				return this.BluetoothConnection.MacAddress;
 			}
 			set
 			{
-				this.BluetoothCComm.PairedAddress = value;
+				this.BluetoothConnection.MacAddress = value;
 			}
-		} // paired android device mac address
+		} // paired device mac address
 
-		public IBTClassicComm BluetoothCComm
+		public IBluetoothClassicConnection BluetoothConnection
 		{
 			get; set;
 		}
 
-		public BTClassicDeviceConnectionCommon(IBTClassicComm bluetoothCComm, IBackgroundPollFactory pollFactory, ILog log, short maxConnectionAttempts = 2, int reconnectionSleepTimeMs = 500, int sendDeviceInfoRequestTimeMs = 3000, int timeOutTimeMs = 6000, bool pollSlaves = true)
+		public BTClassicDeviceConnectionCommon(IBluetoothClassicConnection bluetoothConnection, IBackgroundPollFactory pollFactory, ILogProvider logProvider, IDateTimeProvider dateTimeProvider, int timeOutTimeMs, bool pollSlaves)
+			: this(bluetoothConnection, pollFactory, logProvider.GetLogger<BTClassicDeviceConnectionCommon>(), timeOutTimeMs: timeOutTimeMs, pollSlaves: pollSlaves)
+		{
+			_logProvider = logProvider;
+			_dateTimeProvider = dateTimeProvider;
+		}
+
+		public BTClassicDeviceConnectionCommon(IBluetoothClassicConnection bluetoothConnection, IBackgroundPollFactory pollFactory, ILog log, short maxConnectionAttempts = 2, int reconnectionSleepTimeMs = 500, int sendDeviceInfoRequestTimeMs = 3000, int timeOutTimeMs = 6000, bool pollSlaves = true)
 		{
 			// Starts at 1 so the first failed read counts as attempt 1 against
 			// MaxConnectionAttempts.
@@ -106,7 +116,7 @@ namespace RenviRio.Communication.BluetoothClassic
 			this._pollSlaves = pollSlaves;
 			base.ConnectionType = DeviceConnectionType.BluetoothClassic;
 			this._logger = log;
-			this.BluetoothCComm = bluetoothCComm;
+			this.BluetoothConnection = bluetoothConnection;
 			// Period 1 keeps the receiver loop restarting almost immediately after each packet.
 			this._pollerReceiver = pollFactory.GetNewBackgroundPoll(1);
 			this._pollerReceiver.PollMethod = Receiver;
@@ -126,7 +136,7 @@ namespace RenviRio.Communication.BluetoothClassic
 			// closed.
 			if (_watch.ElapsedMilliseconds - _lastReception > _timeOut)
 			{
-				_logger.Error(" Connection timedout on device " + this.PairedDevice + " " + this.PairedAddress + " ");
+				_logger.Error(" Connection timedout on device " + this.BluetoothName + " " + this.MacAddress + " ");
 				// Set before Close so a receiver loop still running sees the request and stops
 				// instead of reconnecting.
 				DisconnectRequested = true;
@@ -134,6 +144,24 @@ namespace RenviRio.Communication.BluetoothClassic
 			}
 			// Always returns true so the poll keeps running until Close stops it.
 			return true;
+		}
+
+		/// <summary>
+		/// Closes the link when nothing has been received for the timeout; the enumerator calls it
+		/// on its own timeout poll.
+		/// </summary>
+		public void CheckTimeout()
+		{
+			CheckTimeOut();
+		}
+
+		/// <summary>
+		/// Creates the connection for a slave behind this device, which shares this link and its
+		/// timeout.
+		/// </summary>
+		public SlaveDeviceConnection CreateSlaveConnection(byte slaveAddress)
+		{
+			return new SlaveDeviceConnection(_logProvider, this, slaveAddress, TimeSpan.FromMilliseconds(_timeOut), _dateTimeProvider);
 		}
 
 		/// <summary>
@@ -151,15 +179,15 @@ namespace RenviRio.Communication.BluetoothClassic
 		/// </summary>
 		internal bool Receiver()
 		{
-			if (this.BluetoothCComm == null)
+			if (this.BluetoothConnection == null)
 			{
 				_logger.Trace(" BluetoothCComm is null ");
 				return false;
 			}
 
-			if (!this.BluetoothCComm.Connected)
+			if (!this.BluetoothConnection.Connected)
 			{
-				_logger.Trace(" BluetoothCComm is not connected " + this.BluetoothCComm.PairedDevice + "  " + this.PairedAddress);
+				_logger.Trace(" BluetoothCComm is not connected " + this.BluetoothName + "  " + this.MacAddress);
 				return false;
 			}
 
@@ -169,7 +197,7 @@ namespace RenviRio.Communication.BluetoothClassic
 				this._currentPacket = new ReceivedPacket();
 
 				_logger.Trace(" Start Receiving Packets  :  " +
-					this.BluetoothCComm.PairedDevice + "  " + this.PairedAddress);
+					this.BluetoothName + "  " + this.MacAddress);
 
 				if (this._currentPacket != null)
 				{
@@ -180,13 +208,13 @@ namespace RenviRio.Communication.BluetoothClassic
 					while (!this._currentPacket.Packet.IsComplete)
 					{
 						//Receives a byte from the device
-						short status = this.BluetoothCComm.Receive();
+						short status = this.BluetoothConnection.Receive();
 
 						// A read timeout is fatal only once the retry budget is used up. Below it,
 						// the same value falls through to the reconnect branch.
 						if ((status == -1) && (ConnectionAttempts >= MaxConnectionAttempts)) // read timeout
 						{
-							_logger.Debug($" Packets  : { status } { this.BluetoothCComm.PairedDevice }  { this.PairedAddress }");
+							_logger.Debug($" Packets  : { status } { this.BluetoothName }  { this.MacAddress }");
 						}
 
 						//Checks if the connection should be closed before next read.
@@ -207,13 +235,13 @@ namespace RenviRio.Communication.BluetoothClassic
 							else if ((status == -1) && (ConnectionAttempts >= MaxConnectionAttempts)) // read timeout
 							{
 								//the size of the packet was not as expected.
-								_logger.Debug(@"read unexpected number of bytes - closing connection " + this.BluetoothCComm.PairedDevice + "  " + this.PairedAddress);
+								_logger.Debug(@"read unexpected number of bytes - closing connection " + this.BluetoothName + "  " + this.MacAddress);
 								this.Close();
 								return false;
 							}
 							else
 							{
-								_logger.Debug($"Attempt {ConnectionAttempts} to reconnect to  {this.BluetoothCComm.PairedDevice}  {this.PairedAddress}");
+								_logger.Debug($"Attempt {ConnectionAttempts} to reconnect to  {this.BluetoothName}  {this.MacAddress}");
 								// Incremented before the event so the handler reconnects with the
 								// next attempt number. With the default maximum of 2, a first
 								// failure raises the event with 2.
@@ -227,16 +255,17 @@ namespace RenviRio.Communication.BluetoothClassic
 						}
 						else
 						{
-							_logger.Debug(" Close connection requested : " + this.BluetoothCComm.PairedDevice + "  " + this.PairedAddress);
+							_logger.Debug(" Close connection requested : " + this.BluetoothName + "  " + this.MacAddress);
 							this.Close();
 							this.Dispose();
+							return false;
 						}
 					}
 
 					if (this._currentPacket.Packet.IsComplete)
 					{
 						this._logger.Trace(" Packets  completed : " +
-							data + " " + this.BluetoothCComm.PairedDevice + "  " + this.PairedAddress);
+							data + " " + this.BluetoothName + "  " + this.MacAddress);
 						this._currentPacket.ReceiveComplete();
 						// Packets from another source go to the first matching filter in
 						// registration order, or else out as unrouted. Only packets from this
@@ -290,7 +319,7 @@ namespace RenviRio.Communication.BluetoothClassic
 			{
 				this._watchPoller.StopPollingNoWait();
 			}
-			this.BluetoothCComm.Close();
+			this.BluetoothConnection.Close();
 			//  Stop the thread that is receiving
 			if (this._pollerReceiver != null && !this._pollerReceiver.IsStopped)
 			{
@@ -318,7 +347,7 @@ namespace RenviRio.Communication.BluetoothClassic
 				this._watch.Stop();
 			}
 
-			this.BluetoothCComm.Close();
+			this.BluetoothConnection.Close();
 
 			//  Stop the thread that is receiving
 			if (!this._pollerReceiver.IsStopped)
@@ -342,7 +371,7 @@ namespace RenviRio.Communication.BluetoothClassic
 				return status;
 			}
 
-			if (this.BluetoothCComm.Open(args[0]))
+			if (this.BluetoothConnection.Open(args[0]))
 			{
 				status = true;
 			}
@@ -363,35 +392,35 @@ namespace RenviRio.Communication.BluetoothClassic
 
 		public override bool Send(Packet data)
 		{
-			if (this.BluetoothCComm == null)
+			if (this.BluetoothConnection == null)
 			{
 				return false;
 			}
 
-			if (!this.BluetoothCComm.Connected)
+			if (!this.BluetoothConnection.Connected)
 			{
 				return false;
 			}
 
 			_transmissionBuffer = data.GetCompletePortion();
-			uint bytesWritten = BluetoothCComm.Send(this._transmissionBuffer.Array, (uint)this._transmissionBuffer.Count);
+			uint bytesWritten = BluetoothConnection.Send(this._transmissionBuffer.Array, (uint)this._transmissionBuffer.Count);
 			// True only if every byte of the packet's complete portion was written in one call.
 			return (ulong)bytesWritten == (ulong)this._transmissionBuffer.Count;
 		}
 
 		public override bool Send(byte[] data)
 		{
-			if (this.BluetoothCComm == null)
+			if (this.BluetoothConnection == null)
 			{
 				return false;
 			}
 
-			if (!this.BluetoothCComm.Connected)
+			if (!this.BluetoothConnection.Connected)
 			{
 				return false;
 			}
 
-			uint bytesWritten = BluetoothCComm.Send(data, (uint)data.Length);
+			uint bytesWritten = BluetoothConnection.Send(data, (uint)data.Length);
 			return (ulong)bytesWritten == (ulong)data.Length;
 		}
 

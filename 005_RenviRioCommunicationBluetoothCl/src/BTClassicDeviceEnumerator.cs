@@ -10,7 +10,7 @@ using System.Linq;
 
 namespace RenviRio.Communication.BluetoothClassic
 {
-    public class BTClassicDeviceEnumerator : IBTClassicDeviceEnumerator
+    public class BTClassicDeviceEnumerator : IDeviceEnumerator
     {
         private IBluetoothClassicAdapter _bluetoothClassicAdapter;
         private ILog _logger;

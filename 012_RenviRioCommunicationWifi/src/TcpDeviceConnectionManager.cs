@@ -50,7 +50,7 @@ namespace RenviRio.Communication.Wifi
         public TcpDeviceConnectionManager(
             ILogProvider logProvider,
             ISocketFactory socketFactory,
-            List<TcpDeviceConnectionInfo> expectedDevicesInfo,
+            List<Communication.TcpDeviceConnectionInfo> expectedDevicesInfo,
             IBackgroundPollFactory backgroundPollFactory,
             bool pollSlaves = true,
             int deviceInfoPeriodMilliseconds = 3000)
@@ -142,7 +142,7 @@ namespace RenviRio.Communication.Wifi
 
         public void UpdateExpectedDevices(
             bool manuallyManageDevices,
-            List<TcpDeviceConnectionInfo> managedDevices = null)
+            List<Communication.TcpDeviceConnectionInfo> managedDevices = null)
         {
             _enumerator.UpdateExpectedDevices(manuallyManageDevices, managedDevices);
         }

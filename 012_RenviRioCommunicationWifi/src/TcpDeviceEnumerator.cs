@@ -36,7 +36,7 @@ namespace RenviRio.Communication.Wifi
         public TcpDeviceEnumerator(
             ILogProvider logProvider,
             ISocketFactory socketFactory,
-            List<TcpDeviceConnectionInfo> expectedDevicesInfo,
+            List<Communication.TcpDeviceConnectionInfo> expectedDevicesInfo,
             bool pollSlaves,
             IBackgroundPollFactory backgroundPollFactory)
         {
@@ -87,7 +87,7 @@ namespace RenviRio.Communication.Wifi
         /// </summary>
         public void UpdateExpectedDevices(
             bool manuallyManageDevices,
-            List<TcpDeviceConnectionInfo> managedDevicesInfo = null)
+            List<Communication.TcpDeviceConnectionInfo> managedDevicesInfo = null)
         {
             CloseDevices();
 
