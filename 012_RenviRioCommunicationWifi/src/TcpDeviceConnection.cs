@@ -83,6 +83,11 @@ namespace RenviRio.Communication.Wifi
 
         }
 
+        /// <summary>
+        /// The IP address this connection opens.
+        /// </summary>
+        public string IpAddress => _ip;
+
         public override bool IsOpened
         {
             get { return _socket.Connected; }
