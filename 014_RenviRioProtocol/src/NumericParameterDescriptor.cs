@@ -1,4 +1,5 @@
 using System;
+using PriraRen.Parser;
 
 namespace RenviRio.Protocol
 {
@@ -21,12 +22,49 @@ namespace RenviRio.Protocol
                 throw new ArgumentOutOfRangeException(nameof(size));
 
             // These setters read Signed, so it must be assigned before they run.
-            SetMaxValue(size);
-            SetMinValue(size);
+            SetDefaultMaxValue(size);
+            SetDefaultMinValue(size);
             Size = size;
         }
 
-        private void SetMaxValue(int size)
+        /// <summary>
+        /// Sizes and sign follow the numeric type: the NumericParameterType values equal the integer
+        /// members of ParameterType, so each group of four runs 1, 2, 4 and 8 bytes, unsigned first.
+        /// </summary>
+        public NumericParameterDescriptor(NumericParameterType type, UInt32 id, string name)
+            : this((ParameterType)(int)type, id, name, type >= NumericParameterType.Int8, 1 << ((int)type % 4))
+        {
+        }
+
+        /// <summary>
+        /// Stores a signed minimum as its two's-complement bit pattern. Narrower signed values widen
+        /// to this overload.
+        /// </summary>
+        public void SetMinValue(Int64 value)
+        {
+            MinValue = unchecked((UInt64) value);
+        }
+
+        public void SetMinValue(UInt64 value)
+        {
+            MinValue = value;
+        }
+
+        /// <summary>
+        /// Stores a signed maximum as its two's-complement bit pattern. Narrower signed values widen
+        /// to this overload.
+        /// </summary>
+        public void SetMaxValue(Int64 value)
+        {
+            MaxValue = unchecked((UInt64) value);
+        }
+
+        public void SetMaxValue(UInt64 value)
+        {
+            MaxValue = value;
+        }
+
+        private void SetDefaultMaxValue(int size)
         {
             switch (size)
             {
@@ -45,7 +83,7 @@ namespace RenviRio.Protocol
             }
         }
 
-        private void SetMinValue(int size)
+        private void SetDefaultMinValue(int size)
         {
             switch (size)
             {

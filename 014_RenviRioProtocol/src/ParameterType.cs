@@ -36,5 +36,11 @@ namespace RenviRio.Protocol
 
         // Enumeration
         Enumeration = 18,
+
+        // Integer of any width, as the legacy configuration parser names it before the width is known
+        Numeric = 19,
+
+        // Group of element descriptors
+        Struct = 20,
     }
 }

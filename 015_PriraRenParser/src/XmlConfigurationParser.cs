@@ -11,16 +11,16 @@ using Common.Logging;
 using PriraRen.Parameters;
 using PriraRen.Parser.LiveData;
 using DataPoint = PriraRen.Parser.LiveData.DataPoint;
-using BooleanParameterDescriptor = PriraRen.Parameters.BooleanParameterDescriptor;
-using ControllerParameterDescriptor = PriraRen.Parameters.ControllerParameterDescriptor;
+using BooleanParameterDescriptor = RenviRio.Protocol.BooleanParameterDescriptor;
+using ControllerParameterDescriptor = RenviRio.Protocol.ControllerParameterDescriptor;
 using DataPage = PriraRen.Parser.LiveData.DataPage;
 using EnumerationParameterDescriptor = PriraRen.Parameters.EnumerationParameterDescriptor;
 using EnumerationParameterOption = PriraRen.Parameters.EnumerationParameterOption;
-using NumericParameterDescriptor = PriraRen.Parameters.NumericParameterDescriptor;
+using NumericParameterDescriptor = RenviRio.Protocol.NumericParameterDescriptor;
 using NumericStringParser = PriraRen.Common.NumericStringParser;
-using ParameterCategory = PriraRen.Parameters.ParameterCategory;
-using ParameterType = PriraRen.Parameters.ParameterType;
-using StringParameterDescriptor = PriraRen.Parameters.StringParameterDescriptor;
+using ParameterCategory = RenviRio.Protocol.ParameterCategory;
+using ParameterType = RenviRio.Protocol.ParameterType;
+using StringParameterDescriptor = RenviRio.Protocol.StringParameterDescriptor;
 using StructParameterDescriptor = PriraRen.Parameters.StructParameterDescriptor;
 
 namespace PriraRen.Parser

@@ -169,7 +169,7 @@ namespace WindToolsService.Common
         public static AppConfigResult ValidateConfig(ApplicationConfiguration appConfig)
         {
             // make sure there is only one (and at least one) root ParameterPage config
-            if (appConfig.Configs.Where(x => x.PageType == PageType.ParameterPage && x.ParentCategory == null).Count() != 1)
+            if (appConfig.Configs.Where(x => x.PageType == PageType.ParametersPage && x.ParentCategory == null).Count() != 1)
             {
                 // A count other than one covers both a missing root and more than one root.
                 return new AppConfigResult()
@@ -329,7 +329,7 @@ namespace WindToolsService.Common
                     new ApplicationParameterConfig() {
                         // The default has exactly one root ParameterPage config and one root
                         // LiveDataPage config, matching the root rules in ValidateConfig.
-                        PageType = PageType.ParameterPage,
+                        PageType = PageType.ParametersPage,
                         Category = "Parameters",
                     },
                     new ApplicationParameterConfig() {
