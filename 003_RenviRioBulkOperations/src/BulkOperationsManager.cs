@@ -76,7 +76,7 @@ namespace RenviRio.BulkOperations
 
         public void SkipNextStep()
         {
-            _skipTokenSource.Cancel();
+            _skipTokenSource?.Cancel();
         }
 
         /// <summary>
@@ -133,6 +133,7 @@ namespace RenviRio.BulkOperations
             }
 
             _skipTokenSource.Dispose();
+            _skipTokenSource = null;
             return generatedDatas;
         }
 
@@ -165,14 +166,14 @@ namespace RenviRio.BulkOperations
 
                 // Failed and Success are terminal. They close whatever step is showing instead of
                 // opening a new one.
-                if (eventArgs.CurrentState == ReprogramState.ReprogramFailed)
+                if (eventArgs.CurrentState == ReprogramState.Failed)
                 {
                     lastUpdate.UserMessage = eventArgs.CurrentStatus.ToString();
                     lastUpdate.StepResult = _fail;
                     lastUpdate.StepComplete = true;
                     BulkUpdateProgressEvent?.Invoke(this, lastUpdate);
                 }
-                else if (eventArgs.CurrentState == ReprogramState.ReprogramSuccess)
+                else if (eventArgs.CurrentState == ReprogramState.Succeeded)
                 {
                     lastUpdate.UserMessage = eventArgs.CurrentStatus.ToString();
                     lastUpdate.StepResult = _success;
@@ -190,13 +191,13 @@ namespace RenviRio.BulkOperations
                         UserMessage = eventArgs.CurrentStatus.ToString()
                     };
                     // A new step closes the previous one first. The previous one counts as a
-                    // success only if the reporter's status is still InProgress or Info. Nothing
+                    // success only if the reporter's status is still OK or SUCCESS. Nothing
                     // is closed while lastUpdate is the -1 placeholder.
                     if (stepIndex >= 1 && lastUpdate.StepIndex >= 0)
                     {
                         lastUpdate.Progress = 1f;
                         lastUpdate.UserMessage = eventArgs.CurrentStatus.ToString();
-                        lastUpdate.StepResult = eventArgs.CurrentStatus == ReprogramStatusCode.InProgress || eventArgs.CurrentStatus == ReprogramStatusCode.Info ? _success : _fail;
+                        lastUpdate.StepResult = eventArgs.CurrentStatus == ReprogramStatusCode.OK || eventArgs.CurrentStatus == ReprogramStatusCode.SUCCESS ? _success : _fail;
                         lastUpdate.StepComplete = true;
                         BulkUpdateProgressEvent?.Invoke(this, lastUpdate);
                     }
@@ -220,7 +221,7 @@ namespace RenviRio.BulkOperations
                 // gets index 1. The wait step is completed by WaitForDeviceConnection itself, not
                 // by this handler.
                 int stepIndex = 0;
-                stepLookup.Add(ReprogramState.Unknown, stepIndex);
+                stepLookup.Add(ReprogramState.NotStarted, stepIndex);
                 device = await WaitForDeviceConnection(stageIndex, stepIndex, reprogramInstruction.ControllerIndex, cancellationToken, skipToken);
             }
 
@@ -296,7 +297,7 @@ namespace RenviRio.BulkOperations
 
             if (!cancellationToken.IsCancellationRequested && !skipToken.IsCancellationRequested)
             {
-                if (fileOperationInstruction.FileOperation == FileOperation.Upload)
+                if (fileOperationInstruction.FileOperation == FileOperation.UploadAndOverwrite)
                 {
                     foreach (var fileName in fileOperationInstruction.FileNames)
                     {
@@ -492,7 +493,7 @@ namespace RenviRio.BulkOperations
             {
                 // Both calls pass a 3000 ms limit together with the 500 ms device wait.
                 var setResult = await _parameterManager.SetRequestByString(setterRequests, (int)TimeSpan.FromSeconds(3).TotalMilliseconds, _waitForDeviceMS);
-                if (setResult[0].ControllerResult == ParameterResultCode.Success)
+                if (setResult[0].ControllerResult == ParameterResultCode.Okay)
                 {
                     result = _success;
                 }
@@ -505,7 +506,7 @@ namespace RenviRio.BulkOperations
             if (getterRequests.Count > 0)
             {
                 var getResult = await _parameterManager.GetRequest(getterRequests, (int)TimeSpan.FromSeconds(3).TotalMilliseconds, _waitForDeviceMS);
-                if (getResult[0].ControllerResult == ParameterResultCode.Success)
+                if (getResult[0].ControllerResult == ParameterResultCode.Okay)
                 {
                     message = $"Getting {parameterInstruction.ParameterId} value: {getResult[0].Value.ToString()}";
                     result = _success;

@@ -99,9 +99,9 @@ namespace RenviRio.Datalogs
                     if (entry.paramID is not null && parameterDescription.ParameterId.Id == entry.paramID)
                     {
                         uint decimalPlaces = 0;
-                        // Only Float parameters are scaled. Every other type maps to 0 places,
+                        // Only PrimitiveDouble parameters are scaled. Every other type maps to 0 places,
                         // meaning the raw value is used unchanged.
-                        if (parameterDescription.ParameterType == ParameterType.Float)
+                        if (parameterDescription.ParameterType == ParameterType.PrimitiveDouble)
                         {
                             decimalPlaces = (uint)parameterDescription.DecimalPlaces;
                         }
@@ -594,7 +594,7 @@ namespace RenviRio.Datalogs
                             text.AppendFormat(" [{0}]", units);
                         }
                         uint decimalPlaces = 0;
-                        if (parameterDescription.ParameterType == ParameterType.Float)
+                        if (parameterDescription.ParameterType == ParameterType.PrimitiveDouble)
                         {
                             decimalPlaces = (uint)parameterDescription.DecimalPlaces;
                         }

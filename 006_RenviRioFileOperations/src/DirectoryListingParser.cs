@@ -28,8 +28,9 @@ namespace RenviRio.FileOperations
         }
 
         /// <summary>
-        /// Returns null for a null packet, for any result other than Success or
-        /// FileListingNotComplete, or for a payload no longer than one attribute block. Each entry
+        /// Returns null for a null packet or for any result other than Success or
+        /// FileListingNotComplete, and an empty list for a payload no longer than one attribute
+        /// block. Each entry
         /// is a zero-terminated UTF-8 name followed by 9 bytes: the terminator, a 4-byte size, a
         /// 2-byte date and a 2-byte time.
         /// </summary>
@@ -51,9 +52,10 @@ namespace RenviRio.FileOperations
             }
 
             var segment = packet.GetPayload();
+            // A reply with no entries is an empty directory, or the last part of a listing.
             if (segment.Count <= FileAttributesSize)
             {
-                return null;
+                return new List<ControllerFileInformation>();
             }
 
             files = new List<ControllerFileInformation>();

@@ -1063,7 +1063,7 @@ namespace RenviRio.FileOperations
         {
             FileOperationResultCode resultCode = FileOperationResultCode.Invalid;
             // A missing packet or an empty payload also gives Invalid.
-            if (packet?.Packet?.GetPayload()?.Count() > 0)
+            if (packet?.Packet?.GetPayload().Count() > 0)
             {
                 byte rawResult = packet.Packet.GetPayload().First();
                 // A byte that is not a defined member of FileOperationResultCode leaves the result

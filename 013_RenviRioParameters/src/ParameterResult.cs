@@ -13,6 +13,10 @@ namespace RenviRio.Parameters
         ControllerTimeout,
         ParameterSetInvalidValue,
         ParameterDescriptionNotSupported,
-        ParameterSetIncorrectNumberOfFields
+        ParameterSetIncorrectNumberOfFields,
+        /// <summary>
+        /// A failure with no more specific code, such as a parameter that is not configured.
+        /// </summary>
+        GenericError
     }
 }

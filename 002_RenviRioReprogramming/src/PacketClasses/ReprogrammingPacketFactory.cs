@@ -46,7 +46,9 @@ namespace RenviRio.Reprogramming.PacketClasses
 
             // Range test relies on the declared order of HardwarePlatForm, so reordering that enum
             // changes which devices get an empty payload.
-            if (targetDevicePlatformId >= HardwarePlatForm.Jrh6 && targetDevicePlatformId <= HardwarePlatForm.Alphadrive)
+            // Jrh6 .. Alphadrive are not in this version's HardwarePlatForm and their ids are not
+            // known, so no platform takes the empty payload and every device gets sectors 4 and 5.
+            if (false /* targetDevicePlatformId >= HardwarePlatForm.Jrh6 && targetDevicePlatformId <= HardwarePlatForm.Alphadrive */)
             {
                 packet.AddData(new byte[] { });
             }

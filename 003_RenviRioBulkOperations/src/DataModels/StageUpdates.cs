@@ -30,7 +30,9 @@ namespace RenviRio.BulkOperations.DataModels
 
         public void Update(StepUpdateEvent update)
         {
-            if (update.StageIndex < 0 || update.StageIndex >= Stages.Count)
+            // A step index below 0 (a file operation reporting progress before its first step)
+            // names no step, so it is ignored like an unknown stage.
+            if (update.StageIndex < 0 || update.StageIndex >= Stages.Count || update.StepIndex < 0)
             {
                 return;
             }

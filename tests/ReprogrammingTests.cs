@@ -1,0 +1,46 @@
+using System.IO;
+using RenviRio.Reprogramming.HexClasses;
+using Xunit;
+
+namespace WindToolsService.Tests
+{
+    /// <summary>
+    /// The HEX image passes the reprogrammer makes (through the LibGIS.Net stand-in).
+    /// </summary>
+    public class ReprogrammingTests
+    {
+        // Base 0x08000000, 16 bytes at 0x0000 and 4 bytes at 0x0010, a blank line, then EOF.
+        private const string Image =
+            ":020000040800F2\n" +
+            ":10000000000102030405060708090A0B0C0D0E0F78\n" +
+            "\n" +
+            ":0400100010111213A6\n" +
+            ":00000001FF\n";
+
+        private static StreamReader Reader(string text)
+        {
+            return new StreamReader(new MemoryStream(System.Text.Encoding.ASCII.GetBytes(text)));
+        }
+
+        [Fact]
+        public void HexImageLandsAtItsAddresses()
+        {
+            Assert.True(HexFileProcessor.GetProgrammingFileLength(Reader(Image), out uint maxRecordSize, out uint dataLength));
+            Assert.Equal(16u, maxRecordSize);
+            Assert.Equal(20u, dataLength);
+
+            Assert.True(HexFileProcessor.GetProgrammingFileData(Reader(Image), out uint baseAddress, dataLength, out byte[] data));
+            Assert.Equal(0x08000000u, baseAddress);
+            Assert.Equal(new byte[] { 0, 1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 11, 12, 13, 14, 15, 0x10, 0x11, 0x12, 0x13 }, data);
+        }
+
+        [Theory]
+        [InlineData(":10000000000102030405060708090A0B0C0D0E0F79\n:00000001FF\n")] // bad checksum
+        [InlineData(":020000040800F2\n:0400100010111213A6\n")] // no EOF record
+        public void BrokenHexFileFails(string text)
+        {
+            Assert.False(HexFileProcessor.GetProgrammingFileLength(Reader(text), out _, out _));
+            Assert.False(HexFileProcessor.GetProgrammingFileData(Reader(text), out _, 32, out _));
+        }
+    }
+}
