@@ -48,7 +48,7 @@ namespace WindToolsService.Tests
             var logProvider = new LogProvider();
             var appConfig = new ApplicationConfiguration();
             appConfig.Parameters.Add(new Parameter { Description = new ParameterDescriptor { ParameterId = new ParameterId { Id = 5 }, Name = "Speed", ParameterType = ParameterType.Primitive, ObjectType = typeof(int) } });
-            _connectionManager = new TcpDeviceConnectionManager(logProvider, new SocketFactory(PlatformSocketType.Console), new List<RenviRio.Communication.Wifi.TcpDeviceConnectionInfo>(), new BackgroundThreadPollFactory());
+            _connectionManager = new TcpDeviceConnectionManager(logProvider, new SocketFactory(PlatformSocketType.Console), new List<RenviRio.Communication.TcpDeviceConnectionInfo>(), new BackgroundThreadPollFactory());
             _deviceIndexer = new DeviceIndexer(appConfig.DeviceMaps, logProvider);
             _parameterManager = new ParameterManager(new ParameterGetSetEngine(new BackgroundThreadPollFactory(), _connectionManager, appConfig, _deviceIndexer, logProvider));
         }
