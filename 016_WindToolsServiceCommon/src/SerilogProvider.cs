@@ -23,6 +23,15 @@ namespace WindToolsService.Common
         private static LoggingLevelSwitch levelSwitch;
 
         /// <summary>
+        /// Sends every Common.Logging logger to the console through Serilog, at the level switch's level.
+        /// </summary>
+        private SerilogProvider()
+        {
+            Log.Logger = new LoggerConfiguration().MinimumLevel.ControlledBy(LevelSwitch).WriteTo.Console().CreateLogger();
+            LogManager.Adapter = new global::Common.Logging.Serilog.SerilogFactoryAdapter(Log.Logger);
+        }
+
+        /// <summary>
         /// Gets the singular instance of this class for the singleton pattern
         /// </summary>
         /// <returns>The singe instance of this class</returns>

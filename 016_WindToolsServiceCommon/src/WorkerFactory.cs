@@ -1,6 +1,7 @@
 namespace WindToolsService.Common
 {
     using System.Collections.Generic;
+    using System.Configuration;
     using System.Linq;
     using global::Common.Tools;
     using global::Common.Tools.Background;
@@ -19,6 +20,11 @@ namespace WindToolsService.Common
     /// </summary>
     public class WorkerFactory : IWorkerFactory
     {
+        /// <summary>
+        /// The appSettings key of the first expected TCP controller's address
+        /// </summary>
+        public const string FIRST_TCP_DEVICE_SETTING = "FirstTcpDeviceAddress";
+
         /// <summary>
         /// The provider object for ILog implementations
         /// </summary>
@@ -114,10 +120,10 @@ namespace WindToolsService.Common
                 _appConfig = value;
                 // _parameterManager is created lazily, so GetParameterManager must have been
                 // called before AppConfig is set.
-                _parameterManager.GetSetEngine.AppConfig = _appConfig;
                 // The index maps are rebuilt against a snapshot of the devices connected at this
-                // moment.
+                // moment, before the engine rebuilds its device maps from the indexer.
                 _deviceIndexer.UpdateIndexNameMaps(_appConfig.DeviceMaps, _deviceConnectionManager.ConnectedDevices.ToList());
+                _parameterManager.GetSetEngine.AppConfig = _appConfig;
                 // The config's list may be null. The flag passed alongside it tells the connection
                 // manager whether a list was supplied.
                 bool expectedTcpDevices = _appConfig.ExpectedTcpDevices != null;
@@ -184,8 +190,9 @@ namespace WindToolsService.Common
             {
                 new TcpDeviceConnectionInfo()
                 {
-                    // This list is fixed and does not depend on the selected config.
-                    Address = "192.168.5.1",
+                    // This list is fixed and does not depend on the selected config; the first
+                    // address may be set in App.config.
+                    Address = ConfigurationManager.AppSettings[FIRST_TCP_DEVICE_SETTING] ?? "192.168.5.1",
                     Port = 2000
                 },
                 new TcpDeviceConnectionInfo()
