@@ -174,8 +174,9 @@ namespace RenviRio.Communication.ConnectionManager
         /// </summary>
         public void Start()
         {
-            // Only J1939 and Bluetooth are started here. TCP and serial must be started through
-            // StartTCP and StartSerial.
+            // Every link that Stop and StopNoWait stop is started again here.
+            StartTCP();
+            StartSerial();
             if (_j1939DeviceConnectionManager!=null)
             {
                 _logger.Info($"Start J1939 Connection");
@@ -325,6 +326,7 @@ namespace RenviRio.Communication.ConnectionManager
             _j1939DeviceConnectionManager?.UpdateExpectedDevices(manuallyManageDevices, j1939Devices);
             // Bluetooth takes only a filter, so manuallyManageDevices has no effect on it.
             _bluetoothCConnectionManager?.UpdateExpectedDevices(bluetoothClassicConnectionFilter);
+            UpdateSerialPolledDevices(manuallyManageDevices, serialDevices);
             // This is set only after the link managers have been updated. If one of them throws,
             // the flag keeps its previous value.
             ManuallyManagingDevices = manuallyManageDevices;

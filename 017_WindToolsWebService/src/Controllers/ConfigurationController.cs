@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using RenviRio.Parameters;
 using Newtonsoft.Json;
 using WindToolsService.Common;
@@ -41,7 +42,7 @@ namespace WindToolsWebService.Controllers
 		{
 			ApplicationConfiguration appConfig;
 			AppConfigResult setResult = configModel.Version == null ?
-				AppConfigFactory.GetAppConfigByFileName(configModel.ConfigName, out appConfig) :
+				AppConfigFactory.GetAppConfigByFileName(Directory.GetFiles(FilePaths.CONFIG_FILES_PATH, $"{configModel.ConfigName}_V*{FilePaths.CONFIG_FILES_EXTENSION}").OrderBy(x => x).LastOrDefault() ?? configModel.ConfigName, out appConfig) :
 				AppConfigFactory.GetAppConfigByConfigNameAndVersion(configModel.ConfigName, configModel.Version, out appConfig);
 
 			if (setResult.ResultCode == AppConfigResultCode.Success)
@@ -49,6 +50,8 @@ namespace WindToolsWebService.Controllers
 				configModel.Success = true;
 				configModel.ConfigName = appConfig.Name;
 				configModel.Version = appConfig.Version;
+				configModel.ImageName = appConfig.ImageName;
+				configModel.SoftwarePartNumber = appConfig.SoftwarePartNumber;
 
 				AppConfig = appConfig;
 				AppConfigInfo = configModel;
@@ -86,7 +89,7 @@ namespace WindToolsWebService.Controllers
 			}
 
 			//save it to disk
-			using (StreamWriter file = File.CreateText(Path.Combine(FilePaths.CONFIG_FILES_PATH, $"{newAppConfig.Name}V_{newAppConfig.Version}.json")))
+			using (StreamWriter file = File.CreateText(Path.Combine(FilePaths.CONFIG_FILES_PATH, $"{newAppConfig.Name}_V{newAppConfig.Version}.json")))
 			{
 				JsonSerializer serializer = JsonSerializer.Create(_jsonSerializerSettings);
 
