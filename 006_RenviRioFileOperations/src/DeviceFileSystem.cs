@@ -56,6 +56,16 @@ namespace RenviRio.FileOperations
         WriteWithOffsetNotSupported,
 
         UnexpectedDataReceived,
+
+        ReadSuccessful,
+
+        NoDataToProcess,
+
+        CannotProcessFile,
+
+        Failed,
+
+        Valid,
     }
 
     /// <summary>

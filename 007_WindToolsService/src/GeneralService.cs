@@ -89,11 +89,11 @@ namespace WindToolsService
             // platform.
             if (os.Platform == PlatformID.Unix)
             {
-                _socketFactory = new SocketFactory(PlatformSocketType.Unix);
+                _socketFactory = new SocketFactory(PlatformSocketType.Linux);
             }
             else
             {
-                _socketFactory = new SocketFactory(PlatformSocketType.Windows);
+                _socketFactory = new SocketFactory(PlatformSocketType.Console);
                 // Bluetooth Classic is only created on non-Unix platforms.
                 _bluetoothClassicAdapter = new BluetoothClassicAdapter();
             }

@@ -3,6 +3,7 @@ using Common.Tools;
 using RenviRio.Communication;
 using RenviRio.Datalogs;
 using RenviRio.FileOperations;
+using RenviRio.FileOperations.Common;
 using RenviRio.FileOperations.EventArgs;
 using RenviRio.Parameters;
 using System;
@@ -65,12 +66,12 @@ namespace WindToolsWebService.Controllers
         /// <returns>string with JSON. List\FileOperationsModel\</returns>
         public async Task<List<Models.FileOperationsModel>> GetFiles(IDeviceConnection device)
         {
-            var devicefiles = await GetFileService(device).ListDirectoryAsync();
+            var devicefiles = await GetFileService(device).ListDirectoryAsync(CancellationToken.None);
 
             List <Models.FileOperationsModel> files = new List<Models.FileOperationsModel>();
 
-            // Item2 of the listing result holds the file entries; each is turned into a model.
-            foreach (var file in devicefiles.Item2)
+            // The listing holds the file entries; each is turned into a model.
+            foreach (var file in devicefiles.Listing ?? new List<ControllerFileInformation>())
             {
                 files.Add(Models.FileOperationsModel.Create(file));
             }
@@ -104,8 +105,8 @@ namespace WindToolsWebService.Controllers
                 {
                     CancellationToken ct = _cancellationTokenSource[Models.DeviceConnectionModel.GetDeviceConnectionGuid(device)].Token;
                     file[0].DownloadKey = downloadKey;
-                    file[0].ErrorCodes = await fileService.ReadFileAsync(file[0].FileName,
-                        controllerFileStream, file[0].FileSize, ct);
+                    SetResult(file[0], await fileService.ReadFileAsync(file[0].FileName,
+                        controllerFileStream, file[0].FileSize, ct), FileOperationsErrorCode.ReadSuccessful);
                     // The whole file is buffered in memory before being written to disk.
                     writer.Write(controllerFileStream.ToArray());
                 }
@@ -154,15 +155,15 @@ namespace WindToolsWebService.Controllers
                                 using (BinaryWriter writer = new BinaryWriter(zipEntry.Open()))
                                 {
                                     file.DownloadKey = key;
-                                    file.ErrorCodes = await fileService.ReadFileAsync(file.FileName,
-                                                        controllerFileStream, file.FileSize, ct);
+                                    SetResult(file, await fileService.ReadFileAsync(file.FileName,
+                                                        controllerFileStream, file.FileSize, ct), FileOperationsErrorCode.ReadSuccessful);
                                     writer.Write(controllerFileStream.ToArray());
                                 }
                             }
                         } 
                         else
                         {
-                            file.ErrorCodes = FileOperationsErrorCode.Cancelled;
+                            file.ErrorCodes = FileOperationsErrorCode.Canceled;
                             _logger.InfoFormat("File download was cancelled by the user");
                         }
                     }
@@ -200,6 +201,9 @@ namespace WindToolsWebService.Controllers
                 GetTempFileName(key, "DataLog.csv"), FileMode.Create)))
             {
                 List<Stream> streams = new List<Stream>();
+                // The files read successfully, in the order of streams, which is the order of the
+                // parser's StreamResults.
+                List<Models.FileOperationsModel> parsedFiles = new List<Models.FileOperationsModel>();
 
                 //Gets the datalogs
                 int filesIndex = 0;
@@ -214,17 +218,18 @@ namespace WindToolsWebService.Controllers
                         MemoryStream controllerFileStream = new MemoryStream();
 
                         file.DownloadKey = key;
-                        file.ErrorCodes = await fileService.ReadFileAsync(file.FileName,
-                                                controllerFileStream, file.FileSize, ct);
+                        SetResult(file, await fileService.ReadFileAsync(file.FileName,
+                                                controllerFileStream, file.FileSize, ct), FileOperationsErrorCode.ReadSuccessful);
 
                         if (file.ErrorCodes == FileOperationsErrorCode.ReadSuccessful)
                         {
                             streams.Add(controllerFileStream);
+                            parsedFiles.Add(file);
                         }
                     }
                     else
                     {
-                        file.ErrorCodes = FileOperationsErrorCode.Cancelled;
+                        file.ErrorCodes = FileOperationsErrorCode.Canceled;
                         _logger.InfoFormat("Datalog download was cancelled by the user");
                     }
                 }
@@ -242,7 +247,7 @@ namespace WindToolsWebService.Controllers
 
                     // The csv result is appended as an extra entry after the data logs; with no
                     // successful reads it reports NoDataToProcess.
-                    sortedfiles.Add(CreateCsvFileOperationsModel(datalogResult, sortedfiles));
+                    sortedfiles.Add(CreateCsvFileOperationsModel(datalogResult, parsedFiles));
                 }
 
                 //Cleanup
@@ -277,43 +282,37 @@ namespace WindToolsWebService.Controllers
             FileOperationsErrorCode errorCode = FileOperationsErrorCode.ReadSuccessful;
             StringBuilder errorNotes = new StringBuilder();
 
-            switch (result.ErrorCode)
+            // The error is a set of flags, so each one present adds its note.
+            if (result.ErrorCode == DataLogError.None)
             {
-                case DataLogError.NoError:
-                    {
-                        errorCode = FileOperationsErrorCode.ReadSuccessful;
-                        break;
-                    }
-                case DataLogError.ChecksumError:
-                    {
-                        errorCode = FileOperationsErrorCode.CannotProcessFile;
-                        errorNotes.Append(" - One of more of the datalogs were corrupt. File(s): ");
+                errorCode = FileOperationsErrorCode.ReadSuccessful;
+            }
+            if (result.ErrorCode.HasFlag(DataLogError.CorruptData))
+            {
+                errorCode = FileOperationsErrorCode.CannotProcessFile;
+                errorNotes.Append(" - One of more of the datalogs were corrupt. File(s): ");
 
-                        // StreamResults is indexed against files, which only lines up when every
-                        // file was read successfully and so passed to the parser.
-                        for (int i = 0; i < result.StreamResults.Count; i++)
-                        {
-                            if (result.StreamResults[i] != DataLogError.NoError)
-                            {
-                                errorNotes.Append(files[i].FileName + " ");
-                            }
-                        }
+                // StreamResults is indexed against the files that were read successfully
+                // and so passed to the parser.
+                for (int i = 0; i < result.StreamResults.Count; i++)
+                {
+                    if (result.StreamResults[i].HasFlag(DataLogError.CorruptData))
+                    {
+                        errorNotes.Append(files[i].FileName + " ");
+                    }
+                }
 
-                        errorNotes.AppendLine();
-                        break;
-                    }
-                case DataLogError.DataLogDateError:
-                    {
-                        errorCode = FileOperationsErrorCode.CannotProcessFile;
-                        errorNotes.AppendLine(" - One of more of the datalogs dates were corrupt because of a powercycle.");
-                        break;
-                    }
-                case DataLogError.ParameterCountChanged:
-                    {
-                        errorCode = FileOperationsErrorCode.CannotProcessFile;
-                        errorNotes.AppendLine(" - The parameters in the datalog do not match the current configuration.");
-                        break;
-                    }
+                errorNotes.AppendLine();
+            }
+            if (result.ErrorCode.HasFlag(DataLogError.BackfillErrorPowerCycle))
+            {
+                errorCode = FileOperationsErrorCode.CannotProcessFile;
+                errorNotes.AppendLine(" - One of more of the datalogs dates were corrupt because of a powercycle.");
+            }
+            if (result.ErrorCode.HasFlag(DataLogError.BackfillErrorParameterIDNotFound))
+            {
+                errorCode = FileOperationsErrorCode.CannotProcessFile;
+                errorNotes.AppendLine(" - The parameters in the datalog do not match the current configuration.");
             }
 
             return new Models.FileOperationsModel()
@@ -349,7 +348,7 @@ namespace WindToolsWebService.Controllers
 
                     using (MemoryStream fileStream = new MemoryStream(file.FileContents))
                     {
-                        file.ErrorCodes = await fileService.WriteFileAsync(file.FileName, fileStream, ct);
+                        SetResult(file, await fileService.WriteFileAsync(file.FileName, fileStream, ct), FileOperationsErrorCode.Success);
                     }
 
                     // The uploaded bytes are dropped so they are not sent back in the response.
@@ -357,7 +356,7 @@ namespace WindToolsWebService.Controllers
                 }
                 else
                 {
-                    file.ErrorCodes = FileOperationsErrorCode.Cancelled;
+                    file.ErrorCodes = FileOperationsErrorCode.Canceled;
                     _logger.InfoFormat("File upload was cancelled by the user");
                 }
             }
@@ -384,10 +383,23 @@ namespace WindToolsWebService.Controllers
                 _currentFile[deviceGuid] = file;
                 _currentFile[deviceGuid].FileIndex = fileIndex++;
 
-                file.ErrorCodes = await fileService.RemoveFileAsync(file.FileName);
+                SetResult(file, await fileService.RemoveFileAsync(file.FileName, CancellationToken.None), FileOperationsErrorCode.Success);
             }
 
             return files;
+        }
+
+        /// <summary>
+        /// Takes the file service's local result as the file's error code (successCode when it
+        /// succeeded), and a failure's full result as its notes.
+        /// </summary>
+        private static void SetResult(Models.FileOperationsModel file, FileServiceResult result, FileOperationsErrorCode successCode)
+        {
+            file.ErrorCodes = result.LocalResult == FileOperationsErrorCode.Success ? successCode : result.LocalResult ?? FileOperationsErrorCode.Failed;
+            if (file.ErrorCodes != successCode)
+            {
+                file.ErrorNotes = result.ToString();
+            }
         }
 
         /// <summary>

@@ -3,7 +3,6 @@ using System.Linq;
 using Common.Logging;
 using Common.Tools;
 using RenviRio.Communication;
-using RenviRio.Communication.Wifi;
 using WindToolsWebService.Models;
 
 namespace WindToolsWebService.Controllers
@@ -28,7 +27,7 @@ namespace WindToolsWebService.Controllers
         /// </summary>
         public TerminalAccessModel ReleaseTerminal(IDeviceConnection device)
         {
-            var expected = device is TcpDeviceConnection tcpDevice && !device.IsSlave
+            var expected = device is RenviRio.Communication.Wifi.TcpDeviceConnection tcpDevice && !device.IsSlave
                 ? _expectedDevices.FirstOrDefault(x => x.Address == tcpDevice.IpAddress)
                 : null;
             if (expected == null)

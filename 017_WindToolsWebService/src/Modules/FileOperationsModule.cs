@@ -8,7 +8,6 @@ using RenviRio.Communication;
 using RenviRio.FileOperations;
 using RenviRio.Parameters;
 using RenviRio.Protocol;
-using Jca.Cloud.Files;
 using Common.Logging;
 using Common.Tools;
 using Nancy.ModelBinding;
