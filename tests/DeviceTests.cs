@@ -19,7 +19,7 @@ using RenviRio.DeviceSimulation;
 using RenviRio.Parameters;
 using RenviRio.Protocol;
 using Xunit;
-using TcpDeviceConnectionInfo = RenviRio.Communication.Wifi.TcpDeviceConnectionInfo;
+using TcpDeviceConnectionInfo = RenviRio.Communication.TcpDeviceConnectionInfo;
 
 namespace WindToolsService.Tests
 {
