@@ -57,7 +57,10 @@ namespace RenviRio.Parameters
                         // The ?? keeps an earlier failure reported by the fail handler from being
                         // overwritten by a later success.
                         matchingResult.ControllerResult = matchingResult.ControllerResult ?? ParameterResultCode.Okay;
-                        matchingResult.LocalResult = matchingResult.LocalResult ?? controllerResult.TryGetObject(out outValue);
+                        // The value is read on every event, so a repeated report of the same
+                        // request does not blank the value an earlier one gave.
+                        var localResult = controllerResult.TryGetObject(out outValue);
+                        matchingResult.LocalResult = matchingResult.LocalResult ?? localResult;
                         // Value is overwritten on every matching event, even when LocalResult was
                         // already set.
                         matchingResult.Value = outValue;
