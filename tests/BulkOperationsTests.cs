@@ -2,6 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Common.Logging;
 using Common.Tools;
 using Common.Tools.Background;
@@ -20,7 +23,7 @@ namespace WindToolsService.Tests
     /// </summary>
     public class BulkOperationsTests : IDisposable
     {
-        private const string Instructions = @"{
+        internal const string Instructions = @"{
   ""DescriptionHeader"": ""Update"", ""Description"": ""All kinds"",
   ""ReprogramInstructions"": [ { ""OperationOrder"": 1, ""ControllerIndex"": 0, ""FileName"": ""p17app.hex"" } ],
   ""FileOperationInstructions"": [
@@ -58,31 +61,36 @@ namespace WindToolsService.Tests
             _connectionManager.Stop();
         }
 
-        private ParseAndValidateResult Validate(string instructions, params string[] files)
+        /// <summary>
+        /// A bulk zip: instructions.json and the named files, each holding the given text (or its own name).
+        /// </summary>
+        internal static MemoryStream Package(string instructions, params (string Name, string Text)[] files)
         {
             var zipStream = new MemoryStream();
             using (var zip = new ZipArchive(zipStream, ZipArchiveMode.Create, true))
             {
-                using (var writer = new StreamWriter(zip.CreateEntry(BulkCommon.BasicInstructions).Open()))
+                foreach (var (name, text) in files.Prepend((BulkCommon.BasicInstructions, instructions)))
                 {
-                    writer.Write(instructions);
-                }
-                foreach (var file in files)
-                {
-                    using (var writer = new StreamWriter(zip.CreateEntry(file).Open()))
+                    using (var writer = new StreamWriter(zip.CreateEntry(name).Open()))
                     {
-                        writer.Write(file);
+                        writer.Write(text ?? name);
                     }
                 }
             }
             zipStream.Position = 0;
-            return BulkParserHelper.ParseAndValidateBulkFile(new ZipArchive(zipStream, ZipArchiveMode.Read), _parameterManager, _deviceIndexer, LogManager.GetLogger<BulkOperationsTests>(), out _);
+            return zipStream;
+        }
+
+        private ParseAndValidateResult Validate(string instructions)
+        {
+            var zip = Package(instructions, ("p17app.hex", null), ("a.txt", null), ("cfg.json", null));
+            return BulkParserHelper.ParseAndValidateBulkFile(new ZipArchive(zip, ZipArchiveMode.Read), _parameterManager, _deviceIndexer, LogManager.GetLogger<BulkOperationsTests>(), out _);
         }
 
         [Fact]
         public void ValidPackageGivesOneStagePerOperationOrder()
         {
-            var result = Validate(Instructions, "p17app.hex", "a.txt", "cfg.json");
+            var result = Validate(Instructions);
 
             Assert.True(result.ValidationSuccess, result.ValidationResponse);
             Assert.Equal("Update", result.DescriptionHeader);
@@ -98,7 +106,7 @@ namespace WindToolsService.Tests
         [InlineData("\"ReprogramInstructions\": [", "\"ReprogramInstructions\": ", "JsonSerializationException")]
         public void BrokenPackageFailsValidation(string from, string to, string code)
         {
-            var result = Validate(Instructions.Replace(from, to), "p17app.hex", "a.txt", "cfg.json");
+            var result = Validate(Instructions.Replace(from, to));
 
             Assert.False(result.ValidationSuccess);
             Assert.StartsWith(code, result.ValidationResponse);
@@ -113,6 +121,50 @@ namespace WindToolsService.Tests
             Assert.Empty(stageUpdates.Stages[0].Steps);
 
             new BulkOperationsManager(_deviceIndexer, null, null, _parameterManager, new LogProvider()).SkipNextStep();
+        }
+    }
+
+    /// <summary>
+    /// A bulk zip run to the end through the BulkOperationsManager 016 WorkerFactory builds, against the simulated
+    /// controllers: reprogram, upload, download and delete on controller index 2, a parameter set on index 0, a config file.
+    /// </summary>
+    [Collection(DeviceCollection.Name)]
+    public class BulkOperationsDeviceTests
+    {
+        private readonly DeviceFixture _fixture;
+
+        public BulkOperationsDeviceTests(DeviceFixture fixture)
+        {
+            _fixture = fixture;
+        }
+
+        [Fact]
+        public async Task BulkZipRunsToTheEnd()
+        {
+            Assert.True(_fixture.DevicesUp);
+            var controller = _fixture.Simulator.Controllers.Single(c => c.SerialNumber == "SIM-TCP-0002");
+            File.WriteAllText(Path.Combine(controller.FilesFolder, "b.txt"), "on the controller");
+            File.WriteAllText(Path.Combine(controller.FilesFolder, "c.txt"), "to delete");
+            var bulk = (BulkOperationsManager)_fixture.Factory.GetBulkOperationsManager();
+            bulk._controllerRebootWaitms = 50;
+            // The instructions of the validation tests, aimed at controller 2 (platform 1) and parameter 100 of controller 0.
+            var instructions = BulkOperationsTests.Instructions.Replace("\"ControllerIndex\": 0,", "\"ControllerIndex\": 2,").Replace("\"Id\": 5", "\"Id\": 100");
+
+            var result = await bulk.ExecuteBulkUpdate(BulkOperationsTests.Package(instructions,
+                ("p1app.hex", ReprogrammingTests.Image), ("a.txt", "uploaded"), ("cfg.json", "{}")), CancellationToken.None);
+
+            Assert.True(result.ValidationSuccess, result.ValidationResponse);
+            Assert.Empty(result.StageUpdates.StageDetails.StepFailedDetails);
+            Assert.All(result.StageUpdates.Stages, stage => Assert.All(stage.Steps, step => Assert.True(step.StepComplete, stage.StageName + " / " + step.StepName)));
+            Assert.All(result.StageUpdates.Stages, stage => Assert.NotEmpty(stage.Steps));
+
+            Assert.Equal(new byte[] { 0, 1, 2, 3 }, controller.ReadProgram(0x08000000, 4));
+            Assert.Equal("uploaded", File.ReadAllText(Path.Combine(controller.FilesFolder, "a.txt")));
+            Assert.False(File.Exists(Path.Combine(controller.FilesFolder, "c.txt")));
+            Assert.Equal(BitConverter.GetBytes((ushort)12), _fixture.Simulator.Controllers[0].GetParameterValue(100));
+            var downloads = new ZipArchive(Assert.Single(result.GeneratedDatas, d => d.DataName == "Downloads").DataStream);
+            Assert.Equal("on the controller", new StreamReader(Assert.Single(downloads.Entries).Open()).ReadToEnd());
+            Assert.Equal("{}"u8.ToArray(), ((MemoryStream)Assert.Single(result.GeneratedDatas, d => d.IsConfigFile).DataStream).ToArray());
         }
     }
 }

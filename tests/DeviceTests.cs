@@ -18,14 +18,17 @@ using RenviRio.Communication.Wifi;
 using RenviRio.DeviceSimulation;
 using RenviRio.Parameters;
 using RenviRio.Protocol;
+using WindToolsService.Common;
 using Xunit;
 using TcpDeviceConnectionInfo = RenviRio.Communication.TcpDeviceConnectionInfo;
 
 namespace WindToolsService.Tests
 {
     /// <summary>
-    /// The simulator in-process, reached through the program's own connection managers (TCP master and slave, J1939) and
-    /// parameter manager, built as 016 WorkerFactory builds them.
+    /// The simulator in-process, reached through the program's own classes built by 016 WorkerFactory: its
+    /// DeviceConnectionManager (TCP master and slave, J1939), device indexer and parameter manager. The factory first polls
+    /// its fixed list (App.config puts the first address on loopback); the configuration then set through
+    /// <see cref="WorkerFactory.AppConfig"/> points the TCP manager at the simulator's own ports.
     /// </summary>
     public sealed class DeviceFixture : IDisposable
     {
@@ -42,21 +45,18 @@ namespace WindToolsService.Tests
             });
             Simulator.Start();
 
-            var expected = Simulator.TcpEndPoints
-                .Select(e => new TcpDeviceConnectionInfo { Address = e.Address.ToString(), Port = (ushort)e.Port })
-                .ToList();
-            Tcp = new TcpDeviceConnectionManager(LogProvider, new SocketFactory(PlatformSocketType.Linux), expected, Polls, true, 500);
-
             var bus = $"tcp://{Simulator.J1939EndPoint}";
             J1939Client = new j1939Client(LogProvider, Polls, "DeviceTests", 1u, 10);
             J1939Client.Connect(bus, bus);
             J1939Client.SubscribeToPGNs(new uint[] { 60928u, 61184u });
-            J1939 = new J1939DeviceConnectionManager(LogProvider, J1939Client, Polls);
-
-            DevicesUp = WaitUntil(() => Tcp.ConnectedDevices.Count == 3 && J1939.ConnectedDevices.Count == 1, 10000);
+            Factory = new WorkerFactory(LogProvider, new SocketFactory(PlatformSocketType.Linux), J1939Client, new NoSerialPorts(), null,
+                LoadConfig(configPath), Polls);
+            Connections = Factory.GetDeviceConnectionManager();
+            Indexer = Factory.GetDeviceIndexer();
+            Parameters = Factory.GetParameterManager();
 
             // The program's configuration: the simulator's, plus a parameter the controllers do not know.
-            Config = JsonConvert.DeserializeObject<ApplicationConfiguration>(File.ReadAllText(configPath));
+            Config = LoadConfig(configPath);
             Config.Parameters.Add(new Parameter
             {
                 Description = new ParameterDescriptor
@@ -66,7 +66,16 @@ namespace WindToolsService.Tests
                     ObjectType = typeof(int),
                 },
             });
-            Parameters = NewParameterManager(Tcp, Config);
+            Config.ExpectedTcpDevices = Simulator.TcpEndPoints
+                .Select(e => new TcpDeviceConnectionInfo { Address = e.Address.ToString(), Port = (ushort)e.Port })
+                .ToList();
+
+            // Stopping waits out the first pass over the fixed list and closes what it found; started again, TCP polls the
+            // configuration's list at once instead of after its 3 s period.
+            Connections.StopTCP();
+            Factory.AppConfig = Config;
+            Connections.StartTCP();
+            DevicesUp = WaitUntil(() => Connections.ConnectedDevices.Count == 4 && Enumerable.Range(0, 4).All(i => Indexer.GetDevice((uint)i) != null), 10000);
         }
 
         public static ILogProvider LogProvider { get; } = new NoOpLogProvider();
@@ -77,17 +86,19 @@ namespace WindToolsService.Tests
 
         public string FilesFolder { get; }
 
-        public TcpDeviceConnectionManager Tcp { get; }
-
         public j1939Client J1939Client { get; }
 
-        public J1939DeviceConnectionManager J1939 { get; }
+        public WorkerFactory Factory { get; }
+
+        public IDeviceConnectionManager Connections { get; }
+
+        public IDeviceIndexer Indexer { get; }
 
         public bool DevicesUp { get; }
 
         public ApplicationConfiguration Config { get; }
 
-        public ParameterManager Parameters { get; }
+        public IParameterManager Parameters { get; }
 
         public static ParameterManager NewParameterManager(IBaseDeviceConnectionManager connections, ApplicationConfiguration config)
         {
@@ -97,8 +108,7 @@ namespace WindToolsService.Tests
 
         public void Dispose()
         {
-            Tcp.Stop();
-            J1939.Stop();
+            Connections.Stop();
             J1939Client.Dispose();
             Simulator.Stop();
             Directory.Delete(FilesFolder, true);
@@ -118,13 +128,38 @@ namespace WindToolsService.Tests
             return true;
         }
 
+        private static ApplicationConfiguration LoadConfig(string path)
+        {
+            return JsonConvert.DeserializeObject<ApplicationConfiguration>(File.ReadAllText(path));
+        }
+
         private sealed class NoOpLogProvider : ILogProvider
         {
             public ILog GetLogger<T>() => new NoOpLogger();
         }
+
+        /// <summary>
+        /// No serial ports: the program's own factory would open the host's /dev/ttyS* ports.
+        /// </summary>
+        private sealed class NoSerialPorts : ISerialPortFactory
+        {
+            public List<string> AvailableSerialPorts => new List<string>();
+
+            public ISerialPort GetSerialPort(ILogProvider logProvider) => null;
+        }
     }
 
-    public class DeviceTests : IClassFixture<DeviceFixture>
+    /// <summary>
+    /// The test classes sharing one simulator; they run one after another.
+    /// </summary>
+    [CollectionDefinition(Name)]
+    public class DeviceCollection : ICollectionFixture<DeviceFixture>
+    {
+        public const string Name = "Device";
+    }
+
+    [Collection(DeviceCollection.Name)]
+    public class DeviceTests
     {
         private readonly DeviceFixture _fixture;
 
@@ -136,17 +171,16 @@ namespace WindToolsService.Tests
         [Fact]
         public void DevicesComeUpOverTcpMasterAndSlaveAndJ1939()
         {
-            Assert.True(_fixture.DevicesUp);
+            Assert.True(_fixture.DevicesUp, string.Join(", ", _fixture.Connections.ConnectedDevices.Select(d => d.DeviceInformation?.SerialNumber)));
 
-            var tcp = _fixture.Tcp.ConnectedDevices.ToList();
+            var tcp = _fixture.Connections.ConnectedDevices.Where(d => d.ConnectionType == DeviceConnectionType.TCP).ToList();
             Assert.Equal(new[] { "SIM-485-0001", "SIM-TCP-0001", "SIM-TCP-0002" }, tcp.Select(d => d.DeviceInformation.SerialNumber).OrderBy(s => s));
             var slave = Assert.IsType<TcpSlaveDeviceConnection>(Assert.Single(tcp, d => d.IsSlave));
             Assert.Equal(1, slave.Address);
             Assert.Equal("SIM-TCP-0001", slave.MasterConnection.DeviceInformation.SerialNumber);
             Assert.True(slave.DeviceInformation.IsVerbose);
 
-            var node = Assert.Single(_fixture.J1939.ConnectedDevices);
-            Assert.Equal(DeviceConnectionType.CAN, node.ConnectionType);
+            var node = Assert.Single(_fixture.Connections.ConnectedDevices, d => d.ConnectionType == DeviceConnectionType.CAN);
             Assert.Equal("SimJ1939Node", node.DeviceInformation.DeviceName);
             Assert.Equal(HardwarePlatForm.Oriole, node.DeviceInformation.HardwarePlatform);
         }

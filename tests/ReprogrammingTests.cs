@@ -1,4 +1,8 @@
 using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading.Tasks;
+using RenviRio.Reprogramming;
 using RenviRio.Reprogramming.HexClasses;
 using Xunit;
 
@@ -10,7 +14,7 @@ namespace WindToolsService.Tests
     public class ReprogrammingTests
     {
         // Base 0x08000000, 16 bytes at 0x0000 and 4 bytes at 0x0010, a blank line, then EOF.
-        private const string Image =
+        internal const string Image =
             ":020000040800F2\n" +
             ":10000000000102030405060708090A0B0C0D0E0F78\n" +
             "\n" +
@@ -41,6 +45,42 @@ namespace WindToolsService.Tests
         {
             Assert.False(HexFileProcessor.GetProgrammingFileLength(Reader(text), out _, out _));
             Assert.False(HexFileProcessor.GetProgrammingFileData(Reader(text), out _, 32, out _));
+        }
+    }
+
+    /// <summary>
+    /// Reprogramming the simulated RS-485 slave (Merlin, platform 3) behind its TCP master, through the Reprogrammer as
+    /// 016 WorkerFactory builds it.
+    /// </summary>
+    [Collection(DeviceCollection.Name)]
+    public class ReprogrammingDeviceTests
+    {
+        private readonly DeviceFixture _fixture;
+
+        public ReprogrammingDeviceTests(DeviceFixture fixture)
+        {
+            _fixture = fixture;
+        }
+
+        [Fact]
+        public async Task HexImageLandsAtItsAddressesAfterANakAndAWrongPlatformIsRefused()
+        {
+            Assert.True(_fixture.DevicesUp);
+            var device = _fixture.Indexer.GetDevice(1);
+            var controller = _fixture.Simulator.Controllers.Single(c => c.SerialNumber == "SIM-485-0001");
+            var reprogrammer = new Reprogrammer(DeviceFixture.LogProvider, 5000, 5000, 10000, 5000);
+            var image = Encoding.ASCII.GetBytes(ReprogrammingTests.Image);
+
+            Assert.False(await reprogrammer.StartReprogramAsync(device, "p1app.hex", image));
+            Assert.Equal(ReprogramState.NotStarted, reprogrammer.GetState());
+
+            controller.ProgramDataNaks = 1;
+            Assert.True(await reprogrammer.StartReprogramAsync(device, "p3app.hex", image));
+
+            Assert.Equal(ReprogramState.Succeeded, reprogrammer.GetState());
+            Assert.Equal(0, controller.ProgramDataNaks);
+            Assert.Equal(new byte[] { 0, 1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 11, 12, 13, 14, 15, 0x10, 0x11, 0x12, 0x13, 0xFF },
+                controller.ReadProgram(0x08000000, 21));
         }
     }
 }

@@ -35,6 +35,7 @@ namespace RenviRio.DeviceSimulation
         private const byte ConnectNotVerified = 2;
         private const byte EraseInvalidSector = 8;
         private const byte EraseNotConnected = 9;
+        private const byte ProgramDataFlashBusy = 1;
         private const byte ProgramDataInvalidFormat = 9;
         private const byte ProgramDataNotConnected = 10;
         private const byte ProgramDoneNotConnected = 3;
@@ -99,6 +100,11 @@ namespace RenviRio.DeviceSimulation
         /// Number of parameters this controller knows.
         /// </summary>
         public int ParameterCount => _parameters.Count;
+
+        /// <summary>
+        /// How many of the next program-data requests are refused (FlashBusy) without being written.
+        /// </summary>
+        public int ProgramDataNaks { get; set; }
 
         /// <summary>
         /// Sends a packet to every host on this controller's link (set by the link for a master).
@@ -263,6 +269,11 @@ namespace RenviRio.DeviceSimulation
             if (payload.Count < 4)
             {
                 return ProgramDataInvalidFormat;
+            }
+            if (ProgramDataNaks > 0)
+            {
+                ProgramDataNaks--;
+                return ProgramDataFlashBusy;
             }
             uint address = BitConverter.ToUInt32(payload.Array, payload.Offset);
             for (int i = 4; i < payload.Count; i++)
