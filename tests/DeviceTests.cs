@@ -141,7 +141,7 @@ namespace WindToolsService.Tests
         /// <summary>
         /// No serial ports: the program's own factory would open the host's /dev/ttyS* ports.
         /// </summary>
-        private sealed class NoSerialPorts : ISerialPortFactory
+        internal sealed class NoSerialPorts : ISerialPortFactory
         {
             public List<string> AvailableSerialPorts => new List<string>();
 
