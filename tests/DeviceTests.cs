@@ -114,7 +114,7 @@ namespace WindToolsService.Tests
             Directory.Delete(FilesFolder, true);
         }
 
-        private static bool WaitUntil(Func<bool> condition, int timeoutMs)
+        internal static bool WaitUntil(Func<bool> condition, int timeoutMs)
         {
             var watch = Stopwatch.StartNew();
             while (!condition())

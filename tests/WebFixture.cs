@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -75,7 +74,7 @@ namespace WindToolsService.Tests
             App.Start();
             Client = new HttpClient { BaseAddress = new Uri(BaseAddress), Timeout = TimeSpan.FromSeconds(60) };
             _pinger = new Timer(_ => { if (Pinging) Client.GetAsync("api-v1/ping").Wait(); }, null, 0, 2000);
-            DevicesUp = WaitUntil(() => Factory.GetDeviceConnectionManager().ConnectedDevices.Count == 4, 15000);
+            DevicesUp = DeviceFixture.WaitUntil(() => Factory.GetDeviceConnectionManager().ConnectedDevices.Count == 4, 15000);
         }
 
         public string ConfigFolder { get; }
@@ -136,20 +135,6 @@ namespace WindToolsService.Tests
         public JObject Device(string serialNumber)
         {
             return JArray.Parse(Get("api-v1/devices").Body).Cast<JObject>().First(x => (string)x["SerialNumber"] == serialNumber);
-        }
-
-        public static bool WaitUntil(Func<bool> condition, int timeoutMs)
-        {
-            var watch = Stopwatch.StartNew();
-            while (!condition())
-            {
-                if (watch.ElapsedMilliseconds > timeoutMs)
-                {
-                    return false;
-                }
-                Thread.Sleep(100);
-            }
-            return true;
         }
 
         public void Dispose()
