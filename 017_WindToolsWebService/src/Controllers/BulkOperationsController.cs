@@ -85,7 +85,7 @@ namespace WindToolsWebService.Controllers
 
 			if (IsCumulusBulkUpdatesAvailable())
 			{
-				string path = Path.Combine(GetCumulusBulkUpdateLocalDirectory(), fileName);
+				string path = Path.Combine(GetCumulusBulkUpdateLocalDirectory(), fileName ?? string.Empty);
 
 				if ((string.IsNullOrWhiteSpace(fileName)) || (Path.GetExtension(fileName) != ".zip") || (File.Exists(path) == false))
 				{
@@ -244,7 +244,7 @@ namespace WindToolsWebService.Controllers
 
 			if (IsCumulusBulkUpdatesAvailable())
 			{
-				string path = Path.Combine(GetCumulusBulkUpdateLocalDirectory(), fileName);
+				string path = Path.Combine(GetCumulusBulkUpdateLocalDirectory(), fileName ?? string.Empty);
 
 				if ((string.IsNullOrWhiteSpace(fileName)) || (Path.GetExtension(fileName) != ".zip") || (File.Exists(path) == false))
 				{
