@@ -19,7 +19,7 @@ namespace WindToolsService.Tests
             new ParameterDescriptor { ParameterId = new ParameterId { Id = 5 }, Name = "Temp", Units = "C", ParameterType = ParameterType.PrimitiveDouble, DecimalPlaces = 2 }
         };
 
-        private static void WriteRecord(Stream stream, DataLogEntry entry)
+        internal static void WriteRecord(Stream stream, DataLogEntry entry)
         {
             var body = new MemoryStream();
             Serializer.Serialize(body, entry);
@@ -27,7 +27,7 @@ namespace WindToolsService.Tests
             body.WriteTo(stream);
         }
 
-        private static MemoryStream LogFile(bool corruptSecondRecord)
+        internal static MemoryStream LogFile(bool corruptSecondRecord, uint tempId = 5)
         {
             var stream = new MemoryStream();
             // 15 March 2024 (zero-based month 2), 10:00:05.000, at uptime 1000 ms.
@@ -36,7 +36,7 @@ namespace WindToolsService.Tests
                 date = (2024u << 9) | (2u << 5) | 15u,
                 time = 36005000,
                 millisecond_offset = 1000,
-                parameters = { new ParameterEntry { paramID = 5, s32_value = 1234 }, new ParameterEntry { paramID = 7, bool_value = true } }
+                parameters = { new ParameterEntry { paramID = tempId, s32_value = 1234 }, new ParameterEntry { paramID = 7, bool_value = true } }
             });
             if (corruptSecondRecord)
             {
@@ -45,12 +45,12 @@ namespace WindToolsService.Tests
             else
             {
                 // No date: timed from the first record's uptime; parameter 7 is carried over.
-                WriteRecord(stream, new DataLogEntry { millisecond_offset = 3500, parameters = { new ParameterEntry { paramID = 5, s32_value = -50 } } });
+                WriteRecord(stream, new DataLogEntry { millisecond_offset = 3500, parameters = { new ParameterEntry { paramID = tempId, s32_value = -50 } } });
             }
             return stream;
         }
 
-        private static string Row(DateTime time, uint uptime, decimal temp)
+        internal static string Row(DateTime time, uint uptime, decimal temp)
         {
             return string.Format("\"{0}\",\"{1}\",\"{2}\",\"{3}\",\"True\"", time.ToString(), time.ToString("HH:mm:ss.fff"), uptime, temp) + Environment.NewLine;
         }
