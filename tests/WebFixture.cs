@@ -61,8 +61,10 @@ namespace WindToolsService.Tests
             AppConfigFactory.GetAppConfigByConfigNameAndVersion(ConfigName, "1.0.0", out var appConfig);
             Factory = new WorkerFactory(serilog, new SocketFactory(PlatformSocketType.Linux), J1939Client, new DeviceFixture.NoSerialPorts(), null, appConfig, polls);
             Factory.GetParameterManager();
-            // The configuration's TCP list replaces the factory's fixed one, as a configuration set does.
+            // The configuration's TCP list replaces the factory's fixed one, as a configuration set does: with a freshly
+            // loaded configuration, since the indexer empties the DeviceMaps list it held before.
             Factory.GetDeviceConnectionManager().StopTCP();
+            AppConfigFactory.GetAppConfigByConfigNameAndVersion(ConfigName, "1.0.0", out appConfig);
             Factory.AppConfig = appConfig;
             Factory.GetDeviceConnectionManager().StartTCP();
 

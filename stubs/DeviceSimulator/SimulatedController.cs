@@ -123,6 +123,18 @@ namespace RenviRio.DeviceSimulation
         }
 
         /// <summary>
+        /// The controller changes a value itself, as a live reading does (read-only ones too); false for an id this
+        /// controller does not know.
+        /// </summary>
+        public bool ChangeParameterValue(ushort id, byte[] value)
+        {
+            lock (_lock)
+            {
+                return _parameters.Change(id, value);
+            }
+        }
+
+        /// <summary>
         /// Reads the program memory; bytes never programmed since the last erase read 0xFF.
         /// </summary>
         public byte[] ReadProgram(uint address, int length)

@@ -48,6 +48,19 @@ namespace RenviRio.DeviceSimulation
         }
 
         /// <summary>
+        /// Replaces a value without the checks a set makes; false for an id this controller does not know.
+        /// </summary>
+        public bool Change(ushort id, byte[] value)
+        {
+            if (!_slots.TryGetValue(id, out var slot))
+            {
+                return false;
+            }
+            slot.Value = (byte[])value.Clone();
+            return true;
+        }
+
+        /// <summary>
         /// Answers a read (0x1E, N x id u16) with one or more 0x1F payloads: per id <c>id u16 | result | len | value</c>.
         /// </summary>
         public List<byte[]> Read(ArraySegment<byte> request)

@@ -76,7 +76,7 @@ namespace WindToolsWebService.Controllers
         public bool ValidateParametersExist(List<ParameterModel> parameters)
         {
             var known = _parameterManager.Parameters.Select(x => x.Description.ParameterId).ToList();
-            var missing = parameters.Where(x => x.ParameterId == null || !known.Contains(x.ParameterId)).ToList();
+            var missing = parameters.Where(x => x.ParameterId is null || !known.Contains(x.ParameterId)).ToList();
             foreach (var model in missing)
             {
                 _logger.Warn($"Parameter {model.ParameterId} is not in the application configuration");
