@@ -42,7 +42,7 @@ namespace WindToolsWebService.Controllers
 		{
 			ApplicationConfiguration appConfig;
 			AppConfigResult setResult = configModel.Version == null ?
-				AppConfigFactory.GetAppConfigByFileName(Directory.GetFiles(FilePaths.CONFIG_FILES_PATH, $"{configModel.ConfigName}_V*{FilePaths.CONFIG_FILES_EXTENSION}").OrderBy(x => x).LastOrDefault() ?? configModel.ConfigName, out appConfig) :
+				AppConfigFactory.GetAppConfigByFileName(Directory.GetFiles(FilePaths.CONFIG_FILES_PATH, $"{configModel.ConfigName}_V*{FilePaths.CONFIG_FILES_EXTENSION}").OrderBy(x => System.Version.TryParse(Path.GetFileNameWithoutExtension(x).Split("_V").Last(), out var version) ? version : new System.Version()).LastOrDefault() ?? configModel.ConfigName, out appConfig) :
 				AppConfigFactory.GetAppConfigByConfigNameAndVersion(configModel.ConfigName, configModel.Version, out appConfig);
 
 			if (setResult.ResultCode == AppConfigResultCode.Success)
