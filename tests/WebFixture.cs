@@ -61,9 +61,11 @@ namespace WindToolsService.Tests
             AppConfigFactory.GetAppConfigByConfigNameAndVersion(ConfigName, "1.0.0", out var appConfig);
             Factory = new WorkerFactory(serilog, new SocketFactory(PlatformSocketType.Linux), J1939Client, new DeviceFixture.NoSerialPorts(), null, appConfig, polls);
             Factory.GetParameterManager();
-            // The configuration's TCP list replaces the factory's fixed one, as a configuration set does.
+            // The configuration's TCP list replaces the factory's fixed one, as a configuration set does: with a configuration
+            // read afresh, since the indexer empties the device maps of the one it held.
             Factory.GetDeviceConnectionManager().StopTCP();
-            Factory.AppConfig = appConfig;
+            AppConfigFactory.GetAppConfigByConfigNameAndVersion(ConfigName, "1.0.0", out var current);
+            Factory.AppConfig = current;
             Factory.GetDeviceConnectionManager().StartTCP();
 
             var listener = new TcpListener(IPAddress.Loopback, 0);

@@ -127,7 +127,9 @@ namespace WindToolsService.Common
                 // The config's list may be null. The flag passed alongside it tells the connection
                 // manager whether a list was supplied.
                 bool expectedTcpDevices = _appConfig.ExpectedTcpDevices != null;
-                _deviceConnectionManager.UpdateManagedDevices(expectedTcpDevices, null, _appConfig.ExpectedTcpDevices, null, null);
+                // The configuration's Bluetooth and serial filters are handed on here as well.
+                _deviceConnectionManager.UpdateManagedDevices(expectedTcpDevices, null, _appConfig.ExpectedTcpDevices, null, _appConfig.BluetoothFilter);
+                _deviceConnectionManager.UpdateSerialFilter(_appConfig.SerialFilter);
             }
         }
         

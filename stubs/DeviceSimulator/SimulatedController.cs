@@ -107,6 +107,11 @@ namespace RenviRio.DeviceSimulation
         public int ProgramDataNaks { get; set; }
 
         /// <summary>
+        /// While true the controller answers nothing, as one that has stopped responding; its link stays open.
+        /// </summary>
+        public bool Silent { get; set; }
+
+        /// <summary>
         /// Sends a packet to every host on this controller's link (set by the link for a master).
         /// </summary>
         internal Action<Packet> EventSink { get; set; }
@@ -177,6 +182,10 @@ namespace RenviRio.DeviceSimulation
 
         private void Handle(Packet request, Action<Packet> reply)
         {
+            if (Silent)
+            {
+                return;
+            }
             var payload = request.GetPayload();
             lock (_lock)
             {
