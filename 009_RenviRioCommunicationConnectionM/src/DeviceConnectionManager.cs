@@ -251,7 +251,7 @@ namespace RenviRio.Communication.ConnectionManager
         public void Stop()
         {
             _logger.Info($"Stop");
-            // Unlike Start, this stops every link that was built, including TCP and serial.
+            // Like Start, this covers every link that was built, including TCP and serial.
             if (_tcpDeviceConnectionManager != null)
             {
                 _tcpDeviceConnectionManager.Stop();
