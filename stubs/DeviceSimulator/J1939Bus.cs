@@ -17,7 +17,7 @@ namespace RenviRio.DeviceSimulation
     /// its NAME (manufacturer code 587) and takes whole packets in PGN 0xEF00 (data <c>[0x00] + packet</c>), answering the
     /// same way to the sender's address.
     /// </summary>
-    internal class J1939Bus
+    internal class J1939Bus : LoopbackServer
     {
         public const uint ProprietaryAPgn = 0xEF00;
 
@@ -33,23 +33,16 @@ namespace RenviRio.DeviceSimulation
         private readonly byte _nodeAddress;
         private readonly TextWriter _log;
         private readonly List<Client> _clients = new List<Client>();
-        private TcpListener _listener;
-        private Thread _acceptThread;
-        private volatile bool _stopping;
         private byte _lastHostAddress = GlobalAddress;
 
         public J1939Bus(IPEndPoint endPoint, SimulatedController controller, byte nodeAddress, TextWriter log)
+            : base(endPoint)
         {
-            RequestedEndPoint = endPoint;
             _controller = controller;
             _nodeAddress = nodeAddress;
             _log = log;
             _controller.EventSink = packet => Publish(Wrap(packet, _lastHostAddress), NodeClientId);
         }
-
-        public IPEndPoint RequestedEndPoint { get; }
-
-        public IPEndPoint EndPoint => (IPEndPoint)_listener?.LocalEndpoint;
 
         /// <summary>
         /// The node's 64-bit NAME, little-endian: identity number (21 bits), manufacturer code (11), ECU instance (3),
@@ -72,18 +65,12 @@ namespace RenviRio.DeviceSimulation
 
         public void Start()
         {
-            _listener = new TcpListener(RequestedEndPoint);
-            _listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-            _listener.Start();
-            _acceptThread = new Thread(Accept) { IsBackground = true, Name = "accept J1939 bus" };
-            _acceptThread.Start();
+            Listen("J1939 bus");
             _log?.WriteLine($"[J1939 bus] listening on {EndPoint}, node {_controller.Name} at address 0x{_nodeAddress:X2}");
         }
 
-        public void Stop()
+        protected override void CloseConnections()
         {
-            _stopping = true;
-            _listener?.Stop();
             lock (_clients)
             {
                 foreach (var client in _clients)
@@ -92,25 +79,11 @@ namespace RenviRio.DeviceSimulation
                 }
                 _clients.Clear();
             }
-            _acceptThread?.Join(2000);
         }
 
-        private void Accept()
+        protected override void Serve(Socket socket)
         {
-            while (!_stopping)
-            {
-                Socket socket;
-                try
-                {
-                    socket = _listener.AcceptSocket();
-                }
-                catch (Exception ex) when (ex is SocketException || ex is ObjectDisposedException || ex is InvalidOperationException)
-                {
-                    return;
-                }
-                socket.NoDelay = true;
-                new Thread(() => Receive(socket)) { IsBackground = true, Name = "J1939 bus client" }.Start();
-            }
+            Receive(socket);
         }
 
         private void Receive(Socket socket)

@@ -13,44 +13,28 @@ namespace RenviRio.DeviceSimulation
     /// Listens for hosts on one endpoint and hands each packet received to a master controller; replies go back on the
     /// connection the request came from, events to every connected host.
     /// </summary>
-    internal class TcpControllerPort
+    internal class TcpControllerPort : LoopbackServer
     {
         private readonly SimulatedController _controller;
         private readonly TextWriter _log;
         private readonly List<Link> _links = new List<Link>();
-        private TcpListener _listener;
-        private Thread _acceptThread;
-        private volatile bool _stopping;
 
         public TcpControllerPort(IPEndPoint endPoint, SimulatedController controller, TextWriter log)
+            : base(endPoint)
         {
-            RequestedEndPoint = endPoint;
             _controller = controller;
             _log = log;
             _controller.EventSink = Broadcast;
         }
 
-        public IPEndPoint RequestedEndPoint { get; }
-
-        /// <summary>
-        /// The endpoint listened on (its port chosen by the system when 0 was asked for).
-        /// </summary>
-        public IPEndPoint EndPoint => (IPEndPoint)_listener?.LocalEndpoint;
-
         public void Start()
         {
-            _listener = new TcpListener(RequestedEndPoint);
-            _listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-            _listener.Start();
-            _acceptThread = new Thread(Accept) { IsBackground = true, Name = "accept " + _controller.Name };
-            _acceptThread.Start();
+            Listen(_controller.Name);
             _log?.WriteLine($"[{_controller.Name}] listening on {EndPoint}");
         }
 
-        public void Stop()
+        protected override void CloseConnections()
         {
-            _stopping = true;
-            _listener?.Stop();
             lock (_links)
             {
                 foreach (var link in _links)
@@ -59,31 +43,17 @@ namespace RenviRio.DeviceSimulation
                 }
                 _links.Clear();
             }
-            _acceptThread?.Join(2000);
         }
 
-        private void Accept()
+        protected override void Serve(Socket socket)
         {
-            while (!_stopping)
+            var link = new Link(socket);
+            lock (_links)
             {
-                Socket socket;
-                try
-                {
-                    socket = _listener.AcceptSocket();
-                }
-                catch (Exception ex) when (ex is SocketException || ex is ObjectDisposedException || ex is InvalidOperationException)
-                {
-                    return;
-                }
-                socket.NoDelay = true;
-                var link = new Link(socket);
-                lock (_links)
-                {
-                    _links.Add(link);
-                }
-                _log?.WriteLine($"[{_controller.Name}] host connected from {socket.RemoteEndPoint}");
-                new Thread(() => Receive(link)) { IsBackground = true, Name = "link " + _controller.Name }.Start();
+                _links.Add(link);
             }
+            _log?.WriteLine($"[{_controller.Name}] host connected from {socket.RemoteEndPoint}");
+            Receive(link);
         }
 
         private void Receive(Link link)
@@ -111,7 +81,7 @@ namespace RenviRio.DeviceSimulation
                     _links.Remove(link);
                 }
                 link.Close();
-                if (!_stopping)
+                if (!Stopping)
                 {
                     _log?.WriteLine($"[{_controller.Name}] host disconnected");
                 }
