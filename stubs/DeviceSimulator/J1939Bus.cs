@@ -189,46 +189,18 @@ namespace RenviRio.DeviceSimulation
             }
         }
 
-        private class Client
+        private class Client : LoopbackConnection
         {
             public Client(Socket socket, byte role, string id)
+                : base(socket)
             {
-                Socket = socket;
                 Role = role;
                 Id = id;
             }
 
-            public Socket Socket { get; }
-
             public byte Role { get; }
 
             public string Id { get; }
-
-            public void Send(byte[] frame)
-            {
-                lock (this)
-                {
-                    try
-                    {
-                        Socket.Send(frame);
-                    }
-                    catch (Exception ex) when (ex is SocketException || ex is ObjectDisposedException)
-                    {
-                    }
-                }
-            }
-
-            public void Close()
-            {
-                try
-                {
-                    Socket.Shutdown(SocketShutdown.Both);
-                }
-                catch (Exception ex) when (ex is SocketException || ex is ObjectDisposedException)
-                {
-                }
-                Socket.Dispose();
-            }
         }
     }
 }

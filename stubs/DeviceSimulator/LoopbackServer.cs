@@ -71,4 +71,44 @@ namespace RenviRio.DeviceSimulation
             }
         }
     }
+
+    /// <summary>
+    /// One host's connection: whole sends, one at a time.
+    /// </summary>
+    internal class LoopbackConnection
+    {
+        public LoopbackConnection(Socket socket)
+        {
+            Socket = socket;
+        }
+
+        public Socket Socket { get; }
+
+        public void Send(byte[] bytes)
+        {
+            lock (this)
+            {
+                try
+                {
+                    Socket.Send(bytes);
+                }
+                catch (Exception ex) when (ex is SocketException || ex is ObjectDisposedException)
+                {
+                    // The receive loop sees the connection end and drops it.
+                }
+            }
+        }
+
+        public void Close()
+        {
+            try
+            {
+                Socket.Shutdown(SocketShutdown.Both);
+            }
+            catch (Exception ex) when (ex is SocketException || ex is ObjectDisposedException)
+            {
+            }
+            Socket.Dispose();
+        }
+    }
 }

@@ -17,7 +17,7 @@ namespace RenviRio.DeviceSimulation
     {
         private readonly SimulatedController _controller;
         private readonly TextWriter _log;
-        private readonly List<Link> _links = new List<Link>();
+        private readonly List<LoopbackConnection> _links = new List<LoopbackConnection>();
 
         public TcpControllerPort(IPEndPoint endPoint, SimulatedController controller, TextWriter log)
             : base(endPoint)
@@ -47,7 +47,7 @@ namespace RenviRio.DeviceSimulation
 
         protected override void Serve(Socket socket)
         {
-            var link = new Link(socket);
+            var link = new LoopbackConnection(socket);
             lock (_links)
             {
                 _links.Add(link);
@@ -56,7 +56,7 @@ namespace RenviRio.DeviceSimulation
             Receive(link);
         }
 
-        private void Receive(Link link)
+        private void Receive(LoopbackConnection link)
         {
             var reader = new PacketReader();
             var buffer = new byte[4096];
@@ -67,7 +67,7 @@ namespace RenviRio.DeviceSimulation
                 {
                     foreach (var packet in reader.Feed(buffer, 0, count))
                     {
-                        _controller.Dispatch(packet, link.Send);
+                        _controller.Dispatch(packet, reply => link.Send(reply.GetAllPacketBytes()));
                     }
                 }
             }
@@ -90,55 +90,15 @@ namespace RenviRio.DeviceSimulation
 
         private void Broadcast(Packet packet)
         {
-            List<Link> links;
+            List<LoopbackConnection> links;
             lock (_links)
             {
-                links = new List<Link>(_links);
+                links = new List<LoopbackConnection>(_links);
             }
+            var bytes = packet.GetAllPacketBytes();
             foreach (var link in links)
             {
-                link.Send(packet);
-            }
-        }
-
-        /// <summary>
-        /// One host's connection.
-        /// </summary>
-        private class Link
-        {
-            public Link(Socket socket)
-            {
-                Socket = socket;
-            }
-
-            public Socket Socket { get; }
-
-            public void Send(Packet packet)
-            {
-                var bytes = packet.GetAllPacketBytes();
-                lock (this)
-                {
-                    try
-                    {
-                        Socket.Send(bytes);
-                    }
-                    catch (Exception ex) when (ex is SocketException || ex is ObjectDisposedException)
-                    {
-                        // The receive loop sees the connection end and drops the link.
-                    }
-                }
-            }
-
-            public void Close()
-            {
-                try
-                {
-                    Socket.Shutdown(SocketShutdown.Both);
-                }
-                catch (Exception ex) when (ex is SocketException || ex is ObjectDisposedException)
-                {
-                }
-                Socket.Dispose();
+                link.Send(bytes);
             }
         }
     }
