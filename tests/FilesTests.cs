@@ -97,12 +97,17 @@ namespace WindToolsService.Tests
         public void ARunningDownloadHoldsTheDeviceReportsProgressAndIsCancelled()
         {
             Assert.True(_web.DevicesUp);
-            File.WriteAllBytes(Path.Combine(_folder, "big.bin"), new byte[1000000]);
+            File.WriteAllBytes(Path.Combine(_folder, "big.bin"), new byte[4000000]);
             var guid = Uri.EscapeDataString((string)_web.Device(Serial)["Guid"]);
             try
             {
-                var download = System.Threading.Tasks.Task.Run(() => PostFiles("api-v1/files/download", ("big.bin", 1000000), ("big.bin", 1000000)));
-                Assert.True(DeviceFixture.WaitUntil(() => (int)JObject.Parse(_web.Get("api-v1/files/progress?Guid=" + guid).Body)["Progress"] > 0, 5000));
+                var download = System.Threading.Tasks.Task.Run(() => PostFiles("api-v1/files/download", ("big.bin", 4000000), ("big.bin", 4000000)));
+                // The device's file in progress may still be an earlier test's, so wait for this one.
+                Assert.True(DeviceFixture.WaitUntil(() =>
+                {
+                    var progress = JObject.Parse(_web.Get("api-v1/files/progress?Guid=" + guid).Body);
+                    return (string)progress["FileName"] == "big.bin" && (int)progress["Progress"] > 0;
+                }, 5000));
 
                 var busy = Assert.Single(JArray.Parse(_web.Get($"api-v1/files?SerialNumber={Serial}&DeviceName=SimControllerA&ConnectionType=TCP").Body));
                 Assert.Equal(("Failed", "FailDeviceInUse"), ((string)busy["ErrorCodes"], (string)busy["ErrorNotes"]));
