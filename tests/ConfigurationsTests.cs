@@ -115,6 +115,28 @@ namespace WindToolsService.Tests
         }
 
         [Fact]
+        public void ConfigurationThatDisablesTcpAndJ1939TakesTheirDevicesAway()
+        {
+            var config = JObject.Parse(Encoding.UTF8.GetString(Second("4.0.0")));
+            config["DisableTcp"] = true;
+            config["DisableJ1939"] = true;
+            try
+            {
+                Assert.True((bool)JObject.Parse(Upload("import", "SecondSite_V4.0.0.json", Encoding.UTF8.GetBytes(config.ToString())).Body)["Success"]);
+                Assert.True((bool)Set("SecondSite", "4.0.0")["Success"]);
+                Assert.True(DeviceFixture.WaitUntil(() => _web.Get("api-v1/devices").Body == "[]", 15000));
+                // A page that opens after polling stopped restarts the links, but not the disabled ones.
+                _web.Factory.GetDeviceConnectionManager().Start();
+                Assert.False(DeviceFixture.WaitUntil(() => _web.Get("api-v1/devices").Body != "[]", 6000));
+            }
+            finally
+            {
+                Restore("SecondSite_V4.0.0.json");
+            }
+            Assert.Equal(4, JArray.Parse(_web.Get("api-v1/devices").Body).Count);
+        }
+
+        [Fact]
         public void InvalidConfigurationAndWrongExtensionAreRefused()
         {
             var invalid = JObject.Parse(Encoding.UTF8.GetString(Second("3.0.0")));

@@ -27,6 +27,8 @@ namespace RenviRio.Communication.ConnectionManager
         private SerialDeviceConnectionManager _serialDeviceConnectionManager;
         private BTClassicConnectionManager _bluetoothCConnectionManager;
         private bool _pollSlaves;
+        private bool _tcpEnabled = true;
+        private bool _j1939Enabled = true;
 
         /// <summary>
         /// List of currently connected devices.
@@ -174,10 +176,14 @@ namespace RenviRio.Communication.ConnectionManager
         /// </summary>
         public void Start()
         {
-            // Every link that Stop and StopNoWait stop is started again here.
-            StartTCP();
+            // Every link that Stop and StopNoWait stop is started again here, except TCP and J1939
+            // while UpdateTcpEnabled or UpdateJ1939Enabled has disabled them.
+            if (_tcpEnabled)
+            {
+                StartTCP();
+            }
             StartSerial();
-            if (_j1939DeviceConnectionManager!=null)
+            if (_j1939DeviceConnectionManager!=null && _j1939Enabled)
             {
                 _logger.Info($"Start J1939 Connection");
                 _j1939DeviceConnectionManager.Start();
@@ -345,6 +351,7 @@ namespace RenviRio.Communication.ConnectionManager
         /// </summary>
         public void UpdateTcpEnabled(bool isEnabled)
         {
+            _tcpEnabled = isEnabled;
             if (isEnabled)
             {
                 _tcpDeviceConnectionManager?.Start();
@@ -360,6 +367,7 @@ namespace RenviRio.Communication.ConnectionManager
         /// </summary>
         public void UpdateJ1939Enabled(bool isEnabled)
         {
+            _j1939Enabled = isEnabled;
             if (isEnabled)
             {
                 _j1939DeviceConnectionManager?.Start();

@@ -130,6 +130,8 @@ namespace WindToolsService.Common
                 // The configuration's Bluetooth and serial filters are handed on here as well.
                 _deviceConnectionManager.UpdateManagedDevices(expectedTcpDevices, null, _appConfig.ExpectedTcpDevices, null, _appConfig.BluetoothFilter);
                 _deviceConnectionManager.UpdateSerialFilter(_appConfig.SerialFilter);
+                _deviceConnectionManager.UpdateTcpEnabled(!_appConfig.DisableTcp);
+                _deviceConnectionManager.UpdateJ1939Enabled(!_appConfig.DisableJ1939);
             }
         }
         
