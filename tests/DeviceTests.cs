@@ -185,6 +185,34 @@ namespace WindToolsService.Tests
             Assert.Equal(HardwarePlatForm.Oriole, node.DeviceInformation.HardwarePlatform);
         }
 
+        /// <summary>
+        /// A device-information reply that is being handled while the J1939 devices are closed does not connect the
+        /// closed node again (it would stay listed beside the node's next connection).
+        /// </summary>
+        [Fact]
+        public void J1939NodeClosedWhileItsReplyIsHandledStaysClosed()
+        {
+            var enumerator = new J1939DeviceEnumerator(DeviceFixture.LogProvider, _fixture.J1939Client);
+            enumerator.StartEnumeration();
+            Assert.True(DeviceFixture.WaitUntil(() => enumerator.ConnectedDevices.Count == 1, 5000));
+            var node = enumerator.ConnectedDevices[0];
+            var close = new Thread(enumerator.CloseDevices);
+            node.PacketReceived += (device, e) =>
+            {
+                var type = e.ReceivedPacket.Packet.Type;
+                if (close.ThreadState == System.Threading.ThreadState.Unstarted && (type == PacketType.DeviceInfoResponse || type == PacketType.DeviceInfoVerboseResponse))
+                {
+                    close.Start();
+                    close.Join(500);
+                }
+            };
+
+            enumerator.StartEnumeration();
+
+            Assert.True(DeviceFixture.WaitUntil(() => close.ThreadState == System.Threading.ThreadState.Stopped, 5000));
+            Assert.False(DeviceFixture.WaitUntil(() => node.ConnectionStatus || enumerator.ConnectedDevices.Contains(node), 500));
+        }
+
         [Fact]
         public async Task ParameterSetThenReadReturnsTheNewValueOnMasterAndSlave()
         {

@@ -20,6 +20,9 @@ namespace RenviRio.Communication.J1939
     public class J1939DeviceEnumerator : IDeviceEnumerator
     {
         readonly ConnectionMapping _j1939ConnectionMapping;
+        // Held while a received message is handled and while CloseDevices runs, so a reply handled during a close
+        // cannot connect again a connection that the close takes out of the mapping.
+        readonly object _closeLock = new object();
 
         ConcurrentList<IDeviceConnection> _connectedDevices = new ConcurrentList<IDeviceConnection>(); //Make thread-safe storage of device connections
         public ConcurrentList<IDeviceConnection> ConnectedDevices => _connectedDevices;
@@ -42,7 +45,7 @@ namespace RenviRio.Communication.J1939
             _logger = logProvider.GetLogger<J1939DeviceEnumerator>();
             _client = client;
 
-            _client.J1939MessageReceived += _client_J1939MessageReceived;
+            _client.J1939MessageReceived += (sender, message) => { lock (_closeLock) { _client_J1939MessageReceived(sender, message); } };
         }
 
         /// <summary>
@@ -187,18 +190,21 @@ namespace RenviRio.Communication.J1939
 
         /// <summary>
         /// Items are removed while the dictionary is being enumerated. ConcurrentDictionary allows
-        /// this. The count logged afterwards can be non-zero if a claim arrives during the loop.
+        /// this. Received messages wait until the loop is done.
         /// </summary>
         public void CloseDevices()
         {
             int numRemoved = 0;
-            foreach (var mapping in _j1939ConnectionMapping)
+            lock (_closeLock)
             {
-                mapping.Value.Close();
-
-                if (_j1939ConnectionMapping.TryRemove(mapping.Key, out IDeviceConnection dummy))
+                foreach (var mapping in _j1939ConnectionMapping)
                 {
-                    numRemoved++;
+                    mapping.Value.Close();
+
+                    if (_j1939ConnectionMapping.TryRemove(mapping.Key, out IDeviceConnection dummy))
+                    {
+                        numRemoved++;
+                    }
                 }
             }
 
