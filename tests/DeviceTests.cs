@@ -187,10 +187,11 @@ namespace WindToolsService.Tests
 
         /// <summary>
         /// A device-information reply that is being handled while the J1939 devices are closed does not connect the
-        /// closed node again (it would stay listed beside the node's next connection).
+        /// closed node again (it would stay listed beside the node's next connection), and neither does the node's
+        /// answer to the claim request of a pass that was running at the close; the next pass connects it again.
         /// </summary>
         [Fact]
-        public void J1939NodeClosedWhileItsReplyIsHandledStaysClosed()
+        public void J1939NodeClosedStaysClosedUntilTheNextPass()
         {
             var enumerator = new J1939DeviceEnumerator(DeviceFixture.LogProvider, _fixture.J1939Client);
             enumerator.StartEnumeration();
@@ -211,6 +212,11 @@ namespace WindToolsService.Tests
 
             Assert.True(DeviceFixture.WaitUntil(() => close.ThreadState == System.Threading.ThreadState.Stopped, 5000));
             Assert.False(DeviceFixture.WaitUntil(() => node.ConnectionStatus || enumerator.ConnectedDevices.Contains(node), 500));
+
+            _fixture.J1939Client.TxMessage(j1939PubSubClient.Common.J1939.GetClaimAddressRequest());
+            Assert.False(DeviceFixture.WaitUntil(() => enumerator.ConnectedDevices.Count > 0, 1000));
+            enumerator.StartEnumeration();
+            Assert.True(DeviceFixture.WaitUntil(() => enumerator.ConnectedDevices.Count == 1, 5000));
         }
 
         [Fact]

@@ -23,6 +23,9 @@ namespace RenviRio.Communication.J1939
         // Held while a received message is handled and while CloseDevices runs, so a reply handled during a close
         // cannot connect again a connection that the close takes out of the mapping.
         readonly object _closeLock = new object();
+        // Set by CloseDevices and cleared by the next StartEnumeration: a claim answered after a close (to the request of
+        // a pass that was still running) maps no connection, since nothing polls it until the next pass.
+        bool _closed;
 
         ConcurrentList<IDeviceConnection> _connectedDevices = new ConcurrentList<IDeviceConnection>(); //Make thread-safe storage of device connections
         public ConcurrentList<IDeviceConnection> ConnectedDevices => _connectedDevices;
@@ -91,7 +94,7 @@ namespace RenviRio.Communication.J1939
                         // An address that is already mapped is never replaced, so a second claim
                         // on the same address keeps the first connection. Claims from other
                         // manufacturers are ignored.
-                        if (mapping != null || manLowBits + manHighBits != _pelsalixElectronicsManufacturerCode)
+                        if (_closed || mapping != null || manLowBits + manHighBits != _pelsalixElectronicsManufacturerCode)
                         {
                             break;
                         }
@@ -197,6 +200,7 @@ namespace RenviRio.Communication.J1939
             int numRemoved = 0;
             lock (_closeLock)
             {
+                _closed = true;
                 foreach (var mapping in _j1939ConnectionMapping)
                 {
                     mapping.Value.Close();
@@ -218,6 +222,11 @@ namespace RenviRio.Communication.J1939
         /// </summary>
         public bool StartEnumeration()
         {
+            lock (_closeLock)
+            {
+                _closed = false;
+            }
+
             _client.TxMessage(j1939PubSubClient.Common.J1939.GetClaimAddressRequest());
 
             List<IDeviceConnection> connections;
