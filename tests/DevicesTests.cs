@@ -216,8 +216,13 @@ namespace WindToolsService.Tests
             Assert.True((bool)paired[0]["MatchesFilter"]);
 
             // The Bluetooth manager starts with the others when a page opens after enumeration stopped for want of pings.
-            Assert.True(DeviceFixture.WaitUntil(() => Devices().SequenceEqual(new[] { "TCP SIM-TCP-0001" }), 10000));
-            Assert.True(DeviceFixture.WaitUntil(() => Devices().Count == 0, 20000));
+            var tcpOnly = false;
+            Assert.True(DeviceFixture.WaitUntil(() =>
+            {
+                var devices = Devices();
+                tcpOnly |= devices.SequenceEqual(new[] { "TCP SIM-TCP-0001" });
+                return tcpOnly && devices.Count == 0;
+            }, 30000));
             _bt.Get("");
             _bt.Get("api-v1/ping");
             Assert.True(DeviceFixture.WaitUntil(() => Devices().SequenceEqual(new[] { "BluetoothClassic SIM-TCP-0001", "TCP SIM-TCP-0001" }), 10000), string.Join(", ", Devices()));
