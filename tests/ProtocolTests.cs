@@ -6,7 +6,7 @@ using Xunit;
 namespace WindToolsService.Tests
 {
     /// <summary>
-    /// Packet framing, CRC and device information layouts.
+    /// Packet framing, CRC, device information layouts and parameter values.
     /// </summary>
     public class ProtocolTests
     {
@@ -115,6 +115,24 @@ namespace WindToolsService.Tests
             Assert.Equal(HardwarePlatForm.Falcon, verboseInfo.HardwarePlatform);
             Assert.Equal(2, verboseInfo.CommunicationModulesCount);
             Assert.Throws<ArgumentException>(() => DeviceInfoVerboseParser.GetDeviceInfo(Build(PacketType.DeviceInfoVerboseResponse, new byte[156])));
+        }
+
+        [Fact]
+        public void NumericParameterShowsScaledTextTakesRefilledBufferAndSurvivesOverflow()
+        {
+            var descriptor = new NumericParameterDescriptor(ParameterType.Unsigned16Bit, 1, "Speed", false, 2) { Scale = 2 };
+            var parameter = (NumericParameter)descriptor.CreateStoreInstance();
+            var buffer = BitConverter.GetBytes((ushort)1234);
+            parameter.Update(buffer);
+            Assert.Equal("12.34", parameter.GetValueString());
+
+            // The same receive buffer, refilled with the next value.
+            BitConverter.GetBytes((ushort)99).CopyTo(buffer, 0);
+            parameter.Update(buffer);
+            Assert.Equal(99ul, parameter.Value);
+
+            Assert.Throws<OverflowException>(() => parameter.SetValue(1000m));
+            Assert.Equal(99ul, parameter.Value);
         }
     }
 }

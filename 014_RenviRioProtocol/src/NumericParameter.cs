@@ -11,7 +11,7 @@ namespace RenviRio.Protocol
     public class NumericParameter : ControllerParameter
     {
         /// <summary>
-        /// Guards the value fields and _bytes across readers and writers.
+        /// Guards the value fields, _bytes and the scratch buffer across readers and writers.
         /// </summary>
         private readonly object _lock = new object();
         private readonly NumericParameterDescriptor descriptor;
@@ -47,8 +47,8 @@ namespace RenviRio.Protocol
         }
 
         /// <summary>
-        /// The already scaled value is divided by the scale factor a second time. With Scale 0 the
-        /// factor is 1, so the text shows the raw value.
+        /// Shows the scaled value, so Scale 2 and a raw value of 1234 give "12.34". With Scale 0
+        /// the text shows the raw value.
         /// </summary>
         public override string GetValueString()
         {
@@ -58,7 +58,7 @@ namespace RenviRio.Protocol
 
             var actualValue = GetDecimalValue();
 
-            return string.Format("{0}", actualValue/scaleFactor);
+            return string.Format("{0}", actualValue);
         }
 
         public override void Update(byte[] bytes)
@@ -66,43 +66,45 @@ namespace RenviRio.Protocol
             if (bytes == null)
                 throw new ArgumentNullException(nameof(bytes));
                         
-            // Identical bytes skip the update, so no ValueUpdated event fires.
-            if ((_bytes != null) && (_bytes.SequenceEqual(bytes)))
-                return;            
-
-            // The buffer is cleared first, so stale high bytes cannot leak into the value. Input
-            // longer than 8 bytes is cut off, and shorter input is zero-extended.
-            Array.Clear(sized, 0, sized.Length);
-            Array.Copy(bytes, sized, Math.Min(bytes.Length, sized.Length));
-            object newValue = null;
-            switch (descriptor.Size)
-            {
-                case 1:
-                    if (descriptor.Signed)
-                    {
-                        newValue = (SByte)0;
-                        newValue = (SByte) sized[0];
-                    }
-                    else
-                        newValue = (Byte) sized[0];
-                    break;
-                case 2:
-                    newValue = descriptor.Signed ? BitConverter.ToInt16(sized, 0) : (object) BitConverter.ToUInt16(sized, 0);
-                    break;
-                case 4:
-                    newValue = descriptor.Signed ? BitConverter.ToInt32(sized, 0) : (object) BitConverter.ToUInt32(sized, 0);
-                    break;
-                case 8:
-                    newValue = descriptor.Signed ? BitConverter.ToInt64(sized, 0) : (object) BitConverter.ToUInt64(sized, 0);
-                    break;
-                default:
-                    throw new InvalidOperationException("Unknown integer size");
-            }
-
+            // The scratch buffer and the stored bytes are shared, so the whole update runs under
+            // the lock.
             lock (_lock)
             {
-                // The caller's array is stored by reference rather than copied.
-                _bytes = bytes;
+                // Identical bytes skip the update, so no ValueUpdated event fires.
+                if ((_bytes != null) && (_bytes.SequenceEqual(bytes)))
+                    return;
+
+                // The buffer is cleared first, so stale high bytes cannot leak into the value. Input
+                // longer than 8 bytes is cut off, and shorter input is zero-extended.
+                Array.Clear(sized, 0, sized.Length);
+                Array.Copy(bytes, sized, Math.Min(bytes.Length, sized.Length));
+                object newValue = null;
+                switch (descriptor.Size)
+                {
+                    case 1:
+                        if (descriptor.Signed)
+                        {
+                            newValue = (SByte)0;
+                            newValue = (SByte) sized[0];
+                        }
+                        else
+                            newValue = (Byte) sized[0];
+                        break;
+                    case 2:
+                        newValue = descriptor.Signed ? BitConverter.ToInt16(sized, 0) : (object) BitConverter.ToUInt16(sized, 0);
+                        break;
+                    case 4:
+                        newValue = descriptor.Signed ? BitConverter.ToInt32(sized, 0) : (object) BitConverter.ToUInt32(sized, 0);
+                        break;
+                    case 8:
+                        newValue = descriptor.Signed ? BitConverter.ToInt64(sized, 0) : (object) BitConverter.ToUInt64(sized, 0);
+                        break;
+                    default:
+                        throw new InvalidOperationException("Unknown integer size");
+                }
+
+                // A copy is stored, so a caller that refills the same array still counts as a change.
+                _bytes = (byte[])bytes.Clone();
                 if (descriptor.Signed)
                     _valueSigned = Convert.ToInt64(newValue);
                 else
@@ -123,13 +125,25 @@ namespace RenviRio.Protocol
         {
             lock (_lock)
             {
+                var oldValue = _value;
+                var oldValueSigned = _valueSigned;
                 if (descriptor.Signed)
                     _valueSigned = (Int64)(newValue * descriptor.ScaleFactor);
                 else
                     _value = (UInt64)(newValue * descriptor.ScaleFactor);
                 // This re-encodes _bytes at the descriptor size. Convert throws OverflowException
-                // when the value does not fit.
-                GetSizedValue();
+                // when the value does not fit; the old value is then put back, so it still matches
+                // the bytes.
+                try
+                {
+                    GetSizedValue();
+                }
+                catch (OverflowException)
+                {
+                    _value = oldValue;
+                    _valueSigned = oldValueSigned;
+                    throw;
+                }
             }
 
             SetPending = true;
