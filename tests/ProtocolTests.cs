@@ -134,5 +134,17 @@ namespace WindToolsService.Tests
             Assert.Throws<OverflowException>(() => parameter.SetValue(1000m));
             Assert.Equal(99ul, parameter.Value);
         }
+
+        [Theory]
+        [InlineData(ParameterType.Signed16Bit, 2)]
+        [InlineData(ParameterType.Signed64Bit, 8)]
+        public void NegativeValueOfSignedParameterIsInRange(ParameterType type, int size)
+        {
+            var descriptor = new NumericParameterDescriptor(type, 1, "Offset", true, size);
+            var parameter = (NumericParameter)descriptor.CreateStoreInstance();
+            parameter.SetValue(-5m);
+
+            Assert.Null(descriptor.Validate(parameter));
+        }
     }
 }

@@ -95,9 +95,10 @@ namespace RenviRio.Protocol
                     MinValue = Signed ? unchecked((UInt64) Int16.MinValue) : 0;
                     break;
                 case 4:
-                    // Size 8 has no case here, so MinValue keeps its default of 0 even for signed
-                    // values.
                     MinValue = Signed ? unchecked((UInt64) Int32.MinValue) : 0;
+                    break;
+                case 8:
+                    MinValue = Signed ? unchecked((UInt64) Int64.MinValue) : 0;
                     break;
             }
         }
@@ -120,14 +121,13 @@ namespace RenviRio.Protocol
 
         public decimal GetMinValue()
         {
-            // A signed minimum turns into a huge positive decimal, because MinValue holds the raw
-            // bit pattern.
-            return Convert.ToDecimal(MinValue)/ScaleFactor;
+            // A signed minimum is read back from its two's-complement bit pattern.
+            return (Signed ? unchecked((Int64) MinValue) : Convert.ToDecimal(MinValue))/ScaleFactor;
         }
 
         public decimal GetMaxValue()
         {
-            return Convert.ToDecimal(MaxValue)/ScaleFactor;
+            return (Signed ? unchecked((Int64) MaxValue) : Convert.ToDecimal(MaxValue))/ScaleFactor;
         }
 
         public Int32 Size { get; set; }
