@@ -118,6 +118,17 @@ namespace WindToolsService.Tests
         }
 
         [Fact]
+        public void RevisionAPayloadAndUnknownPlatformStillGiveARecord()
+        {
+            var info = DeviceInfoUnpacker.GetDeviceInfo(Build(PacketType.DeviceInfoResponse, new byte[DeviceInfoUnpacker.RevisionALength]));
+            Assert.Equal((HardwareRevision.A, ""), (info.HardwareRevision, info.DeviceName));
+
+            var payload = new byte[DeviceInfoUnpacker.RevisionCLength];
+            BitConverter.GetBytes(200u).CopyTo(payload, DeviceInfoUnpacker.PlatformIdOffset);
+            Assert.Equal("200", DeviceInfoUnpacker.GetDeviceInfo(Build(PacketType.DeviceInfoResponse, payload)).GetHardwarePlatformString());
+        }
+
+        [Fact]
         public void NumericParameterShowsScaledTextTakesRefilledBufferAndSurvivesOverflow()
         {
             var descriptor = new NumericParameterDescriptor(ParameterType.Unsigned16Bit, 1, "Speed", false, 2) { Scale = 2 };

@@ -43,8 +43,8 @@ namespace RenviRio.Protocol
         /// </summary>
         public string GetHardwarePlatformString()
         {
-            var retVal = (((DescriptionAttribute[])HardwarePlatform.GetType().GetMember(HardwarePlatform.ToString())[0]
-                           .GetCustomAttributes(typeof(DescriptionAttribute), false)).FirstOrDefault() as DescriptionAttribute)?.Description;
+            var retVal = (((DescriptionAttribute[])HardwarePlatform.GetType().GetMember(HardwarePlatform.ToString()).FirstOrDefault()?
+                           .GetCustomAttributes(typeof(DescriptionAttribute), false))?.FirstOrDefault() as DescriptionAttribute)?.Description;
             if (retVal == null)
             {
                 retVal = HardwarePlatform.ToString();

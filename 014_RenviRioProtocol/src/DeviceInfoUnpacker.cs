@@ -116,7 +116,8 @@ namespace RenviRio.Protocol
 
         /// <summary>
         /// Builds the full record. Unlike ConfirmPacketType, this never checks for a null packet.
-        /// Name and platform fall back to an empty string and 0 on older payloads.
+        /// Name, platform and hardware revision fall back to an empty string, 0 and A on older
+        /// payloads.
         /// </summary>
         public static DeviceInfo GetDeviceInfo(Packet packet)
         {
@@ -131,7 +132,7 @@ namespace RenviRio.Protocol
                 packet.PayloadSize >= RevisionBLength ? StringFromBytes.GetString(payloadBytes, DeviceNameOffset, DeviceNameLength) : "",
                 StringFromBytes.GetString(payloadBytes, SerialNumberOffset, SerialNumberLength),
                 (HardwarePlatForm) (packet.PayloadSize >= RevisionCLength ? BitConverter.ToUInt32(payloadBytes, PlatformIdOffset) : 0),
-                (HardwareRevision)payloadBytes[HardwareRevisionOffset]
+                (HardwareRevision) (packet.PayloadSize >= RevisionBLength ? payloadBytes[HardwareRevisionOffset] : 0)
             );
 
             return data;
