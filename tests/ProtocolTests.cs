@@ -157,5 +157,17 @@ namespace WindToolsService.Tests
 
             Assert.Null(descriptor.Validate(parameter));
         }
+
+        [Fact]
+        public void BooleanParameterTakesBackItsOwnBytes()
+        {
+            var parameter = new BooleanParameter(new BooleanParameterDescriptor(1, "Brake")) { Value = true };
+            var bytes = parameter.GetBytes();
+            parameter.Value = false;
+
+            parameter.SetValue(bytes);
+
+            Assert.True((bool)parameter.Value);
+        }
     }
 }

@@ -69,12 +69,9 @@ namespace RenviRio.Protocol
 
         public override void SetValue(byte[] bytes)
         {
-            // The value is assigned only when the parse succeeds. Otherwise the current value is
-            // left unchanged.
-            if(bool.TryParse(BitConverter.ToString(bytes), out var val))
-            {
-                Value = val;
-            }
+            // The bytes are read as Update reads them, so the single byte from GetBytes sets the
+            // value back.
+            Update(bytes);
         }
     }
 }
