@@ -33,10 +33,13 @@ namespace RenviRio.Protocol
         }
 
         /// <summary>
-        /// Only IncludeInList is set here. The id, type and name keep their default values.
+        /// Same as the (type, id, name) overload, without the name check.
         /// </summary>
         protected ControllerParameterDescriptor(uint id, ParameterType type, string name)
         {
+            parameterType = type;
+            this.id = id;
+            this.name = name;
             IncludeInList = true;
         }
 
