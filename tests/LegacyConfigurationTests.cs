@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text;
 using Newtonsoft.Json;
 using PriraRen.Converter;
+using PriraRen.Parameters;
 using PriraRen.Parser;
 using RenviRio.Parameters;
 using WindToolsService.Common;
@@ -60,7 +61,7 @@ namespace WindToolsService.Tests
         [Theory]
         [InlineData("<other id=\"1\" />", "Missing root configuration node")]
         [InlineData("<controllerToolsConfiguration id=\"1\"><parameters><parameter name=\"X\" id=\"9\" type=\"Float\" /></parameters></controllerToolsConfiguration>", "Could not parse type value Float")]
-        [InlineData("<controllerToolsConfiguration id=\"1\"><parameters><parameter name=\"X\" id=\"9\" type=\"Struct\" /></parameters></controllerToolsConfiguration>", "Unsupported parameter type Struct")]
+        [InlineData("<controllerToolsConfiguration id=\"1\"><parameters><parameter name=\"X\" id=\"9\" type=\"Struct\"><element name=\"Y\" type=\"Struct\" /></parameter></parameters></controllerToolsConfiguration>", "Unsupported parameter type Struct")]
         [InlineData("<controllerToolsConfiguration id=\"1\"><parameters><parameter name=\"E\" id=\"9\" type=\"Enumeration\" baseType=\"Uint8\"><value name=\"A\" value=\"-1\" /></parameter></parameters></controllerToolsConfiguration>", "Failed to parse a numeric parameter when extracting the enumeration parameter value")]
         [InlineData("<controllerToolsConfiguration id=\"1\"><parameters><category name=\"C\"><parameter name=\"S\" id=\"9\" type=\"String\" minLength=\"5\" maxLength=\"2\" /></category></parameters></controllerToolsConfiguration>", "Invalid definition of parameter 9/S: MinimumLength cannot be greater than MaximumLength")]
         public void InvalidFileRaisesInvalidConfigurationExceptionWithItsMessage(string xml, string message)
@@ -70,6 +71,20 @@ namespace WindToolsService.Tests
             var ex = Assert.ThrowsAny<InvalidConfigurationException>(() => parser.Parse(new MemoryStream(Encoding.UTF8.GetBytes(xml))));
 
             Assert.Equal(message, ex.Message);
+        }
+
+        [Fact]
+        public void StructParameterAndCommentedDataLoggingSectionParse()
+        {
+            var xml = "<controllerToolsConfiguration id=\"1\"><parameters><parameter name=\"Gps\" id=\"9\" type=\"Struct\"><element name=\"Lat\" type=\"Int32\" /><element name=\"Fix\" type=\"Boolean\" /></parameter></parameters>"
+                + "<dataLogging><!-- position --><log option=\"gps\" latitude=\"9\" /></dataLogging></controllerToolsConfiguration>";
+            var parser = new XmlConfigurationParser();
+
+            parser.Parse(new MemoryStream(Encoding.UTF8.GetBytes(xml)));
+
+            var gps = Assert.IsType<StructParameterDescriptor>(parser.ParsedConfiguration.Parameters[0].Parameters.Single());
+            Assert.Equal(new[] { "0:Lat", "1:Fix" }, gps.Elements.Select(e => $"{e.Id}:{e.Name}"));
+            Assert.Equal("gps/9", string.Join(",", parser.ParsedConfiguration.DataLogging.Select(d => $"{d.Option}/{d.latitudeId}")));
         }
 
         [Fact]

@@ -476,6 +476,10 @@ namespace PriraRen.Parser
 					ParseParameterSpecifics((EnumerationParameterDescriptor)descriptor, attributes, node);
 					break;
 
+				case ParameterType.Struct:
+					ParseParameterSpecifics((StructParameterDescriptor)descriptor, attributes, node);
+					break;
+
 				default:
 					throw new InvalidConfigurationException($"Unsupported parameter type {parameterType.ToString()}", GetType().FullName);
 			}
@@ -550,6 +554,10 @@ namespace PriraRen.Parser
 
                 case ParameterType.Enumeration: // enum value selector
                     param = new EnumerationParameterDescriptor(id, name);
+                    break;
+
+                case ParameterType.Struct: // ordered elements
+                    param = new StructParameterDescriptor(id, name);
                     break;
 
                 default:
@@ -1630,10 +1638,14 @@ namespace PriraRen.Parser
 
             List<DataLoggingId> dataLoggingIds = new List<DataLoggingId>();
 
-            // Every child node becomes one entry. Absent attributes leave the matching field null.
-            // The finished list replaces any previous data logging list.
+            // Every child element becomes one entry; comments and text are skipped. Absent
+            // attributes leave the matching field null. The finished list replaces any previous
+            // data logging list.
             foreach (XmlNode childElement in child.ChildNodes)
 		    {
+                if (childElement.NodeType != XmlNodeType.Element)
+                    continue;
+
                 DataLoggingId dataLoggingId = new DataLoggingId();
 
                 dataLoggingId.Option = childElement.Attributes["option"]?.InnerText;
