@@ -1,4 +1,5 @@
 using System;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -26,7 +27,7 @@ namespace WindToolsService.Tests
                 parser.Parse(stream);
             }
             Assert.NotNull(parser.ParsedConfiguration.Logo);
-            Assert.Equal(10, parser.ParsedConfiguration.LogoBackColor.R);
+            Assert.Equal(Color.FromArgb(10, 20, 30).ToArgb(), parser.ParsedConfiguration.LogoBackColor.ToArgb());
 
             var converted = new ApplicationConfiguration();
             Assert.True(AppConfigConverter.FromLegacy(parser.ParsedConfiguration, ref converted));

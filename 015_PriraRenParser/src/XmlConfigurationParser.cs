@@ -1316,10 +1316,10 @@ namespace PriraRen.Parser
 				var green = matchResult.Groups[2].Value;
 				var blue = matchResult.Groups[3].Value;
 
-				// The alpha component is 1 out of 255. A component above 255 makes Color.FromArgb
-				// throw ArgumentException; for example, "300,0,0" fails there rather than in the
-				// regex check.
-				_configuration.LogoBackColor = Color.FromArgb(1, int.Parse(red), int.Parse(green), int.Parse(blue));
+				// The colour is opaque. A component above 255 makes Color.FromArgb throw
+				// ArgumentException; for example, "300,0,0" fails there rather than in the regex
+				// check.
+				_configuration.LogoBackColor = Color.FromArgb(255, int.Parse(red), int.Parse(green), int.Parse(blue));
 			}
 			else
 			{
