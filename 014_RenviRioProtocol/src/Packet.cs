@@ -310,7 +310,7 @@ namespace RenviRio.Protocol
 
         public override string ToString()
         {
-            return $"{{Packet: {Data}}}";
+            return $"{{Packet: {BitConverter.ToString(Data, 0, currentIndex)}}}";
         }
 
         /// <summary>

@@ -69,7 +69,7 @@ namespace RenviRio.Protocol
                 return semanticVersion + branchString + "+b" + Build.ToString("00000");
             }
 
-            return semanticVersion;
+            return semanticVersion + branchString;
         }
 
         public override bool Equals(object obj)

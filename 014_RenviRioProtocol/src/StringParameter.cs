@@ -76,9 +76,8 @@ namespace RenviRio.Protocol
                 return;
             }
 
+            // The Value setter raises ValueUpdated.
             Value = Encoding.UTF8.GetString(source, 0, source.Length);
-
-            ValueUpdated.Fire(this, Descriptor.Id);
         }
 
         /// <summary>
