@@ -250,6 +250,15 @@ namespace WindToolsService.Tests
         }
 
         [Fact]
+        public void SerialPortNotOpenReadsAndWritesNothing()
+        {
+            var port = new SerialPortWrapper(DeviceFixture.LogProvider);
+
+            Assert.Equal(0, port.Receive(new byte[1], 1));
+            Assert.Equal(0, port.Send(new byte[1], 1));
+        }
+
+        [Fact]
         public async Task ReadWithNoDeviceConnectedTimesOut()
         {
             var none = new TcpDeviceConnectionManager(DeviceFixture.LogProvider, new SocketFactory(PlatformSocketType.Linux),

@@ -191,9 +191,8 @@ namespace RenviRio.Communication {
         /// <returns>Number of bytes pulled out from serial port.</returns>
         public int Receive(byte[] buffer, int size) {
             try {
-                // There is no null check here. With no port open, the NullReferenceException is
-                // not among the caught exceptions and reaches the caller.
-                return _serialPort.Read(buffer, 0, size);
+                // With no port open (never opened, or closed after an error) nothing is read.
+                return _serialPort?.Read(buffer, 0, size) ?? 0;
             }
             catch (TimeoutException) {
                 _logger.Error("Serial Port timed out during read");
@@ -226,7 +225,10 @@ namespace RenviRio.Communication {
         public int Send(byte[] buffer, int size) {
             try {
                 // Write either sends all size bytes or throws, so size is returned only on
-                // success. Every failure closes the port and returns 0.
+                // success. Every failure closes the port and returns 0, as does a missing port.
+                if (_serialPort == null) {
+                    return 0;
+                }
                 _serialPort.Write(buffer, 0, size);
                 return size;
             }
