@@ -249,6 +249,43 @@ namespace WindToolsService.Tests
             Assert.Equal(ParameterResultCode.InvalidParameter, Assert.Single(read).ControllerResult);
         }
 
+        /// <summary>
+        /// Each socket wrapper waits on its own connect: one refused at the same moment does not fail another.
+        /// </summary>
+        [Fact]
+        public void SocketsConnectingAtOnceEachReportTheirOwnOutcome()
+        {
+            var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            var refused = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            refused.Start();
+            var ports = new[] { ((IPEndPoint)listener.LocalEndpoint).Port, ((IPEndPoint)refused.LocalEndpoint).Port };
+            refused.Stop();
+            var factory = new SocketFactory(PlatformSocketType.Linux);
+            try
+            {
+                for (var round = 0; round < 10; round++)
+                {
+                    var sockets = Enumerable.Range(0, 16).Select(_ => factory.GetTcpSocket(DeviceFixture.LogProvider)).ToList();
+                    var start = new Barrier(sockets.Count);
+                    var threads = sockets.Select((socket, i) => new Thread(() =>
+                    {
+                        start.SignalAndWait();
+                        socket.ConnectIP("127.0.0.1", (ushort)ports[i % 2]);
+                    })).ToList();
+                    threads.ForEach(t => t.Start());
+                    threads.ForEach(t => t.Join());
+
+                    Assert.Equal(Enumerable.Range(0, 16).Select(i => i % 2 == 0), sockets.Select(s => s.Connected));
+                    sockets.ForEach(s => s.Close());
+                }
+            }
+            finally
+            {
+                listener.Stop();
+            }
+        }
+
         [Fact]
         public void SerialPortNotOpenReadsAndWritesNothing()
         {

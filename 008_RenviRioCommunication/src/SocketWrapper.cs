@@ -14,12 +14,12 @@ namespace RenviRio.Communication
     public class SocketWrapper : ISocket
     {
         /// <summary>
-        /// These three are static, so the connect outcome and its wait handle are shared by every
-        /// instance; two wrappers connecting at once share one signal and one result flag.
+        /// The connect outcome and its wait handle belong to this wrapper, so wrappers connecting
+        /// at once do not see each other's signal or result.
         /// </summary>
-        protected static bool IsConnectionSuccessful;
-        private static Exception socketexception;
-        protected static ManualResetEvent TimeoutObject = new ManualResetEvent(false);
+        protected bool IsConnectionSuccessful;
+        private Exception socketexception;
+        protected ManualResetEvent TimeoutObject = new ManualResetEvent(false);
 
         protected Socket _socket;
         protected readonly AddressFamily _addressFamily;
@@ -118,7 +118,7 @@ namespace RenviRio.Communication
         }
 
         /// <summary>
-        /// Safe to call repeatedly. It always clears the shared success flag, even when no socket
+        /// Safe to call repeatedly. It always clears the success flag, even when no socket
         /// exists.
         /// </summary>
         public void Close()
@@ -229,10 +229,15 @@ namespace RenviRio.Communication
 
         /// <summary>
         /// Runs on a thread-pool thread and always signals the waiter, even when EndConnect throws,
-        /// so that ConnectIP is never left hanging until the timeout.
+        /// so that ConnectIP is never left hanging until the timeout. A late callback of an earlier
+        /// connect, whose socket was closed on its timeout, is ignored.
         /// </summary>
-        protected static void CallBackMethod(IAsyncResult asyncresult)
+        protected void CallBackMethod(IAsyncResult asyncresult)
         {
+            if (asyncresult.AsyncState != _socket)
+            {
+                return;
+            }
             try
             {
                 IsConnectionSuccessful = false;
