@@ -54,11 +54,11 @@ namespace RenviRio.Communication {
 			_logger.TraceFormat("Establishing Connection to {0}", address);
             // connect using a timeout (2 seconds)
 			try {
-				// IPAddress.Parse throws FormatException on bad text, and that exception is not
-				// caught here.
+				// IPAddress.Parse throws FormatException on bad text; like a socket failure it
+				// ends with the socket closed below, so a later call can connect again.
 				_socket.BeginConnect(IPAddress.Parse(address), port, CallBackMethod, _socket);
 			}
-			catch (SocketException ex) {
+			catch (System.Exception ex) when (ex is SocketException || ex is System.FormatException) {
 				// Even after a synchronous failure the method still waits up to 2000 ms for the
 				// signal below.
 				_logger.Warn("Socket failed to open", ex);
