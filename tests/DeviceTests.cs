@@ -139,6 +139,60 @@ namespace WindToolsService.Tests
         }
 
         /// <summary>
+        /// One serial port, /dev/ttyUSB0, whose line is a TCP link to a simulated controller.
+        /// </summary>
+        internal sealed class TcpSerialPorts : ISerialPortFactory
+        {
+            private readonly IPEndPoint _controller;
+
+            public TcpSerialPorts(IPEndPoint controller)
+            {
+                _controller = controller;
+            }
+
+            public List<string> AvailableSerialPorts => new List<string> { "/dev/ttyUSB0" };
+
+            public ISerialPort GetSerialPort(ILogProvider logProvider) => new TcpSerialPort(_controller);
+        }
+
+        internal sealed class TcpSerialPort : ISerialPort
+        {
+            private readonly IPEndPoint _controller;
+            private System.Net.Sockets.TcpClient _client;
+
+            public TcpSerialPort(IPEndPoint controller)
+            {
+                _controller = controller;
+            }
+
+            public bool IsOpen => _client?.Connected ?? false;
+
+            public int BytesToRead => IsOpen ? _client.Available : 0;
+
+            public void OpenPort(string portName, int baudRate = 115200)
+            {
+                _client = new System.Net.Sockets.TcpClient();
+                _client.Connect(_controller);
+            }
+
+            public void Close()
+            {
+                _client?.Dispose();
+                _client = null;
+            }
+
+            public int Receive(byte[] buffer, int size) => _client.GetStream().Read(buffer, 0, size);
+
+            public int Send(byte[] buffer, int size)
+            {
+                _client.GetStream().Write(buffer, 0, size);
+                return size;
+            }
+
+            public void Dispose() => Close();
+        }
+
+        /// <summary>
         /// No serial ports: the program's own factory would open the host's /dev/ttyS* ports.
         /// </summary>
         internal sealed class NoSerialPorts : ISerialPortFactory
@@ -293,6 +347,29 @@ namespace WindToolsService.Tests
 
             Assert.Equal(0, port.Receive(new byte[1], 1));
             Assert.Equal(0, port.Send(new byte[1], 1));
+        }
+
+        /// <summary>
+        /// Disposing a TCP or serial connection that was not closed first closes its link.
+        /// </summary>
+        [Fact]
+        public void ConnectionsDisposedWithoutCloseReleaseTheirLinks()
+        {
+            var controller = _fixture.Simulator.TcpEndPoints[1];
+            var tcp = new TcpDeviceConnection(DeviceFixture.LogProvider, new SocketFactory(PlatformSocketType.Linux), DeviceFixture.Polls,
+                controller.Address.ToString(), (ushort)controller.Port, null, new DateTimeWrapper());
+            var serial = new RenviRio.Communication.Serial.SerialDeviceConnection(new DeviceFixture.TcpSerialPort(controller), "/dev/ttyUSB0",
+                DeviceFixture.Polls.GetNewBackgroundPoll(1), DeviceFixture.LogProvider, new DateTimeWrapper(), null);
+            foreach (var connection in new DeviceConnection[] { tcp, serial })
+            {
+                using (connection)
+                {
+                    Assert.True(connection.Open());
+                    connection.StartReceiver();
+                }
+
+                Assert.False(connection.IsOpened);
+            }
         }
 
         [Fact]

@@ -114,15 +114,15 @@ namespace RenviRio.Communication.Serial
         }
 
         /// <summary>
-        /// Marks the connection as disposed.
+        /// Closes the connection, once, and marks it as disposed.
         /// </summary>
         /// <param name="disposing"></param>
         protected virtual void Dispose(bool disposing)
         {
-            // Only the flag is set; the port and poller are not closed here, so callers should
-            // Close before Dispose.
+            // Closing stops the poller and the port, so a caller need not Close before Dispose.
             if (disposing && !_disposed)
             {
+                Close();
                 _disposed = true;
             }
         }

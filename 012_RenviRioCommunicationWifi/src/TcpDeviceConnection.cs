@@ -400,6 +400,7 @@ namespace RenviRio.Communication.Wifi
             {
                 if (!_disposed)
                 {          
+                    Close();
                     _disposed = true;
                 }
             }
