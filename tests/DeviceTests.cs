@@ -372,6 +372,30 @@ namespace WindToolsService.Tests
             }
         }
 
+        /// <summary>
+        /// At the filter's device limit a pass revisits the ports of the connected masters, with a slave listed beside them.
+        /// </summary>
+        [Fact]
+        public void SerialPassAtTheDeviceLimitWithASlaveListed()
+        {
+            var enumerator = new RenviRio.Communication.Serial.SerialDeviceEnumerator(DeviceFixture.LogProvider,
+                new DeviceFixture.TcpSerialPorts(_fixture.Simulator.TcpEndPoints[0]), true, DeviceFixture.Polls)
+            {
+                Filter = new SerialConnectionFilter { MaxDeviceCount = 1 },
+            };
+            try
+            {
+                enumerator.StartEnumeration();
+                Assert.True(DeviceFixture.WaitUntil(() => enumerator.ConnectedDevices.Count == 2, 5000));
+
+                Assert.True(enumerator.StartEnumeration());
+            }
+            finally
+            {
+                enumerator.CloseDevices();
+            }
+        }
+
         [Fact]
         public async Task ReadWithNoDeviceConnectedTimesOut()
         {

@@ -226,13 +226,12 @@ namespace RenviRio.Communication.Serial
             {
                 //Main device that supports communications
                 List<string> serialPortsToUse;
-                // At the device limit only ports already connected are revisited; this cast
-                // assumes every connected entry is a SerialDeviceConnection, and a slave
-                // connection in the list would throw here.
+                // At the device limit only ports already connected are revisited; slave
+                // connections share their master's port and are passed over.
                 if (Filter != null && Filter.MaxDeviceCount > 0 && ConnectedDevices.Count >= Filter.MaxDeviceCount)
                 {
                     // Don't enumerate if have reached max device limit.  Only check for already connected devices
-                    serialPortsToUse = new List<string>(ConnectedDevices.Select(y => ((SerialDeviceConnection)y).PortName));
+                    serialPortsToUse = new List<string>(ConnectedDevices.OfType<SerialDeviceConnection>().Select(y => y.PortName));
                 }
                 else
                 {
