@@ -206,11 +206,15 @@ namespace RenviRio.Communication.Serial
         /// </summary>
         public void CloseDevices()
         {
-            foreach (var item in _serialDevices)
+            // Taken with the pass's lock, so a pass adding a port cannot change the map meanwhile.
+            lock (_lock)
             {
-                item.Value.Close();
+                foreach (var item in _serialDevices)
+                {
+                    item.Value.Close();
+                }
+                _logger.Info($"Stopped {_serialDevices.Count} device(s)");
             }
-            _logger.Info($"Stopped {_serialDevices.Count} device(s)");
         }
 
         /// <summary>
