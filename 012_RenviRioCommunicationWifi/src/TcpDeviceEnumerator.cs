@@ -89,43 +89,48 @@ namespace RenviRio.Communication.Wifi
             bool manuallyManageDevices,
             List<Communication.TcpDeviceConnectionInfo> managedDevicesInfo = null)
         {
-            CloseDevices();
-
-            var managedDevices = new List<TcpDeviceConnection>();
-
-            if (managedDevicesInfo != null)
+            // Taken with the pass's lock, so a pass over the old list cannot reopen the devices
+            // closed here.
+            lock (_lock)
             {
-                foreach (var deviceInfo in managedDevicesInfo)
+                CloseDevices();
+
+                var managedDevices = new List<TcpDeviceConnection>();
+
+                if (managedDevicesInfo != null)
                 {
-                    if (deviceInfo != null && deviceInfo.Address != null)
+                    foreach (var deviceInfo in managedDevicesInfo)
                     {
-                        // create a device connection
-                        var device = new TcpDeviceConnection(
-                            _logProvider,
-                            _socketFactory,
-                            _backgroundPollFactory,
-                            deviceInfo.Address,
-                            deviceInfo.Port,
-                            deviceInfo.Timeout,
-                            new DateTimeWrapper());
-
-                        device.ConnectionStatusChanged += ExpectedDevice_ConnectionStatusChanged;
-                        device.UnroutedPacketReceived += ExpectedDevice_UnroutedPacketReceived;
-
-                        managedDevices.Add(device);
-
-                        if (MainDeviceConnection == null)
+                        if (deviceInfo != null && deviceInfo.Address != null)
                         {
-                            MainDeviceConnection = device;
+                            // create a device connection
+                            var device = new TcpDeviceConnection(
+                                _logProvider,
+                                _socketFactory,
+                                _backgroundPollFactory,
+                                deviceInfo.Address,
+                                deviceInfo.Port,
+                                deviceInfo.Timeout,
+                                new DateTimeWrapper());
+
+                            device.ConnectionStatusChanged += ExpectedDevice_ConnectionStatusChanged;
+                            device.UnroutedPacketReceived += ExpectedDevice_UnroutedPacketReceived;
+
+                            managedDevices.Add(device);
+
+                            if (MainDeviceConnection == null)
+                            {
+                                MainDeviceConnection = device;
+                            }
                         }
                     }
                 }
-            }
 
-            _managedDevices = managedDevices;
-            // managedDevices is never null here, so manuallyManageDevices is always taken as
-            // given; a null info list with manual mode gives an empty list and nothing is polled.
-            _manuallyManageDevices = (managedDevices != null) ? manuallyManageDevices : false;
+                _managedDevices = managedDevices;
+                // managedDevices is never null here, so manuallyManageDevices is always taken as
+                // given; a null info list with manual mode gives an empty list and nothing is polled.
+                _manuallyManageDevices = (managedDevices != null) ? manuallyManageDevices : false;
+            }
         }
 
         private void ExpectedDevice_ConnectionStatusChanged(object sender, bool connected)
