@@ -20,6 +20,7 @@ namespace RenviRio.Communication.Wifi
         private readonly IBackgroundPoll _poller;
         private bool _stopRequested;
         private bool _pollSlaves;
+        private readonly object _updateLock = new object();
 
         public ConcurrentList<IDeviceConnection> ConnectedDevices { get; private set; }
 
@@ -83,9 +84,12 @@ namespace RenviRio.Communication.Wifi
         void _enumerator_ConnectedDevicesUpdated(object sender, IList<IDeviceConnection> connectedDevices)
         {
             // Cleared and refilled rather than replaced, so references callers already hold to
-            // ConnectedDevices stay live.
-            ConnectedDevices.Clear();
-            ConnectedDevices.AddRange(connectedDevices);
+            // ConnectedDevices stay live; one update at a time, so two cannot interleave.
+            lock (_updateLock)
+            {
+                ConnectedDevices.Clear();
+                ConnectedDevices.AddRange(connectedDevices);
+            }
 
             // Copied to a local so an unsubscribe on another thread between the check and the call
             // cannot cause a null invocation.
