@@ -207,6 +207,21 @@ namespace WindToolsService.Tests
             return JArray.Parse(_bt.Get("api-v1/devices")).Select(d => $"{d["ConnectionType"]} {d["SerialNumber"]}").OrderBy(s => s).ToList();
         }
 
+        /// <summary>
+        /// A paired device without a name is kept by a MAC filter next to a name filter, and compares unequal to null.
+        /// </summary>
+        [Fact]
+        public void DeviceWithoutANameIsFilteredAndComparedWithNull()
+        {
+            var nameless = new BluetoothClassicDeviceInfo { MacAddress = "00:1B:DC:00:00:03" };
+            var named = new BluetoothClassicDeviceInfo { Name = "SimControllerA", MacAddress = "00:1B:DC:00:00:01" };
+            var filter = new BluetoothClassicConnectionFilter { NameStartsWith = new List<string> { "Sim" }, MacAddress = new List<string> { nameless.MacAddress } };
+
+            Assert.Equal(new[] { named, nameless }, filter.FilterDevices(new List<BluetoothClassicDeviceInfo> { nameless, named }));
+            Assert.False(nameless == null);
+            Assert.True(nameless != null);
+        }
+
         [Fact]
         public void PairedControllerIsListedFilteredAndComesUpWhenThePageOpens()
         {

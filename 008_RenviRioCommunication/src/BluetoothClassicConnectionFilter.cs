@@ -52,11 +52,11 @@ namespace RenviRio.Communication {
 
             List<BluetoothClassicDeviceInfo> matchingList = new List<BluetoothClassicDeviceInfo>();
 
-            // Empty strings stay in the list, and StartsWith("") matches every name. So {"",
-            // "Abc"} lets every device through.
+            // Empty entries are passed over, as StartsWith("") would match every name; a device
+            // without a name matches no name filter.
             if (IsValidFilter(NameStartsWith)) {
-                foreach (string filter in NameStartsWith)
-                    matchingList.AddRange(inputList.Where(x => x.Name.StartsWith(filter)).ToList());
+                foreach (string filter in NameStartsWith.Where(x => !string.IsNullOrEmpty(x)))
+                    matchingList.AddRange(inputList.Where(x => x.Name?.StartsWith(filter) == true).ToList());
             }
 
             // MAC addresses use exact, case-sensitive string equality. "AA:BB" does not match
@@ -83,11 +83,11 @@ namespace RenviRio.Communication {
             // accepted.
             if (!HasValidFilters()) return true;
 
-            // The name is dereferenced here, so a null name throws when a name filter is valid.
+            // Empty entries and a null name match nothing, as in FilterDevices.
             if (IsValidFilter(NameStartsWith))
             {
-                foreach (string filter in NameStartsWith)
-                    if (name.StartsWith(filter)) return true;
+                foreach (string filter in NameStartsWith.Where(x => !string.IsNullOrEmpty(x)))
+                    if (name?.StartsWith(filter) == true) return true;
             }
 
             if (IsValidFilter(MacAddress))

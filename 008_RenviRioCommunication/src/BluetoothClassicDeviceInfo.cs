@@ -59,11 +59,12 @@ namespace RenviRio.Communication
         /// </summary>
         /// <param name="p1">First BluetoothClassicDevice to compare</param>
         /// <param name="p2">2nd BluetoothClassicDevice to compare</param>
-        /// <returns>True if both MacAddress and Name are equal</returns>
+        /// <returns>True if both MacAddress and Name are equal, or both operands are null</returns>
         public static bool operator ==(BluetoothClassicDeviceInfo p1, BluetoothClassicDeviceInfo p2)
         {
-            // Both operands are dereferenced, so comparing against null with == throws. Use Equals
-            // or cast to object for null checks.
+            // A null operand equals only another null.
+            if ((object)p1 == null || (object)p2 == null)
+                return (object)p1 == (object)p2;
             return p1.MacAddress == p2.MacAddress && p1.Name == p2.Name;
         }
 
@@ -85,8 +86,8 @@ namespace RenviRio.Communication
         public override int GetHashCode()
         {
             // This must stay consistent with == for Distinct and hashing to work. A null
-            // MacAddress or Name throws here.
-            return this.MacAddress.GetHashCode() ^ this.Name.GetHashCode();
+            // MacAddress or Name counts as 0.
+            return (this.MacAddress?.GetHashCode() ?? 0) ^ (this.Name?.GetHashCode() ?? 0);
         }
 
         /// <summary>
