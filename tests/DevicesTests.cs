@@ -11,6 +11,7 @@ using j1939PubSubClient;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using RenviRio.Communication;
+using RenviRio.Communication.BluetoothClassic;
 using RenviRio.Communication.BluetoothClassic.Windows;
 using RenviRio.DeviceSimulation;
 using RenviRio.Parameters;
@@ -205,6 +206,38 @@ namespace WindToolsService.Tests
         private List<string> Devices()
         {
             return JArray.Parse(_bt.Get("api-v1/devices")).Select(d => $"{d["ConnectionType"]} {d["SerialNumber"]}").OrderBy(s => s).ToList();
+        }
+
+        /// <summary>
+        /// With no filter set, a pass while a device is connected still goes on to connect a paired device that comes
+        /// into range, and the connected device is listed as matching.
+        /// </summary>
+        [Fact]
+        public void EnumerationWithoutAFilterConnectsDevicesThatComeLater()
+        {
+            var reserve = new TcpListener(IPAddress.Loopback, 0);
+            reserve.Start();
+            var port = ((IPEndPoint)reserve.LocalEndpoint).Port;
+            reserve.Stop();
+            var later = new TcpListener(IPAddress.Loopback, port);
+            var adapter = new BluetoothClassicAdapter($"SimControllerA|00:1B:DC:00:00:01|{_bt.Simulator.TcpEndPoints[0]};Headset|00:1B:DC:00:00:02|127.0.0.1:{port}");
+            var enumerator = new BTClassicDeviceEnumerator(adapter, SerilogProvider.Instance, new BackgroundThreadPollFactory(), new DateTimeWrapper(), 200, 6000);
+            try
+            {
+                enumerator.StartEnumeration();
+                Assert.True(DeviceFixture.WaitUntil(() => enumerator.ConnectedDevices.Count == 1, 5000));
+                later.Start();
+
+                Assert.True(DeviceFixture.WaitUntil(later.Pending, 3000));
+                var connected = Assert.Single(enumerator.GetConnectedPairedDevices());
+                Assert.Equal("SimControllerA", connected.Name);
+                Assert.True(connected.MatchesFilter);
+            }
+            finally
+            {
+                enumerator.StopEnumeration();
+                later.Stop();
+            }
         }
 
         /// <summary>

@@ -164,9 +164,9 @@ namespace RenviRio.Communication.BluetoothClassic
                 {
                     string name = ((BTClassicDeviceConnectionCommon)device).BluetoothName;
                     string macAddress = ((BTClassicDeviceConnectionCommon)device).MacAddress;
-                    // Filter is used without a null check here, so this call requires a filter to
-                    // have been set.
-                    connectedDevices.Add(new BluetoothClassicDeviceInfo() { Name = name, MacAddress = macAddress, IsBound = true, IsConnected = true, MatchesFilter = Filter.DoesNameOrMacAddressMatchFilter(name, macAddress) });
+                    // With no filter set every device matches, as with a filter that has no valid
+                    // entries.
+                    connectedDevices.Add(new BluetoothClassicDeviceInfo() { Name = name, MacAddress = macAddress, IsBound = true, IsConnected = true, MatchesFilter = Filter?.DoesNameOrMacAddressMatchFilter(name, macAddress) ?? true });
                 }
             }
             return connectedDevices;
@@ -367,9 +367,8 @@ namespace RenviRio.Communication.BluetoothClassic
                 // the filter here.
                 if (device is BTClassicDeviceConnectionCommon btDevice)
                 {
-                    // Filter is dereferenced without a null check, so enumeration expects a filter
-                    // to be set before polling starts.
-                    if (!Filter.DoesNameOrMacAddressMatchFilter(btDevice.BluetoothName, btDevice.MacAddress))
+                    // With no filter set every device matches, so none is disconnected.
+                    if (Filter?.DoesNameOrMacAddressMatchFilter(btDevice.BluetoothName, btDevice.MacAddress) == false)
                     {
                         _logger.Info($"Connected Bluetooth device {btDevice.BluetoothName} no longer matches filter");
                         btDevice.Close();
