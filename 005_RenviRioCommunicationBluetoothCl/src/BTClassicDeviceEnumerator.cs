@@ -26,11 +26,10 @@ namespace RenviRio.Communication.BluetoothClassic
         private BluetoothClassicConnectionFilter _filter;
 
         /// <summary>
-        /// Every connection object ever created here, main and extra ones; entries are added but
-        /// never removed, so closed connections stay listed and are skipped by the IsOpened and
-        /// ConnectionStatus checks.
+        /// The main connection and the extra ones still in use; an extra one leaves the list when
+        /// its open fails or it is closed. Walked by both pollers, so it is a concurrent list.
         /// </summary>
-        private List<BTClassicDeviceConnectionCommon> _deviceShortList = new List<BTClassicDeviceConnectionCommon>();
+        private ConcurrentList<BTClassicDeviceConnectionCommon> _deviceShortList = new ConcurrentList<BTClassicDeviceConnectionCommon>();
 
         /// <summary>
         /// last known set of available devices.
@@ -519,6 +518,10 @@ namespace RenviRio.Communication.BluetoothClassic
                 {
                     _logger.Trace(" The connection reached the maximum number of attempts ");
                     btDevice.Close();
+                    if (btDevice != MainDeviceConnection)
+                    {
+                        _deviceShortList.Remove(btDevice);
+                    }
                     returnValue = false;
                 }
             }
@@ -596,6 +599,12 @@ namespace RenviRio.Communication.BluetoothClassic
                             // reference to facillitate enumeration to reconnect
                             deviceConn.ConnectionStatusChanged -= BluetoothCDeviceConnectionCommon_ConnectionStatusChanged;
                             deviceConn.UnroutedPacketReceived -= ExpectedDevice_UnroutedPacketReceived;
+                            // A closed extra connection is not used again; the next pass makes a
+                            // new one for its device.
+                            if (deviceConn != MainDeviceConnection)
+                            {
+                                _deviceShortList.Remove(deviceConn);
+                            }
                         }
                         
                     }
