@@ -227,10 +227,11 @@ namespace RenviRio.Communication.BluetoothClassic
 								// Called after every byte so a malformed prefix is discarded and
 								// the packet resyncs on the following bytes.
 								this._currentPacket.Packet.ValidateAndReset();
-								this._lastReception = _watch.ElapsedMilliseconds;
 								// Restarting the watch resets ElapsedMilliseconds, so the watchdog
-								// interval is counted from this byte.
+								// interval is counted from this byte; the reception time is read
+								// after it, not the previous gap.
 								_watch.Restart();
+								this._lastReception = _watch.ElapsedMilliseconds;
 							}
 							else if ((status == -1) && (ConnectionAttempts >= MaxConnectionAttempts)) // read timeout
 							{
