@@ -21,7 +21,8 @@ namespace RenviRio.Communication.BluetoothClassic
 		private int ReconnectionSleepTimeMs { get; }
 		/// <summary>
 		/// Guards the snapshot loop of ConnectToAllDevices so overlapping polls do not connect the
-		/// same list at once.
+		/// same list at once, and each StartConnection's check and connect, so a reconnect or a
+		/// public connect cannot open a second connection to a device meanwhile.
 		/// </summary>
 		private readonly object _lockAvailable = new object();
 
@@ -246,60 +247,71 @@ namespace RenviRio.Communication.BluetoothClassic
 		public bool StartConnection(short attemptNumber, string name, string address)
 		{
 			bool status = false;
-			if (CheckBluetoothSupport())
+			lock (_lockAvailable)
 			{
-				_logger.Trace($" Attempt number {attemptNumber}");
-				var findBTDevice = ConnectedBluetoothDevices.Where(x => x.PairedDevice == name && x.PairedAddress == address && x.ConnectionStatus == true).FirstOrDefault();
-				if (findBTDevice == null)
+				if (CheckBluetoothSupport())
 				{
-					var bluetoothCComm = this.CreateDeviceConnection();
-					// The name and address are set after construction through the link object, so
-					// CreateDeviceConnection must return a non-null link.
-					findBTDevice = new BTClassicDeviceConnectionCommon(bluetoothCComm, BackgroundPollFactory, _logger) { PairedDevice = name, PairedAddress = address };
-				}
-
-				findBTDevice.ConnectionAttempts = attemptNumber;
-				_logger.Trace($" Device : {name} {address} ");
-				// Handlers are added on every attempt, so reusing a found connection subscribes it
-				// again.
-				findBTDevice.ConnectionStatusChanged += BluetoothCDeviceConnectionCommon_ConnectionStatusChanged;
-				findBTDevice.OnConnectionLost += BluetoothCDeviceConnectionCommon_OnConnectionLost;
-				MainDeviceConnection = findBTDevice; // this might be the main device this means the device that call the connect method
-				if (findBTDevice.Open(address))
-				{
-					_logger.Debug(address + " Request info");
-					status = findBTDevice.RequestDeviceInformation(PollSlaves, true);
-					_logger.Info($" Request  : {address} {status}");
-					findBTDevice.StartReceiver();
-					// Resets the budget once open, so later read failures start counting from 1.
-					findBTDevice.ConnectionAttempts = 1;
-					// Only a successful first info request puts the device in the connected list;
-					// an open link whose request failed keeps receiving but is not listed.
-					if (status)
+					_logger.Trace($" Attempt number {attemptNumber}");
+					var findBTDevice = ConnectedBluetoothDevices.Where(x => x.PairedDevice == name && x.PairedAddress == address && x.ConnectionStatus == true).FirstOrDefault();
+					if (findBTDevice == null)
 					{
-						_logger.Info("Add connected device : " + findBTDevice.PairedAddress);
-						ConnectedBluetoothDevices.Add(findBTDevice);
-						ConnectedBluetoothDevicesUpdated?.Invoke(this, ConnectedBluetoothDevices);
+						var bluetoothCComm = this.CreateDeviceConnection();
+						// The name and address are set after construction through the link object, so
+						// CreateDeviceConnection must return a non-null link.
+						findBTDevice = new BTClassicDeviceConnectionCommon(bluetoothCComm, BackgroundPollFactory, _logger) { PairedDevice = name, PairedAddress = address };
 					}
-				}
-				else
-				{
-					_logger.Trace($" Couldnt Connect {attemptNumber}");
-					if (attemptNumber < findBTDevice.MaxConnectionAttempts)
+
+					findBTDevice.ConnectionAttempts = attemptNumber;
+					_logger.Trace($" Device : {name} {address} ");
+					// Handlers are added on every attempt, so reusing a found connection subscribes it
+					// again.
+					findBTDevice.ConnectionStatusChanged += BluetoothCDeviceConnectionCommon_ConnectionStatusChanged;
+					findBTDevice.OnConnectionLost += BluetoothCDeviceConnectionCommon_OnConnectionLost;
+					if (findBTDevice.Open(address))
 					{
-						System.Threading.Thread.Sleep(ReconnectionSleepTimeMs);
-						_logger.Trace($"Attemp {attemptNumber} to reconnect to  {name}  {address}");
-						attemptNumber++;
-						// Disposed so the pollers of the failed object stop before a fresh one is
-						// created.
-						findBTDevice.Dispose();
-						status = StartConnection(attemptNumber, name, address);
+						// The first device opened stays the main device while its link is open.
+						if (MainDeviceConnection == null || !MainDeviceConnection.IsOpened)
+						{
+							MainDeviceConnection = findBTDevice;
+						}
+						_logger.Debug(address + " Request info");
+						status = findBTDevice.RequestDeviceInformation(PollSlaves, true);
+						_logger.Info($" Request  : {address} {status}");
+						findBTDevice.StartReceiver();
+						// Resets the budget once open, so later read failures start counting from 1.
+						findBTDevice.ConnectionAttempts = 1;
+						// Only a successful first info request puts the device in the connected list;
+						// an open link whose request failed is closed, so a later tick opens it afresh.
+						if (status)
+						{
+							_logger.Info("Add connected device : " + findBTDevice.PairedAddress);
+							ConnectedBluetoothDevices.Add(findBTDevice);
+							ConnectedBluetoothDevicesUpdated?.Invoke(this, ConnectedBluetoothDevices);
+						}
+						else
+						{
+							DisconnectDevice(findBTDevice);
+						}
 					}
 					else
 					{
-						_logger.Trace(" The connection reached the maximum number of attempts ");
-						DisconnectDevice(findBTDevice);
-						status = false;
+						_logger.Trace($" Couldnt Connect {attemptNumber}");
+						if (attemptNumber < findBTDevice.MaxConnectionAttempts)
+						{
+							System.Threading.Thread.Sleep(ReconnectionSleepTimeMs);
+							_logger.Trace($"Attemp {attemptNumber} to reconnect to  {name}  {address}");
+							attemptNumber++;
+							// Disposed so the pollers of the failed object stop before a fresh one is
+							// created.
+							findBTDevice.Dispose();
+							status = StartConnection(attemptNumber, name, address);
+						}
+						else
+						{
+							_logger.Trace(" The connection reached the maximum number of attempts ");
+							DisconnectDevice(findBTDevice);
+							status = false;
+						}
 					}
 				}
 			}
