@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using RenviRio.Reprogramming;
 using RenviRio.Reprogramming.HexClasses;
@@ -63,7 +64,7 @@ namespace WindToolsService.Tests
         }
 
         [Fact]
-        public async Task HexImageLandsAtItsAddressesAfterANakAndAWrongPlatformIsRefused()
+        public async Task HexImageLandsAtItsAddressesAfterANakAndAWrongPlatformUnreadableFileOrCancelFailsTheRun()
         {
             Assert.True(_fixture.DevicesUp);
             var device = _fixture.Indexer.GetDevice(1);
@@ -81,6 +82,28 @@ namespace WindToolsService.Tests
             Assert.Equal(0, controller.ProgramDataNaks);
             Assert.Equal(new byte[] { 0, 1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 11, 12, 13, 14, 15, 0x10, 0x11, 0x12, 0x13, 0xFF },
                 controller.ReadProgram(0x08000000, 21));
+
+            // After the run a cancel is refused, and files that cannot be programmed leave the image in place.
+            Assert.False(reprogrammer.CancelReprogram());
+            Assert.False(await reprogrammer.StartReprogramAsync(device, "p3app.hex", Encoding.ASCII.GetBytes(":00000001FE\n")));
+            Assert.False(await reprogrammer.StartReprogramAsync(device, "p3app.HEX", image));
+            Assert.Equal(new byte[] { 0, 1, 2, 3 }, controller.ReadProgram(0x08000000, 4));
+
+            // Cancelled while the run is held in its disconnect step.
+            var release = new ManualResetEventSlim();
+            reprogrammer.ReprogramStatusUpdate += (sender, e) =>
+            {
+                if (e.CurrentState == ReprogramState.Disconnecting)
+                {
+                    release.Wait(5000);
+                }
+            };
+            var run = reprogrammer.StartReprogramAsync(device, "p3app.hex", image);
+            Assert.True(DeviceFixture.WaitUntil(() => reprogrammer.GetState() == ReprogramState.Disconnecting, 5000));
+            Assert.True(await reprogrammer.CancelReprogramAsync());
+            release.Set();
+            Assert.False(await run);
+            Assert.Equal(ReprogramState.Failed, reprogrammer.GetState());
         }
     }
 }

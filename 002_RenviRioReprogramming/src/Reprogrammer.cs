@@ -221,8 +221,15 @@ namespace RenviRio.Reprogramming
                 .Permit(Trigger.ReprogramRequested, ReprogramState.Connecting);
 
             // Each OnEntry fires the next trigger itself, so this call returns only when the
-            // machine has reached Succeeded or Failed.
+            // machine has reached Succeeded or Failed, or a handler has stopped on a cancel.
             _reprogram.Fire(Trigger.ReprogramRequested);
+
+            // A cancel only stops the handlers, so the run is failed here, on the thread that
+            // drives the machine, unless it has already ended.
+            if (_reprogrammingStatus == ReprogramStatusCode.CANCELLATION_REQUESTED_BY_USER && _reprogram.CanFire(Trigger.Failed))
+            {
+                _reprogram.Fire(Trigger.Failed);
+            }
 
             // A cancelled run also ends in Failed, so it returns false.
             return _reprogram.State != ReprogramState.Failed;
@@ -230,7 +237,11 @@ namespace RenviRio.Reprogramming
 
         public bool CancelReprogram()
         {
-            return ProcessCancelRequest();
+            // As with the async cancel, only a run in progress is cancelled.
+            return _reprogram != null &&
+                _reprogram.State != ReprogramState.Succeeded &&
+                _reprogram.State != ReprogramState.Failed &&
+                ProcessCancelRequest();
         }
 
         public async Task<bool> CancelReprogramAsync()
@@ -251,10 +262,9 @@ namespace RenviRio.Reprogramming
         {
             _logger.Debug("Cancellation requested by the user");
             _reprogrammingStatus = ReprogramStatusCode.CANCELLATION_REQUESTED_BY_USER;
+            // The cancelled wait ends the handler, and the thread running the machine then fires
+            // Failed itself.
             _cancellationTokenSource.Cancel();
-            // With a run in progress this re-enters Fire while the worker thread is inside it. If
-            // no run was started, _reprogram is null and this throws.
-            _reprogram.Fire(Trigger.Failed);
             return true;
         }
 
@@ -424,6 +434,24 @@ namespace RenviRio.Reprogramming
             _logger.Debug("OnConnectRequested");
             ReprogramStatusUpdate?.Invoke(this, new ReprogramEventArgs(_reprogrammingStatus, _reprogram.State, 0));
 
+            // The file is read before anything is sent, so a file that cannot be programmed
+            // leaves the device's firmware in place. This compares exactly, so ".HEX" is rejected.
+            if (Path.GetExtension(_fileName) != ".hex")
+            {
+                _logger.Error("Reprogrammer data transfer failed due to the program file not being a HEX file");
+                _reprogrammingStatus = ReprogramStatusCode.FAILED_ON_DATA_TRANSFER;
+                _reprogram.Fire(Trigger.Failed);
+                return;
+            }
+
+            if (!InitReprogramming())
+            {
+                _logger.Error("Reprogrammer failed to initialize data transfer variables");
+                _reprogrammingStatus = ReprogramStatusCode.FAILED_ON_DATA_TRANSFER;
+                _reprogram.Fire(Trigger.Failed);
+                return;
+            }
+
             if (Send(ReprogrammingPacketFactory.GetConnectPacket(_targetDevice.Address), _connectTimeout))
             {
                 _reprogram.Fire(Trigger.Connected);
@@ -508,23 +536,6 @@ namespace RenviRio.Reprogramming
 
             _logger.Debug("OnReprogrammingDataTransferRequested");
             ReprogramStatusUpdate?.Invoke(this, new ReprogramEventArgs(_reprogrammingStatus, _reprogram.State, 0));
-
-            // This compares exactly, so ".HEX" is rejected.
-            if (Path.GetExtension(_fileName) != ".hex")
-            {
-                _logger.Error("Reprogrammer data transfer failed due to the program file not being a HEX file");
-                _reprogrammingStatus = ReprogramStatusCode.FAILED_ON_DATA_TRANSFER;
-                _reprogram.Fire(Trigger.Failed);
-                return;
-            }
-
-            if (!InitReprogramming())
-            {
-                _logger.Error("Reprogrammer failed to initialize data transfer variables");
-                _reprogrammingStatus = ReprogramStatusCode.FAILED_ON_DATA_TRANSFER;
-                _reprogram.Fire(Trigger.Failed);
-                return;
-            }
 
             // The buffer is sized once. PrepPayload replaces it only for the short final chunk.
             dataChunk = new byte[(int)_maxRecordSize];
