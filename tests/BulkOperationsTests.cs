@@ -145,13 +145,20 @@ namespace WindToolsService.Tests
             var controller = _fixture.Simulator.Controllers.Single(c => c.SerialNumber == "SIM-TCP-0002");
             File.WriteAllText(Path.Combine(controller.FilesFolder, "b.txt"), "on the controller");
             File.WriteAllText(Path.Combine(controller.FilesFolder, "c.txt"), "to delete");
+            File.WriteAllText(Path.Combine(controller.FilesFolder, "d.txt"), "to delete");
             var bulk = (BulkOperationsManager)_fixture.Factory.GetBulkOperationsManager();
             bulk._controllerRebootWaitms = 50;
             // The instructions of the validation tests, aimed at controller 2 (platform 1) and parameter 100 of controller 0.
-            var instructions = BulkOperationsTests.Instructions.Replace("\"ControllerIndex\": 0,", "\"ControllerIndex\": 2,").Replace("\"Id\": 5", "\"Id\": 100");
+            var instructions = BulkOperationsTests.Instructions.Replace("\"ControllerIndex\": 0,", "\"ControllerIndex\": 2,").Replace("\"Id\": 5", "\"Id\": 100")
+                .Replace("\"c.txt\" ]", "\"c.txt\", \"d.txt\" ]");
+            // Whether each step was complete when it was first reported.
+            var firstReports = new Dictionary<(int, int), bool>();
+            EventHandler<StepUpdateEvent> record = (sender, e) => firstReports.TryAdd((e.StageIndex, e.StepIndex), e.StepComplete);
+            bulk.BulkUpdateProgressEvent += record;
 
             var result = await bulk.ExecuteBulkUpdate(BulkOperationsTests.Package(instructions,
                 ("p1app.hex", ReprogrammingTests.Image), ("a.txt", "uploaded"), ("cfg.json", "{}")), CancellationToken.None);
+            bulk.BulkUpdateProgressEvent -= record;
 
             Assert.True(result.ValidationSuccess, result.ValidationResponse);
             Assert.Empty(result.StageUpdates.StageDetails.StepFailedDetails);
@@ -161,10 +168,12 @@ namespace WindToolsService.Tests
             Assert.Equal(new byte[] { 0, 1, 2, 3 }, controller.ReadProgram(0x08000000, 4));
             Assert.Equal("uploaded", File.ReadAllText(Path.Combine(controller.FilesFolder, "a.txt")));
             Assert.False(File.Exists(Path.Combine(controller.FilesFolder, "c.txt")));
+            Assert.False(File.Exists(Path.Combine(controller.FilesFolder, "d.txt")));
+            Assert.False(firstReports[(3, 1)]);
             Assert.Equal(BitConverter.GetBytes((ushort)12), _fixture.Simulator.Controllers[0].GetParameterValue(100));
             var downloads = new ZipArchive(Assert.Single(result.GeneratedDatas, d => d.DataName == "Downloads").DataStream);
             Assert.Equal("on the controller", new StreamReader(Assert.Single(downloads.Entries).Open()).ReadToEnd());
-            Assert.Equal("{}"u8.ToArray(), ((MemoryStream)Assert.Single(result.GeneratedDatas, d => d.IsConfigFile).DataStream).ToArray());
+            Assert.Equal("{}", new StreamReader(Assert.Single(result.GeneratedDatas, d => d.IsConfigFile).DataStream).ReadToEnd());
         }
     }
 }

@@ -76,7 +76,14 @@ namespace RenviRio.BulkOperations
 
         public void SkipNextStep()
         {
-            _skipTokenSource?.Cancel();
+            // A skip that lands while a stage boundary disposes the source is dropped.
+            try
+            {
+                _skipTokenSource?.Cancel();
+            }
+            catch (ObjectDisposedException)
+            {
+            }
         }
 
         /// <summary>
@@ -271,9 +278,9 @@ namespace RenviRio.BulkOperations
             var stageIndex = (int)fileOperationInstruction.OperationOrder - 1;
             int currentStepIndex = -1;
             GeneratedData downloadedData = null;
-            // A single event object is reused and changed in place for every step. Subscribers get
-            // the same instance each time, and the progress handler writes into whichever step is
-            // current.
+            // A single event object is reused and changed in place for every step, each step
+            // starting with no result, no progress and not complete. Subscribers get the same
+            // instance each time, and the progress handler writes into whichever step is current.
             var stepUpdate = new StepUpdateEvent()
             {
                 StageIndex = stageIndex,
@@ -304,6 +311,9 @@ namespace RenviRio.BulkOperations
                         stepUpdate.StepIndex = ++currentStepIndex;
                         stepUpdate.StepName = $"Uploading {fileName}";
                         stepUpdate.UserMessage = "In Progress";
+                        stepUpdate.StepResult = null;
+                        stepUpdate.Progress = 0f;
+                        stepUpdate.StepComplete = false;
                         if (cancellationToken.IsCancellationRequested)
                         {
                             break;
@@ -343,6 +353,9 @@ namespace RenviRio.BulkOperations
                                 stepUpdate.StepIndex = ++currentStepIndex;
                                 stepUpdate.StepName = $"Downloading {fileName}";
                                 stepUpdate.UserMessage = "In Progress";
+                                stepUpdate.StepResult = null;
+                                stepUpdate.Progress = 0f;
+                                stepUpdate.StepComplete = false;
                                 if (cancellationToken.IsCancellationRequested)
                                 {
                                     break;
@@ -390,6 +403,9 @@ namespace RenviRio.BulkOperations
                         stepUpdate.StepIndex = ++currentStepIndex;
                         stepUpdate.StepName = $"Deleteing {fileName}";
                         stepUpdate.UserMessage = "In Progress";
+                        stepUpdate.StepResult = null;
+                        stepUpdate.Progress = 0f;
+                        stepUpdate.StepComplete = false;
                         BulkUpdateProgressEvent?.Invoke(this, stepUpdate);
                         if (cancellationToken.IsCancellationRequested)
                         {
@@ -424,6 +440,8 @@ namespace RenviRio.BulkOperations
                             stepUpdate.StepIndex = ++currentStepIndex;
                             stepUpdate.StepName = "Waiting for controller to reboot";
                             stepUpdate.UserMessage = "";
+                            stepUpdate.StepResult = null;
+                            stepUpdate.StepComplete = false;
                             device?.Close();
                             await WaitAndSendUpdate(stepUpdate);
                         }
@@ -551,6 +569,7 @@ namespace RenviRio.BulkOperations
             {
                 zippedStream.CopyTo(config.DataStream);
             }
+            config.DataStream.Position = 0;
 
             var eventUpdate = new StepUpdateEvent()
             {
