@@ -66,6 +66,30 @@ namespace WindToolsService.Tests
                 Row(new DateTime(2024, 3, 15, 10, 0, 7, 500), 3500, -0.5m), result.ParsedResult);
         }
 
+        public class Sample
+        {
+            [DataLog(ParamID = "5")]
+            public decimal Temp { get; set; }
+
+            [DataLog(ParamID = "9")]
+            public decimal? Wind { get; set; }
+        }
+
+        [Fact]
+        public void LaterStreamWithAnotherParameterIsParsed()
+        {
+            var second = new MemoryStream();
+            WriteRecord(second, new DataLogEntry { millisecond_offset = 5000, parameters = { new ParameterEntry { paramID = 5, s32_value = 100 }, new ParameterEntry { paramID = 7, bool_value = true }, new ParameterEntry { paramID = 9, u32_value = 42 } } });
+            var streams = new List<Stream> { LogFile(false), second };
+
+            var csv = DataLogParser.Deserialize(streams, Descriptors);
+            Assert.Equal(DataLogError.None, csv.ErrorCode);
+            Assert.EndsWith(",\"True\",\"42\"" + Environment.NewLine, csv.ParsedResult);
+
+            var typed = DataLogParser.Deserialize<Sample>(streams, Descriptors);
+            Assert.Equal((1m, 42m), (typed.TResults[2].Temp, typed.TResults[2].Wind.Value));
+        }
+
         [Fact]
         public void CorruptRecordReportsCorruptDataAndKeepsEarlierRecords()
         {

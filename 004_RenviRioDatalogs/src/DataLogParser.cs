@@ -39,6 +39,9 @@ namespace RenviRio.Datalogs
             }
 
             InsertHeaderRow(parameterDescriptors, ref str, dataBuffer, ref decimalPlacesDict);
+            // The header names the first entry's parameters, but later entries and streams may
+            // carry others, so the decimal places cover every entry's parameters.
+            decimalPlacesDict = GetDecimalPlacesDict(parameterDescriptors, dataBuffer);
             // The error codes are OR'd as flags, so a power-cycle error here is kept alongside any
             // per-stream corruption flag.
             result.ErrorCode = result.ErrorCode | BackFillDateTime(ref dataBuffer);
@@ -83,15 +86,14 @@ namespace RenviRio.Datalogs
         }
 
         /// <summary>
-        /// Keys come only from the parameters of the first entry. Every paramID looked up later
-        /// must be among them, or the dictionary indexer throws. A duplicate paramID in that entry
-        /// makes Add throw.
+        /// Keys come from the parameters of every entry, each paramID once, so every paramID
+        /// looked up later is among them.
         /// </summary>
         private static Dictionary<uint, uint> GetDecimalPlacesDict(List<ParameterDescriptor> parameterDescriptors, List<DataLogEntry> dataBuffer)
         {
             var decimalPlacesDict = new Dictionary<uint, uint>();
 
-            foreach (var entry in dataBuffer[0].parameters)
+            foreach (var entry in dataBuffer.SelectMany(x => x.parameters).Where(x => x.paramID is not null).GroupBy(x => x.paramID).Select(g => g.First()))
             {
                 var found = false;
                 foreach (var parameterDescription in parameterDescriptors)
@@ -381,6 +383,13 @@ namespace RenviRio.Datalogs
             diff = (uint)(data.ElementAt(index).millisecond_offset - data.ElementAt(0).millisecond_offset);
             data.ElementAt(0).time = data.ElementAt(index).time - diff;
             data.ElementAt(0).date = data.ElementAt(index).date;
+            // A first entry from before the anchor's midnight falls on an earlier day.
+            if (data.ElementAt(index).time < diff && data.ElementAt(index).date is not null)
+            {
+                var first = new DateTime((int)(data.ElementAt(index).date >> 9), (int)(((data.ElementAt(index).date >> 5) & 0x0f) + 1), (int)(data.ElementAt(index).date & 0x1f)).AddMilliseconds((double)data.ElementAt(index).time - diff);
+                data.ElementAt(0).time = (uint)first.TimeOfDay.TotalMilliseconds;
+                data.ElementAt(0).date = (uint)((first.Year << 9) | ((first.Month - 1) << 5) | first.Day);
+            }
             return DataLogError.None;
         }
 
