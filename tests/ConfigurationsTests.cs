@@ -162,6 +162,26 @@ namespace WindToolsService.Tests
         }
 
         [Fact]
+        public void EmptyConfigurationIsRefusedAndAFileNamedWithItsFolderIsImportedIntoTheConfigurationFolder()
+        {
+            try
+            {
+                var import = JObject.Parse(Upload("import", "site/SecondSite_V6.0.0.json", Second("6.0.0")).Body);
+                Assert.True((bool)import["Success"], (string)import["Message"]);
+                Assert.True(File.Exists(Path.Combine(FilePaths.CONFIG_FILES_PATH, "SecondSite_V6.0.0.json")));
+
+                var empty = JObject.Parse(Upload("import", "SecondSite_V5.0.0.json", new byte[0]).Body);
+                Assert.Equal((false, "SecondSite_V5.0.0"), ((bool)empty["Success"], (string)empty["ConfigName"]));
+                Assert.Contains(JArray.Parse(_web.Get("api-v1/configs/info/all").Body), c => (string)c["ConfigName"] == "SecondSite_V5.0.0");
+                Assert.StartsWith("AppConfigJsonDeserializationError:", (string)Set("SecondSite", "5.0.0")["Message"]);
+            }
+            finally
+            {
+                Restore("SecondSite_V5.0.0.json", "SecondSite_V6.0.0.json");
+            }
+        }
+
+        [Fact]
         public void LegacyConfigurationIsConvertedAndSwitchedTo()
         {
             try

@@ -46,7 +46,8 @@ namespace WindToolsService.Common
             var newConfig = new ApplicationConfiguration();
             try
             {
-                newConfig = JsonConvert.DeserializeObject<ApplicationConfiguration>(File.ReadAllText(filePath));
+                // An empty file or a JSON null gives no config, and is a parse failure like any other.
+                newConfig = JsonConvert.DeserializeObject<ApplicationConfiguration>(File.ReadAllText(filePath)) ?? throw new JsonSerializationException($"{filePath} holds no config");
             }
             catch (Exception ex) when (ex is IOException || ex is JsonSerializationException || ex is JsonReaderException)
             {               
@@ -135,7 +136,8 @@ namespace WindToolsService.Common
             // removed in between. Such IO errors are reported as deserialization errors.
             try
             {
-                newConfig = JsonConvert.DeserializeObject<ApplicationConfiguration>(File.ReadAllText(filePath));
+                // An empty file or a JSON null gives no config, and is a parse failure like any other.
+                newConfig = JsonConvert.DeserializeObject<ApplicationConfiguration>(File.ReadAllText(filePath)) ?? throw new JsonSerializationException($"{filePath} holds no config");
             }
             catch (Exception ex) when (ex is IOException || ex is JsonSerializationException || ex is JsonReaderException)
             {

@@ -105,8 +105,8 @@ namespace WindToolsWebService.Controllers
 
 		public ConfigurationModel ImportConfig(string fileName, Stream configFile)
 		{
-			//save the file to disk
-			string fullName = Path.Combine(FilePaths.CONFIG_FILES_PATH, fileName);
+			//save the file to disk, under its own name only, so it stays in the configuration folder
+			string fullName = Path.Combine(FilePaths.CONFIG_FILES_PATH, Path.GetFileName(fileName));
 
 			using (var fileStream = System.IO.File.Create(fullName))
 			{
