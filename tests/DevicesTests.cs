@@ -106,6 +106,12 @@ namespace WindToolsService.Tests
         [Fact]
         public void PollingStopsWithoutPingsAndComesBackAfterOne()
         {
+            // A page polls a live value, here parameter 105 of controller 0.
+            var controller = _web.Simulator.Controllers.First(c => c.SerialNumber == "SIM-TCP-0001");
+            var engine = _web.Factory.GetParameterManager().GetSetEngine;
+            var polled = false;
+            EventHandler<ParametersReadAndUpdatedEventArgs> updated = (sender, e) => polled = true;
+            _web.Post("api-v1/parameters/poll/get", new[] { new { ParameterId = new { Id = 105, ControllerIndex = 0 } } });
             try
             {
                 _web.Pinging = false;
@@ -116,6 +122,15 @@ namespace WindToolsService.Tests
                 _web.Pinging = true;
                 _web.Get("api-v1/ping");
                 Assert.True(DeviceFixture.WaitUntil(() => Listed(All), 15000));
+
+                // The live value is polled again with the devices.
+                engine.ParametersReadAndUpdated += updated;
+                controller.ChangeParameterValue(105, BitConverter.GetBytes((ushort)77));
+                var pollingBack = DeviceFixture.WaitUntil(() => polled, 5000);
+                engine.ParametersReadAndUpdated -= updated;
+                _web.Post("api-v1/parameters/poll/stop", null);
+                controller.ChangeParameterValue(105, new byte[2]);
+                Assert.True(pollingBack);
             }
         }
     }

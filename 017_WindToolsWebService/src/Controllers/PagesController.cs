@@ -80,7 +80,9 @@ namespace WindToolsWebService.Controllers
                 {
                     _isEnumerating = true;
 
+                    //Restart device enumeration and the getsets stopped with it
                     _deviceConnectionManager.Start();
+                    _parameterGetSetEngine.Start();
                     _logger.Info("Device Enumerator Restarted");
                     return true;
                 }
@@ -99,7 +101,9 @@ namespace WindToolsWebService.Controllers
                 {
                     _isEnumerating = true;
 
+                    //Restart device enumeration and the getsets stopped with it
                     _deviceConnectionManager.Start();
+                    _parameterGetSetEngine.Start();
                     _logger.Info("Device Enumerator Restarted");
                 }
             }
