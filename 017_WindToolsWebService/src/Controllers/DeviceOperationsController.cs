@@ -80,16 +80,21 @@ namespace WindToolsWebService.Controllers
 
         public Task<bool> LockDevice(IDeviceConnection device)
         {
-            // A device cannot be locked while a bulk operation holds the bulk lock.
-            if ((_deviceLocks.ContainsKey(device)) && (!IsBulkOperationsLocked()))
+            // A device cannot be locked while a bulk operation holds the bulk lock. The check and
+            // the acquisition are made under the same lock as LockBulkOperation's, so the two
+            // cannot both succeed at once.
+            lock (_lock)
             {
-                // A zero timeout makes this a non-blocking attempt: false when the device is
-                // already locked.
-                return _deviceLocks[device].WaitAsync(0);
-            }
-            else
-            {
-                return Task.FromResult(false);
+                if ((_deviceLocks.ContainsKey(device)) && (!IsBulkOperationsLocked()))
+                {
+                    // A zero timeout makes this a non-blocking attempt: false when the device is
+                    // already locked.
+                    return _deviceLocks[device].WaitAsync(0);
+                }
+                else
+                {
+                    return Task.FromResult(false);
+                }
             }
         }
 
@@ -106,13 +111,16 @@ namespace WindToolsWebService.Controllers
         public Task<bool> LockBulkOperation()
         {
             // Bulk locking only succeeds when no single device is currently locked.
-            if (_deviceLocks.Any(x => { return (x.Value.CurrentCount == 0); }) == false)
+            lock (_lock)
             {
-                return _bulkOperationLock.WaitAsync(0);
-            }
-            else
-            {
-                return Task.FromResult(false);
+                if (_deviceLocks.Any(x => { return (x.Value.CurrentCount == 0); }) == false)
+                {
+                    return _bulkOperationLock.WaitAsync(0);
+                }
+                else
+                {
+                    return Task.FromResult(false);
+                }
             }
         }
 
