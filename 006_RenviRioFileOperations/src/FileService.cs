@@ -27,6 +27,7 @@ namespace RenviRio.FileOperations
         internal TaskCompletionSource<ReceivedPacket> _receiveCompletionSource = null;
         internal readonly ushort _ioBufferSize;
         internal RequestedFileOperation _requestedFileOperation = RequestedFileOperation.None;
+        private readonly object _operationRequestLock = new object();
         public int OperationTimeoutMs { get; set; } = BaseOperationTimeOutMs;
 
         public int Progress { get; private set; }
@@ -1011,17 +1012,22 @@ namespace RenviRio.FileOperations
         /// </summary>
         private bool TrySetOperationRequest(RequestedFileOperation operation)
         {
-            if (_receiveCompletionSource != null || _requestedFileOperation != RequestedFileOperation.None)
+            // The check and the set are made under one lock, so two operations started at once
+            // cannot both be accepted.
+            lock (_operationRequestLock)
             {
-                return false;
+                if (_receiveCompletionSource != null || _requestedFileOperation != RequestedFileOperation.None)
+                {
+                    return false;
+                }
+
+                _requestedFileOperation = operation;
+                // A fresh completion source for each request keeps a late result from an earlier
+                // operation off this one.
+                _receiveCompletionSource = new TaskCompletionSource<ReceivedPacket>();
+
+                return true;
             }
-
-            _requestedFileOperation = operation;
-            // A fresh completion source for each request keeps a late result from an earlier
-            // operation off this one.
-            _receiveCompletionSource = new TaskCompletionSource<ReceivedPacket>();
-
-            return true;
         }
         /// <summary>
         /// Both fields are reset together, so the next TrySetOperationRequest succeeds.
@@ -1030,7 +1036,7 @@ namespace RenviRio.FileOperations
         {
             if (_receiveCompletionSource == null)
             {
-                _logger.Warn($"{_receiveCompletionSource.GetType()} is already null");
+                _logger.Warn($"{nameof(_receiveCompletionSource)} is already null");
             }
             else
             {
@@ -1141,16 +1147,18 @@ namespace RenviRio.FileOperations
             if (handlePacket)
             {
                 // The completion source can be cleared between the check of
-                // _requestedFileOperation and this point.
-                if (_receiveCompletionSource == null)
+                // _requestedFileOperation and this point, or while it is used here, so it is read
+                // once.
+                var receiveCompletionSource = _receiveCompletionSource;
+                if (receiveCompletionSource == null)
                 {
                     _logger.Warn($"Receive event is null. Unhandled [{p.Packet.Type}] packet. ");
                 }
-                else if (_receiveCompletionSource.Task.IsCanceled)
+                else if (receiveCompletionSource.Task.IsCanceled)
                 {
                     _logger.Warn($"Receive event has been cancelled. Unhandled [{p.Packet.Type}] packet");
                 }
-                else if (!_receiveCompletionSource.TrySetResult(p))
+                else if (!receiveCompletionSource.TrySetResult(p))
                 {
                     _logger.Warn($"Unable to set receive event result. Unhandled [{p.Packet.Type}] packet");
                 }
