@@ -84,7 +84,7 @@ namespace RenviRio.FileOperations
 
                 // Steps over the terminator and the attribute block to reach the next name.
                 offset += FileAttributesSize;
-                if ((timeStampFine != 0) && (timeStampCourse != 0)) // Assume 0, 0 is an invalid date/time
+                if ((timeStampFine != 0) || (timeStampCourse != 0)) // Assume 0, 0 is an invalid date/time
                 {
                     try
                     {
