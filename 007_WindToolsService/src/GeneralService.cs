@@ -129,6 +129,9 @@ namespace WindToolsService
                 // Only InvalidOperationException is caught; any other exception propagates to the
                 // host.
                 _logger.Error("Failed to start the TCP session", ex);
+                // Stop is not called after a failed start, so the connected bus client is
+                // released here.
+                _j1939Client.Dispose();
                 result = false;
             }
             return result;

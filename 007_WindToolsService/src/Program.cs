@@ -41,6 +41,10 @@ namespace WindToolsService
                 // Routes Topshelf's own logging through Serilog.
                 x.UseSerilog();
             });
+
+            // The host's result becomes the process exit code, so a failed start or install is
+            // not reported as success.
+            System.Environment.ExitCode = (int)exitCode;
         }
     }
 }
