@@ -213,7 +213,7 @@ namespace WindToolsWebService.Modules
                 // read.
                 var files = Context.Request.Files;
 
-                if (files == null)
+                if (files == null || !files.Any())
                 {
                     return Negotiate.WithStatusCode(HttpStatusCode.BadRequest).WithModel(new ErrorModel
                     {
