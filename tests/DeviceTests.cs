@@ -396,6 +396,42 @@ namespace WindToolsService.Tests
             }
         }
 
+        /// <summary>
+        /// A set result for an id outside the configuration is still reported, and a bulk set naming such an id sends
+        /// the rest and lets single writes through again.
+        /// </summary>
+        [Fact]
+        public void IdOutsideTheConfigurationInASetResultOrABulkSet()
+        {
+            Assert.True(_fixture.DevicesUp);
+            var engine = _fixture.Parameters.GetSetEngine;
+            var results = new List<ParameterSetResult>();
+            EventHandler<SetParameterEventArgs> handler = (sender, e) => { lock (results) results.AddRange(e.SetResults); };
+            engine.ParameterSetResult += handler;
+            try
+            {
+                var device = _fixture.Indexer.GetDevice(0);
+                var formatter = new ParameterSetFormatter();
+                formatter.CreatePacket(device.Address);
+                formatter.Add(998, new byte[] { 1, 0 });
+                formatter.CompletePacket();
+                device.Send(formatter.Packet);
+                Assert.True(DeviceFixture.WaitUntil(() => { lock (results) return results.Any(r => r.ParameterId is null && r.Code == ParameterResultCode.InvalidParameter); }, 3000));
+
+                engine.PrepareForBulkSet();
+                engine.CompleteBulkSet(new List<ParameterId> { new ParameterId { Id = 998, ControllerIndex = 0 } });
+                _fixture.Parameters.SetRequestByStringWithoutBulkSet(new List<ParameterSetByStringRequest>
+                {
+                    new ParameterSetByStringRequest { ParameterId = new ParameterId { Id = 100, ControllerIndex = 0 }, ParameterValueString = "77" },
+                });
+                Assert.True(DeviceFixture.WaitUntil(() => _fixture.Simulator.Controllers.First(c => c.SerialNumber == "SIM-TCP-0001").GetParameterValue(100).SequenceEqual(BitConverter.GetBytes((ushort)77)), 3000));
+            }
+            finally
+            {
+                engine.ParameterSetResult -= handler;
+            }
+        }
+
         [Fact]
         public async Task ReadWithNoDeviceConnectedTimesOut()
         {

@@ -581,8 +581,9 @@ namespace RenviRio.Parameters
 
                 // Notify the client to stop displaying "unsaved"
                 var parameter = paramsRequestedFromDevice.FirstOrDefault(x => x.Description.ParameterId.Id == result.ParameterId.Value);
-                // FirstOrDefault returns null for an id that is not in this device's list.
-                parameter.ClearSetValuePending();
+                // FirstOrDefault returns null for an id that is not in this device's list; its
+                // result is still reported, with a null ParameterId.
+                parameter?.ClearSetValuePending();
             }
 
             ParameterSetResult?.Invoke(this, new SetParameterEventArgs(parameterSetResults));
@@ -785,9 +786,13 @@ namespace RenviRio.Parameters
 
                     foreach (var param in deviceParams)
                     {
-                        // Ids missing from the configuration give a null p, and the size estimate
-                        // below would then throw.
+                        // Ids missing from the configuration give a null p and are skipped, so the
+                        // rest are still sent and single writes resume below.
                         var p = Parameters.FirstOrDefault(x => x.Description.ParameterId == param);
+                        if (p == null)
+                        {
+                            continue;
+                        }
 
                         // parameter size + size of header in length-value pair
                         uint _targetLength = 3 + ParameterHelper.GetEstimateObjectSize(p.Description);
