@@ -128,7 +128,7 @@ namespace WindToolsService.Tests
             return true;
         }
 
-        private static ApplicationConfiguration LoadConfig(string path)
+        internal static ApplicationConfiguration LoadConfig(string path)
         {
             return JsonConvert.DeserializeObject<ApplicationConfiguration>(File.ReadAllText(path));
         }
@@ -433,6 +433,34 @@ namespace WindToolsService.Tests
         }
 
         [Fact]
+        public void GetRequestMadeWhileAnotherIsReportedIsReportedToo()
+        {
+            Assert.True(_fixture.DevicesUp);
+            var engine = _fixture.Parameters.GetSetEngine;
+            var reports = new List<int>();
+            EventHandler<ParametersGetRequestCompleteEventArgs> handler = (sender, e) =>
+            {
+                lock (reports)
+                {
+                    reports.Add(e.Parameters.Count);
+                    if (reports.Count > 1) return;
+                }
+                // An id outside the configuration gives an empty request, complete at once.
+                engine.RequestParametersGet(new List<ParameterId> { new ParameterId { Id = 998, ControllerIndex = 0 } });
+            };
+            engine.ParametersGetRequestComplete += handler;
+            try
+            {
+                engine.RequestParametersGet(new List<ParameterId> { new ParameterId { Id = 100, ControllerIndex = 0 } });
+                Assert.True(DeviceFixture.WaitUntil(() => { lock (reports) return reports.Contains(0); }, 3000));
+            }
+            finally
+            {
+                engine.ParametersGetRequestComplete -= handler;
+            }
+        }
+
+        [Fact]
         public async Task ReadWithNoDeviceConnectedTimesOut()
         {
             var none = new TcpDeviceConnectionManager(DeviceFixture.LogProvider, new SocketFactory(PlatformSocketType.Linux),
@@ -446,6 +474,13 @@ namespace WindToolsService.Tests
                 var result = Assert.Single(read);
                 Assert.Null(result.ControllerResult);
                 Assert.Equal(ParameterResult.ControllerTimeout, result.LocalResult);
+
+                // A parameter of the configuration replaced can still be set; it no longer reaches the engine.
+                var path = Path.Combine(AppContext.BaseDirectory, "Data", "DeviceTestsConfig.json");
+                var old = DeviceFixture.LoadConfig(path);
+                parameters.AppConfig = old;
+                parameters.AppConfig = DeviceFixture.LoadConfig(path);
+                Assert.Equal(ParameterResult.Success, old.Parameters[0].SetObject((ushort)5));
             }
             finally
             {

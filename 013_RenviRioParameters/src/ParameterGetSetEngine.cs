@@ -123,6 +123,12 @@ namespace RenviRio.Parameters
                 bool startPolling = !_readPoller.IsStopped;
                 if (startPolling) StopNoWait();
 
+                // The old configuration's parameters are no longer looked up, so they stop
+                // reaching this engine.
+                foreach (var parameter in _appConfig.Parameters)
+                {
+                    parameter.UpdatedFromApplicationEvent -= this.Parameter_UpdatedFromApplicationEvent;
+                }
                 _appConfig = value;
                 UpdateDictionaries();
                 // Clearing the cache makes Parameters rebuild from the new configuration the next
@@ -591,8 +597,8 @@ namespace RenviRio.Parameters
         #endregion
 
         /// <summary>
-        /// Requests are reported outside the lock, so handlers can make new requests. A request
-        /// completed between the read and the removal is dropped without being reported.
+        /// Requests are reported outside the lock, so handlers can make new requests. Only the
+        /// requests reported are removed; one completed meanwhile is reported on the next call.
         /// </summary>
         private void UpdatePendingGetRequests()
         {
@@ -612,8 +618,8 @@ namespace RenviRio.Parameters
 
             using (_rwlock.Write())
             {
-                // Remove requests which have all their response fields set to true
-                _parametersToGet.RemoveAll(x => x.GetParametersResponseStatus.Values.All(y => y));
+                // Remove the requests reported above
+                _parametersToGet.RemoveAll(x => notifyRequests.Contains(x));
             }
         }
 
