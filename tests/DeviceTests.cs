@@ -34,7 +34,7 @@ namespace WindToolsService.Tests
     {
         public DeviceFixture()
         {
-            var configPath = Path.Combine(AppContext.BaseDirectory, "Data", "DeviceTestsConfig.json");
+            var configPath = ConfigPath;
             FilesFolder = Path.Combine(Path.GetTempPath(), "DeviceTests-" + Guid.NewGuid().ToString("N"));
             Simulator = new DeviceSimulator(new DeviceSimulatorOptions
             {
@@ -79,6 +79,8 @@ namespace WindToolsService.Tests
         }
 
         public static ILogProvider LogProvider { get; } = new NoOpLogProvider();
+
+        internal static string ConfigPath => Path.Combine(AppContext.BaseDirectory, "Data", "DeviceTestsConfig.json");
 
         public static IBackgroundPollFactory Polls { get; } = new BackgroundThreadPollFactory();
 
@@ -460,6 +462,62 @@ namespace WindToolsService.Tests
             }
         }
 
+        /// <summary>
+        /// A controller that connects after the engine is built has a change of its information (here a serial number)
+        /// mapped again by the indexer.
+        /// </summary>
+        [Fact]
+        public void DeviceConnectedLaterHasItsInformationUpdatesMapped()
+        {
+            var second = _fixture.Simulator.TcpEndPoints[1];
+            var tcp = new TcpDeviceConnectionManager(DeviceFixture.LogProvider, new SocketFactory(PlatformSocketType.Linux),
+                new List<TcpDeviceConnectionInfo> { new TcpDeviceConnectionInfo { Address = second.Address.ToString(), Port = (ushort)second.Port } },
+                DeviceFixture.Polls, false, 500);
+            try
+            {
+                var indexer = new SerialsSeenIndexer();
+                new ParameterGetSetEngine(DeviceFixture.Polls, tcp, DeviceFixture.LoadConfig(DeviceFixture.ConfigPath), indexer, DeviceFixture.LogProvider);
+                Assert.True(DeviceFixture.WaitUntil(() => indexer.Serials.Contains("SIM-TCP-0002"), 5000));
+
+                var payload = new byte[DeviceInfoUnpacker.RevisionCLength];
+                System.Text.Encoding.ASCII.GetBytes("SIM-TCP-0009").CopyTo(payload, DeviceInfoUnpacker.SerialNumberOffset);
+                var packet = new Packet(PacketType.DeviceInfoResponse, Packet.HeaderSize + payload.Length + Packet.CrcLength);
+                packet.InitializeHeader(tcp.ConnectedDevices[0].Address);
+                packet.Append(payload);
+                packet.UpdateLength();
+                PacketCrc.ApplyCrc(packet);
+                tcp.ConnectedDevices[0].ReceivePacket(new ReceivedPacket(packet));
+
+                Assert.Contains("SIM-TCP-0009", indexer.Serials);
+            }
+            finally
+            {
+                tcp.Stop();
+            }
+        }
+
+        /// <summary>
+        /// Notes the serial numbers of the devices it is given.
+        /// </summary>
+        private sealed class SerialsSeenIndexer : IDeviceIndexer
+        {
+            private readonly DeviceIndexer _indexer = new DeviceIndexer(new List<DeviceIndexMap>(), DeviceFixture.LogProvider);
+
+            public System.Collections.Concurrent.ConcurrentBag<string> Serials { get; } = new System.Collections.Concurrent.ConcurrentBag<string>();
+
+            public void AddDevices(List<IDeviceConnection> devices)
+            {
+                devices.ForEach(d => Serials.Add(d.DeviceInformation.SerialNumber));
+                _indexer.AddDevices(devices);
+            }
+
+            public uint GetIndex(IDeviceConnection device) => _indexer.GetIndex(device);
+
+            public IDeviceConnection GetDevice(uint index) => _indexer.GetDevice(index);
+
+            public void UpdateIndexNameMaps(List<DeviceIndexMap> indexNameMaps, List<IDeviceConnection> connectedDevices) => _indexer.UpdateIndexNameMaps(indexNameMaps, connectedDevices);
+        }
+
         [Fact]
         public async Task ReadWithNoDeviceConnectedTimesOut()
         {
@@ -476,10 +534,9 @@ namespace WindToolsService.Tests
                 Assert.Equal(ParameterResult.ControllerTimeout, result.LocalResult);
 
                 // A parameter of the configuration replaced can still be set; it no longer reaches the engine.
-                var path = Path.Combine(AppContext.BaseDirectory, "Data", "DeviceTestsConfig.json");
-                var old = DeviceFixture.LoadConfig(path);
+                var old = DeviceFixture.LoadConfig(DeviceFixture.ConfigPath);
                 parameters.AppConfig = old;
-                parameters.AppConfig = DeviceFixture.LoadConfig(path);
+                parameters.AppConfig = DeviceFixture.LoadConfig(DeviceFixture.ConfigPath);
                 Assert.Equal(ParameterResult.Success, old.Parameters[0].SetObject((ushort)5));
             }
             finally

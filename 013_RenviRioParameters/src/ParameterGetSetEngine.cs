@@ -239,16 +239,19 @@ namespace RenviRio.Parameters
             lock (_lock)
             {
                 // Packet handlers come off the old device list here. UpdateDictionaries attaches
-                // them again to the new list. The information-updated handler is removed and
-                // re-added so it is attached exactly once.
+                // them again to the new list. The information-updated handler comes off the old
+                // list and goes on the new one, so each device has it exactly once.
                 foreach (var device in _devices)
                 {
                     device.PacketReceived -= DeviceConnection_PacketReceived;
                     device.DeviceInformationUpdated -= Device_DeviceInformationUpdated;
-                    device.DeviceInformationUpdated += Device_DeviceInformationUpdated;
                 }
 
                 _devices = e.ToList();
+                foreach (var device in _devices)
+                {
+                    device.DeviceInformationUpdated += Device_DeviceInformationUpdated;
+                }
                 _deviceIndexer.AddDevices(_devices);
                 UpdateDictionaries();
 
