@@ -305,6 +305,28 @@ namespace WindToolsService.Tests
             Assert.Equal(ParameterResultCode.InvalidParameter, Assert.Single(read).ControllerResult);
         }
 
+        [Fact]
+        public void LookUpTakesNoOtherControllerOfTheSameSoftwareVersion()
+        {
+            Assert.True(_fixture.DevicesUp);
+            var known = _fixture.Indexer.GetDevice(0).DeviceInformation;
+            var absent = new DeviceInfo(known.PartNumber, known.ApplicationSoftwareVersion, "SimControllerC", "SIM-TCP-0009", known.HardwarePlatform, known.HardwareRevision);
+
+            Assert.Null(_fixture.Connections.GetDeviceConnection(absent));
+        }
+
+        [Fact]
+        public void MapsPassedBackToTheIndexerStayInUse()
+        {
+            Assert.True(_fixture.DevicesUp);
+            var maps = new List<DeviceIndexMap> { new DeviceIndexMap { IdentifierType = DeviceIdentifier.SerialNumber, ControllerIndex = 5, IdentifierString = "SIM-TCP-0002" } };
+            var indexer = new DeviceIndexer(maps, DeviceFixture.LogProvider);
+
+            indexer.UpdateIndexNameMaps(maps, _fixture.Connections.ConnectedDevices.ToList());
+
+            Assert.Equal("SIM-TCP-0002", indexer.GetDevice(5)?.DeviceInformation.SerialNumber);
+        }
+
         /// <summary>
         /// Each socket wrapper waits on its own connect: one refused at the same moment does not fail another.
         /// </summary>

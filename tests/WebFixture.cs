@@ -62,7 +62,7 @@ namespace WindToolsService.Tests
             Factory = new WorkerFactory(serilog, new SocketFactory(PlatformSocketType.Linux), J1939Client, new DeviceFixture.NoSerialPorts(), null, appConfig, polls);
             Factory.GetParameterManager();
             // The configuration's TCP list replaces the factory's fixed one, as a configuration set does, with the
-            // configuration read afresh as a set reads it: the indexer empties the DeviceMaps of the one it replaces.
+            // configuration read afresh as a set reads it.
             Factory.GetDeviceConnectionManager().StopTCP();
             AppConfigFactory.GetAppConfigByConfigNameAndVersion(ConfigName, "1.0.0", out var current);
             Factory.AppConfig = current;

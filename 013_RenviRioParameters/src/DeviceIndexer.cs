@@ -142,12 +142,11 @@ namespace RenviRio.Parameters
         }
 
         /// <summary>
-        /// Empties the old list in place, so any other holder of that list sees it empty, then
+        /// Takes the new list in place of the old one, which is left as its holder has it, then
         /// remaps every connected device.
         /// </summary>
         public void UpdateIndexNameMaps(List<DeviceIndexMap> indexNameMaps, List<IDeviceConnection> connectedDevices)
         {
-            _indexNameMaps.Clear();
             _indexNameMaps = indexNameMaps;
             AddDevices(connectedDevices);
         }
