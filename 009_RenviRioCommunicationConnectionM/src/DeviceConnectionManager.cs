@@ -307,14 +307,12 @@ namespace RenviRio.Communication.ConnectionManager
         /// <param name="deviceInfo"></param>
         public IDeviceConnection GetDeviceConnection(DeviceInfo deviceInfo)
         {
-            // Matching falls back in a fixed order: serial number, then device name, then
-            // application software version, and the first device that matches wins. For example,
-            // if no connected device has the requested serial number but two share its name, the
-            // earlier one in the list is returned. The result is null when nothing matches or the
-            // list is empty.
+            // Matching falls back in a fixed order: serial number, then device name, and the first
+            // device that matches wins. For example, if no connected device has the requested
+            // serial number but two share its name, the earlier one in the list is returned. The
+            // result is null when nothing matches or the list is empty.
             IDeviceConnection device = ConnectedDevices.FirstOrDefault(x => x.DeviceInformation.SerialNumber == deviceInfo.SerialNumber)
-            ?? ConnectedDevices.FirstOrDefault(x => x.DeviceInformation.DeviceName == deviceInfo.DeviceName)
-            ?? ConnectedDevices.FirstOrDefault(x => x.DeviceInformation.ApplicationSoftwareVersion == deviceInfo.ApplicationSoftwareVersion);
+            ?? ConnectedDevices.FirstOrDefault(x => x.DeviceInformation.DeviceName == deviceInfo.DeviceName);
 
             return device;
         }
