@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using ProtoBuf;
 using RenviRio.Parameters;
 using Xunit;
 
@@ -52,6 +54,69 @@ namespace WindToolsService.Tests
             Assert.Equal(9.75, value);
             Assert.Equal(ParameterResult.ParameterSetInvalidValue, ParameterHelper.ValidateSetFromString("10.5", scaled, out _));
             Assert.Equal(ParameterResult.ParameterTypeMismatch, ParameterHelper.ValidateSet((short)5, scaled));
+        }
+
+        private static ParameterDescriptor Record(uint bytes, params ParameterDescriptor[] members)
+        {
+            var descriptor = new ParameterDescriptor { ParameterType = ParameterType.UserDefinedByteArray };
+            descriptor.ObjectType = typeof(byte[]);
+            descriptor.ByteArrayDescriptor = new UserDefinedParameterDescriptor { NumberOfBytes = bytes, MemberDescriptions = new List<UserDefinedMemberDescriptor>() };
+            for (uint i = 0; i < members.Length; i++)
+            {
+                descriptor.ByteArrayDescriptor.MemberDescriptions.Add(new UserDefinedMemberDescriptor { ByteIndex = i * 4, Description = members[i] });
+            }
+            return descriptor;
+        }
+
+        [Fact]
+        public void ScaledDoubleIsPackedToTheNearestUnit()
+        {
+            var scaled = Numeric(typeof(int), -10, 10, 2);
+            var parameter = new Parameter { Description = scaled };
+            Assert.Equal(ParameterResult.Success, parameter.SetObject(0.29));
+            Assert.Equal(BitConverter.GetBytes(29), parameter.RawBytes);
+
+            Assert.Equal(ParameterResult.Success, ParameterHelper.ObjectListToByteArray(Record(4, scaled).ByteArrayDescriptor, new List<object> { 0.29 }, out var bytes));
+            Assert.Equal(BitConverter.GetBytes(29), bytes);
+        }
+
+        [Fact]
+        public void RecordThatDoesNotConvertLeavesTheParameterAsItWas()
+        {
+            var member = new ParameterDescriptor { ParameterType = ParameterType.ProtoBuf };
+            member.ObjectType = typeof(ParameterId);
+            var parameter = new Parameter { Description = Record(4, member) };
+            var updates = 0;
+            parameter.UpdatedFromApplicationEvent += (sender, e) => updates++;
+
+            Assert.Equal(ParameterResult.ParameterDescriptionNotSupported, parameter.SetObject(new List<object> { new ParameterId() }));
+            Assert.Null(parameter.RawBytes);
+            Assert.False(parameter.SetValuePending);
+            Assert.Equal(0, updates);
+        }
+
+        [Fact]
+        public void DescriptorWithARecordOfAllowedValuesRoundTripsThroughProtobuf()
+        {
+            var listed = Numeric(typeof(byte));
+            listed.AllowedValues = new List<ParameterEnumerationOption> { new ParameterEnumerationOption { Name = "Off", Value = 0L }, new ParameterEnumerationOption { Name = "On", Value = 1L } };
+            var stream = new MemoryStream();
+            Serializer.Serialize(stream, Record(1, listed));
+            stream.Position = 0;
+
+            var copy = Serializer.Deserialize<ParameterDescriptor>(stream);
+
+            Assert.Equal(ParameterResult.Success, ParameterHelper.ValidateSetFromString("1", copy, out _));
+            Assert.Equal(ParameterResult.ParameterSetInvalidValue, ParameterHelper.ValidateSetFromString("2", copy, out _));
+        }
+
+        [Fact]
+        public void ParameterIdComparedWithNull()
+        {
+            var id = new ParameterId { Id = 100 };
+            Assert.False(id == null);
+            Assert.True(null != id);
+            Assert.True((ParameterId)null == null);
         }
 
         [Fact]

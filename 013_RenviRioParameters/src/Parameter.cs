@@ -236,14 +236,14 @@ namespace RenviRio.Parameters
                     }
                     else if (Description.ParameterType == ParameterType.PrimitiveDouble)
                     {
-                        // Sent as an integer scaled by 10^DecimalPlaces. With 2 places, 12.345
-                        // scales to about 1234.5 and is cached as 12.34, so reads show the
-                        // truncated value.
+                        // Sent as an integer scaled by 10^DecimalPlaces and rounded to the nearest
+                        // one. With 2 places, 0.29 scales to 28.999999999999996 and is sent as 29;
+                        // 12.346 is sent as 1235 and cached as 12.35.
                         double multiplier = Math.Pow(10, Description.DecimalPlaces.Value);
 
                         // Needs a boxed double; any other boxed numeric type throws
                         // InvalidCastException.
-                        double workerValue = ((double)data) * multiplier;
+                        double workerValue = Math.Round(((double)data) * multiplier);
 
                         object castedDouble = ParameterHelper.CastFromDouble(workerValue, Description);
 
@@ -253,7 +253,13 @@ namespace RenviRio.Parameters
                     }
                     else if (Description.ParameterType == ParameterType.UserDefinedByteArray)
                     {
-                        result = ParameterHelper.ObjectListToByteArray(Description.ByteArrayDescriptor, (List<object>)data, out _bytes);
+                        // A list that does not convert leaves the parameter as it was.
+                        result = ParameterHelper.ObjectListToByteArray(Description.ByteArrayDescriptor, (List<object>)data, out byte[] bytes);
+                        if (result != ParameterResult.Success)
+                        {
+                            return result;
+                        }
+                        _bytes = bytes;
                     }
                     else if (Description.ParameterType == ParameterType.ProtoBuf)
                     {

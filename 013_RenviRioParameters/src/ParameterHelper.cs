@@ -526,13 +526,13 @@ namespace RenviRio.Parameters
                         break;
                     case ParameterType.PrimitiveDouble:
                         object membersobject = members[i];
-                        // The value is multiplied by 10 to the DecimalPlaces before the integer
-                        // cast; for example 12.345 with 2 places becomes 1234.5 and then 1234,
-                        // since the cast truncates.
+                        // The value is multiplied by 10 to the DecimalPlaces and rounded to the
+                        // nearest integer before the cast; for example 0.29 with 2 places becomes
+                        // 28.999999999999996 and then 29.
                         double scale = Math.Pow(10d, ((double)memberDescription.DecimalPlaces));
                         // This unboxing cast requires the member to be a boxed double; any other
                         // numeric type throws InvalidCastException.
-                        double scaledobject = ((double)membersobject) * scale;
+                        double scaledobject = Math.Round(((double)membersobject) * scale);
                         segment = ConvertDataObjectToBytes(CastFromDouble(scaledobject, memberDescription), memberDescription);
                         break;
                     default:
