@@ -25,8 +25,10 @@ namespace RenviRio.Parameters {
         }
 
         public static bool operator ==(ParameterId p1, ParameterId p2) {
-            // Either operand being null throws NullReferenceException, including comparisons
-            // against null.
+            // Two nulls are equal, and null never equals an id.
+            if (p1 is null || p2 is null) {
+                return p1 is null && p2 is null;
+            }
             return p1.Id == p2.Id && p1.ControllerIndex == p2.ControllerIndex;
         }
         public static bool operator !=(ParameterId p1, ParameterId p2) {
