@@ -145,13 +145,18 @@ namespace RenviRio.Communication.ConnectionManager
 
         internal void DeviceConnectionManager_ConnectedDevicesUpdated(object sender, IList<IDeviceConnection> connectedDevices)
         {
-            // All connected devices from the sending ConnectionManager are removed and replaced
-            ConnectedDevices.RemoveAll(x => x.ConnectionType == ((IBaseDeviceConnectionManager)sender).ConnectionType);
-            // Each link manager must report its full current list. Whatever the sender leaves out
-            // is dropped, and an empty list removes every device of that sender's connection type.
-            // The sender must implement IBaseDeviceConnectionManager, or the cast in RemoveAll
-            // throws InvalidCastException.
-            ConnectedDevices.AddRange(connectedDevices);
+            // All connected devices from the sending ConnectionManager are removed and replaced,
+            // under a lock so that two updates of one link cannot interleave and list its devices
+            // twice.
+            lock (ConnectedDevices)
+            {
+                ConnectedDevices.RemoveAll(x => x.ConnectionType == ((IBaseDeviceConnectionManager)sender).ConnectionType);
+                // Each link manager must report its full current list. Whatever the sender leaves out
+                // is dropped, and an empty list removes every device of that sender's connection type.
+                // The sender must implement IBaseDeviceConnectionManager, or the cast in RemoveAll
+                // throws InvalidCastException.
+                ConnectedDevices.AddRange(connectedDevices);
+            }
 
             // Subscribers receive the shared ConnectedDevices instance, not a snapshot, so later
             // updates from any link show up in the list they hold.

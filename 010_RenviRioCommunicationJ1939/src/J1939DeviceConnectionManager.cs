@@ -48,9 +48,13 @@ namespace RenviRio.Communication.J1939
         private void _enumerator_ConnectedDevicesUpdated(object sender, IList<IDeviceConnection> connectedDevices)
         {
             // Clear and then AddRange are two separate steps, so a reader can briefly see an empty
-            // or partial list.
-            _connectedDevices.Clear();
-            _connectedDevices.AddRange(connectedDevices);
+            // or partial list. The lock keeps updates from the receive and poll threads from
+            // interleaving, which left devices listed twice.
+            lock (_connectedDevices)
+            {
+                _connectedDevices.Clear();
+                _connectedDevices.AddRange(connectedDevices);
+            }
 
             ConnectedDevicesUpdated?.Invoke(this, ConnectedDevices);
         }
