@@ -579,8 +579,8 @@ namespace PriraRen.Parser
 			if (attributes.ContainsKey("baseType"))
 			{
 				var baseTypeString = attributes["baseType"];
-				var parameterType = parseParameterType(baseTypeString, out var num64Type);
-				descriptor.BaseTypeDescriptor = CreateDescriptorForType(parameterType.Value, num64Type, descriptor.Id, descriptor.Name);
+				var parameterType = parseParameterType(baseTypeString, out var numericBaseType);
+				descriptor.BaseTypeDescriptor = CreateDescriptorForType(parameterType.Value, numericBaseType, descriptor.Id, descriptor.Name);
 
 				if (descriptor.BaseTypeDescriptor == null)
 					throw new InvalidConfigurationException($"Parameter {descriptor.Id} unrecognized baseType value {baseTypeString ?? string.Empty}", GetType().Name);
@@ -1288,8 +1288,8 @@ namespace PriraRen.Parser
 			var logoStream = new MemoryStream(Convert.FromBase64String(logoNode.InnerText));
 			var image = Image.FromStream(logoStream);
 
-			var stream2 = new MemoryStream();
-			image.Save(stream2, ImageFormat.Bmp);
+			var bitmapStream = new MemoryStream();
+			image.Save(bitmapStream, ImageFormat.Bmp);
 
 			return image;
 		}
