@@ -126,9 +126,9 @@ namespace WindToolsService.Common
                 _parameterManager.GetSetEngine.AppConfig = _appConfig;
                 // The config's list may be null. The flag passed alongside it tells the connection
                 // manager whether a list was supplied.
-                bool expectedTcpDevices = _appConfig.ExpectedTcpDevices != null;
+                bool manuallyManageDevices = _appConfig.ExpectedTcpDevices != null;
                 // The configuration's Bluetooth and serial filters are handed on here as well.
-                _deviceConnectionManager.UpdateManagedDevices(expectedTcpDevices, null, _appConfig.ExpectedTcpDevices, null, _appConfig.BluetoothFilter);
+                _deviceConnectionManager.UpdateManagedDevices(manuallyManageDevices, null, _appConfig.ExpectedTcpDevices, null, _appConfig.BluetoothFilter);
                 _deviceConnectionManager.UpdateSerialFilter(_appConfig.SerialFilter);
                 _deviceConnectionManager.UpdateTcpEnabled(!_appConfig.DisableTcp);
                 _deviceConnectionManager.UpdateJ1939Enabled(!_appConfig.DisableJ1939);
