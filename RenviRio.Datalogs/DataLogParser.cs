@@ -176,18 +176,18 @@ namespace RenviRio.Datalogs
                 // example, an anchor at uptime 1000 and an entry at 3500 give the anchor's whole
                 // second plus 2500 ms.
                 dt = new DateTime(dt.Ticks - (dt.Ticks % TimeSpan.TicksPerSecond), dt.Kind);
-                var parsedDateStr = dt.AddMilliseconds(Convert.ToDouble(diff));
+                var parsedDate = dt.AddMilliseconds(Convert.ToDouble(diff));
 
                 var prop = GetProperty(typeof(T), "DateUTC");
                 if (prop != null)
                 {
-                    prop.SetValue(t_entry, ChangeType(parsedDateStr.ToString(), prop.PropertyType), null);
+                    prop.SetValue(t_entry, ChangeType(parsedDate.ToString(), prop.PropertyType), null);
                 }
 
                 prop = GetProperty(typeof(T), "TimeUTC");
                 if (prop != null)
                 {
-                    prop.SetValue(t_entry, ChangeType(parsedDateStr.ToString("HH:mm:ss.fff"), prop.PropertyType), null);
+                    prop.SetValue(t_entry, ChangeType(parsedDate.ToString("HH:mm:ss.fff"), prop.PropertyType), null);
                 }
 
                 prop = GetProperty(typeof(T), "Uptime");
@@ -481,11 +481,11 @@ namespace RenviRio.Datalogs
                 uint? diff = entry.millisecond_offset - millisRunning;
 
                 dt = new DateTime(dt.Ticks - (dt.Ticks % TimeSpan.TicksPerSecond), dt.Kind);
-                var parsedDateStr = dt.AddMilliseconds(Convert.ToDouble(diff));
+                var parsedDate = dt.AddMilliseconds(Convert.ToDouble(diff));
 
                 // The Date column holds the full culture-formatted date-time string, not just the
                 // date.
-                text.AppendFormat("\"{0}\",\"{1}\",\"{2}\"", parsedDateStr.ToString(), parsedDateStr.ToString("HH:mm:ss.fff"), entry.millisecond_offset);
+                text.AppendFormat("\"{0}\",\"{1}\",\"{2}\"", parsedDate.ToString(), parsedDate.ToString("HH:mm:ss.fff"), entry.millisecond_offset);
 
                 // Column layout and backfill follow the same rules as DataBufferListToObject.
                 if (entry.parameters.Count() > numParameters)
