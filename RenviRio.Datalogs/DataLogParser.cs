@@ -380,7 +380,7 @@ namespace RenviRio.Datalogs
                 return DataLogError.BackfillErrorPowerCycle;
             }
 
-            diff = (uint)(data.ElementAt(index).millisecond_offset - data.ElementAt(0).millisecond_offset);
+            diff = data.ElementAt(index).millisecond_offset - data.ElementAt(0).millisecond_offset;
             data.ElementAt(0).time = data.ElementAt(index).time - diff;
             data.ElementAt(0).date = data.ElementAt(index).date;
             // A first entry from before the anchor's midnight falls on an earlier day.
