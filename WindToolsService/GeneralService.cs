@@ -51,9 +51,9 @@ namespace WindToolsService
             // get section of the config that names the j1939 connections
             var j1939Section = (J1939ConnectionStrings)ConfigurationManager.GetSection("J1939ConnectionStrings");
             // get section of the config that names the nancy host and address with port
-            var nancyConfigSetion = (NancyConfigs)ConfigurationManager.GetSection("NancyConfigs");
+            var nancyConfigSection = (NancyConfigs)ConfigurationManager.GetSection("NancyConfigs");
             // get section of the config that selects the app config
-            var appCSSelectorSection = (AppConfigFactorySelector)ConfigurationManager.GetSection("AppConfigFactorySelector");
+            var appConfigSelectorSection = (AppConfigFactorySelector)ConfigurationManager.GetSection("AppConfigFactorySelector");
 
             // start serilog and use common logging logger
             SerilogProvider serilog = SerilogProvider.Instance;
@@ -99,8 +99,8 @@ namespace WindToolsService
             }
 
             // get the App COnfig
-            AppConfigFactory.GetAppConfigByConfigNameAndVersion(appCSSelectorSection.ConfigName,
-                                                                appCSSelectorSection.ConfigVersion,
+            AppConfigFactory.GetAppConfigByConfigNameAndVersion(appConfigSelectorSection.ConfigName,
+                                                                appConfigSelectorSection.ConfigVersion,
                                                                 out _appConfig);
 
             /* Inject dependencies into Worker Factory */
@@ -117,11 +117,11 @@ namespace WindToolsService
             {
                 // The web host is built after the worker factory because it takes the factory as a
                 // dependency.
-                _nancyApp = new NancyApp(nancyConfigSetion.Address,
+                _nancyApp = new NancyApp(nancyConfigSection.Address,
                                          _versionInfo,
                                          _workerfactory);
 
-                _logger.InfoFormat("Starting Nancy {0}", nancyConfigSetion.Address);
+                _logger.InfoFormat("Starting Nancy {0}", nancyConfigSection.Address);
                 _nancyApp.Start();
             }
             catch (InvalidOperationException ex)
