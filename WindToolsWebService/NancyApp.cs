@@ -11,8 +11,8 @@ namespace WindToolsWebService
 
         public NancyApp(string uri, VersionInfo versionInfo, IWorkerFactory workerFactory)
         {
-            var bce = new Bootstrapper(new ControllerContainer(versionInfo, workerFactory));
-            _host = new NancyHost(bce, new HostConfiguration { RewriteLocalhost = true }, new Uri(uri));
+            var bootstrapper = new Bootstrapper(new ControllerContainer(versionInfo, workerFactory));
+            _host = new NancyHost(bootstrapper, new HostConfiguration { RewriteLocalhost = true }, new Uri(uri));
         }
 
         public void Start()

@@ -204,16 +204,16 @@ namespace WindToolsWebService.Controllers
 
 			if (result.IsCumulusBulkUpdatesAvailable)
 			{
-				S3ListResponse success = await PullSync.SyncLocalDirectoryWithCloud(_configurationController.AppConfig.CumulusUpdateSettings.Bucket, GetCumulusBulkUpdateLocalDirectory(), _configurationController.AppConfig.CumulusUpdateSettings.IdentityPoolId, RegionEndpoint.GetBySystemName(_configurationController.AppConfig.CumulusUpdateSettings.RegionEndpoint), _logger);
+				S3ListResponse syncResponse = await PullSync.SyncLocalDirectoryWithCloud(_configurationController.AppConfig.CumulusUpdateSettings.Bucket, GetCumulusBulkUpdateLocalDirectory(), _configurationController.AppConfig.CumulusUpdateSettings.IdentityPoolId, RegionEndpoint.GetBySystemName(_configurationController.AppConfig.CumulusUpdateSettings.RegionEndpoint), _logger);
 
-				if (string.IsNullOrWhiteSpace(success.Error) && (success.S3Objects.Count > 0))
+				if (string.IsNullOrWhiteSpace(syncResponse.Error) && (syncResponse.S3Objects.Count > 0))
 				{
 					StringBuilder sb = new StringBuilder();
 
 					sb.Append($"The following files were updated:");
-					foreach (Amazon.S3.Model.S3Object obj in success.S3Objects)
+					foreach (Amazon.S3.Model.S3Object s3Object in syncResponse.S3Objects)
 					{
-						sb.Append($" {obj.Key},");
+						sb.Append($" {s3Object.Key},");
 					}
 					sb.Remove(sb.Length - 1, 1);
 
@@ -221,7 +221,7 @@ namespace WindToolsWebService.Controllers
 				}
 				else
 				{
-					result.Message = success.Error;
+					result.Message = syncResponse.Error;
 				}
 
 				string errorMessage = null;

@@ -45,25 +45,25 @@ namespace WindToolsWebService.Controllers
 
 		public IDeviceConnection GetDeviceConnection(DeviceConnectionModel device)
 		{
-			IDeviceConnection device1 = null;
+			IDeviceConnection result = null;
 
 			//look for the device
-			foreach (IDeviceConnection device2 in ((IBaseDeviceConnectionManager)_deviceConnectionManager).ConnectedDevices)
+			foreach (IDeviceConnection connection in ((IBaseDeviceConnectionManager)_deviceConnectionManager).ConnectedDevices)
 			{
-				if (device2.DeviceInformation.SerialNumber.Equals(device.SerialNumber ?? ""))
+				if (connection.DeviceInformation.SerialNumber.Equals(device.SerialNumber ?? ""))
 				{
-					if (device2.DeviceInformation.DeviceName.Equals(device.DeviceName ?? ""))
+					if (connection.DeviceInformation.DeviceName.Equals(device.DeviceName ?? ""))
 					{
-						if (device2.ConnectionType.Equals(device.ConnectionType))
+						if (connection.ConnectionType.Equals(device.ConnectionType))
 						{
-							device1 = device2;
+							result = connection;
 							break;
 						}
 					}
 				}
 			}
 
-			return device1;
+			return result;
 		}
 
 		public IDeviceConnection GetDeviceConnection(uint controllerIndex)
@@ -71,11 +71,11 @@ namespace WindToolsWebService.Controllers
 			IDeviceConnection device = null;
 
 			//look for the device
-			foreach (IDeviceConnection device2 in ((IBaseDeviceConnectionManager)_deviceConnectionManager).ConnectedDevices)
+			foreach (IDeviceConnection connection in ((IBaseDeviceConnectionManager)_deviceConnectionManager).ConnectedDevices)
 			{
-				if (_deviceIndexer.GetIndex(device2) == controllerIndex)
+				if (_deviceIndexer.GetIndex(connection) == controllerIndex)
 				{
-					device = device2;
+					device = connection;
 					break;
 				}
 			}

@@ -133,9 +133,9 @@ namespace WindToolsWebService.Controllers
             string key = Guid.NewGuid().ToString();
             Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), key));
 
-            using (FileStream zipMemoryStream = new FileStream(GetTempFileName(key, "ControllerFiles.zip"), FileMode.Create))
+            using (FileStream zipFileStream = new FileStream(GetTempFileName(key, "ControllerFiles.zip"), FileMode.Create))
             {
-                using (ZipArchive zipArchive = new System.IO.Compression.ZipArchive(zipMemoryStream, ZipArchiveMode.Create, false))
+                using (ZipArchive zipArchive = new System.IO.Compression.ZipArchive(zipFileStream, ZipArchiveMode.Create, false))
                 {
                     int filesIndex = 0;
                     foreach (var file in files)
@@ -251,9 +251,9 @@ namespace WindToolsWebService.Controllers
                 }
 
                 //Cleanup
-                foreach (var file in streams)
+                foreach (var stream in streams)
                 {
-                    file.Dispose();
+                    stream.Dispose();
                 }
             }
 

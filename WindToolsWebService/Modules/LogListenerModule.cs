@@ -69,9 +69,9 @@ namespace WindToolsWebService.Modules
 
                 // TimeStamp is parsed again here, so the validator must accept only strings
                 // DateTime.Parse can read, or this line throws.
-                var obj = _logListener.GetLogsFromDevice(deviceIdentifier, DateTime.Parse(Request.Query.TimeStamp));
+                var logs = _logListener.GetLogsFromDevice(deviceIdentifier, DateTime.Parse(Request.Query.TimeStamp));
 
-                return JsonConvert.SerializeObject(obj);
+                return JsonConvert.SerializeObject(logs);
             });
         }
     }
