@@ -19,7 +19,7 @@ namespace WindToolsWebService
 
         public bool HandlesStatusCode(HttpStatusCode statusCode, NancyContext context)
         {
-            return (int)statusCode == (int)HttpStatusCode.BadRequest;
+            return statusCode == HttpStatusCode.BadRequest;
         }
 
         public void Handle(HttpStatusCode statusCode, NancyContext context)

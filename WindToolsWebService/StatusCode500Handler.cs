@@ -17,7 +17,7 @@ namespace WindToolsWebService
 
         public bool HandlesStatusCode(HttpStatusCode statusCode, NancyContext context)
         {
-            return (int)statusCode == (int)HttpStatusCode.InternalServerError;
+            return statusCode == HttpStatusCode.InternalServerError;
         }
 
         public void Handle(HttpStatusCode statusCode, NancyContext context)

@@ -65,7 +65,7 @@ namespace WindToolsWebService.Controllers
 
 		public string GetTempFileName(string guid, string fileName = "ControllerFiles.zip")
 		{
-			return Path.Combine(Path.GetTempPath(), guid.ToString(), fileName);
+			return Path.Combine(Path.GetTempPath(), guid, fileName);
 		}
 
 		private void PrepareNewBulkOperation()
@@ -149,9 +149,7 @@ namespace WindToolsWebService.Controllers
 			{
 				foreach (var generatedData in datas)
 				{
-					string guid = null;
-
-					guid = Guid.NewGuid().ToString();
+					string guid = Guid.NewGuid().ToString();
 
 					//save file to temp drive location
 					Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), guid));

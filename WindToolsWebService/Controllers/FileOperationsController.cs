@@ -454,7 +454,7 @@ namespace WindToolsWebService.Controllers
             // Trailing separators make the prefix checks exact, so a folder like "tempX" cannot
             // pass as inside "temp".
             string tempRoot = WithTrailingSeparator(Path.GetFullPath(Path.GetTempPath()));
-            string folder = WithTrailingSeparator(Path.GetFullPath(Path.Combine(tempRoot, guid.ToString())));
+            string folder = WithTrailingSeparator(Path.GetFullPath(Path.Combine(tempRoot, guid)));
             string fullPath = Path.GetFullPath(Path.Combine(folder, fileName));
 
             // Rejects a guid or file name that resolves outside its temp folder, e.g. "..\\x", or

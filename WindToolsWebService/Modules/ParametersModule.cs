@@ -176,7 +176,7 @@ namespace WindToolsWebService.Modules
                 }
 
                 // Starts as an empty list.
-                List<ParameterModel> parameterModels = new List<ParameterModel>(); ;
+                List<ParameterModel> parameterModels = new List<ParameterModel>();
 
                 using(var reader = new StreamReader(file.Value))
                 {
