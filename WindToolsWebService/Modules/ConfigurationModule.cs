@@ -175,11 +175,9 @@ namespace WindToolsWebService.Modules
                         // The stream is opened lazily by Nancy when the response is written; if
                         // the file is missing at that point the failure happens during writing,
                         // not here.
-                        var response = 
+                        return
                             new StreamResponse(() => new FileStream(FilePaths.CONFIG_FILES_PATH + fileName, FileMode.Open), MimeTypes.GetMimeType(fileName))
                                 .AsAttachment(fileName);
-                        
-                        return response;
                     });
 
         }

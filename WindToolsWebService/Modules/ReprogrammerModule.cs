@@ -36,14 +36,12 @@ namespace WindToolsWebService.Modules
                 // before the controller is asked.
                 if (Request.Query.Guid == null)
                 {
-                    var obj = this.Negotiate.WithModel(new ErrorModel()
+                    return this.Negotiate.WithModel(new ErrorModel()
                     {
                         Url = Context.Request.Url,
                         StatusCode = HttpStatusCode.BadRequest,
                         ErrorMessage = "You must include the 'Guid' as a parameter",
                     }).WithStatusCode(HttpStatusCode.BadRequest);
-
-                    return obj;
                 }
 
                 var model = _reprogrammingController.GetReprogrammerStatus(Request.Query.Guid);
@@ -89,12 +87,10 @@ namespace WindToolsWebService.Modules
                     fileContents = ms.ToArray();
                 }
 
-                var result = JsonConvert.SerializeObject(await ExecuteReprogramming(device, async () =>
+                return JsonConvert.SerializeObject(await ExecuteReprogramming(device, async () =>
                  {
                      return await _reprogrammingController.ReprogramController(device, fileContents, file.Name);
                  }));
-
-                return result;
             });
             
         }
