@@ -113,7 +113,7 @@ namespace WindToolsWebService.Controllers
             // Bulk locking only succeeds when no single device is currently locked.
             lock (_lock)
             {
-                if (_deviceLocks.Any(x => { return (x.Value.CurrentCount == 0); }) == false)
+                if (_deviceLocks.Any(x => x.Value.CurrentCount == 0) == false)
                 {
                     return _bulkOperationLock.WaitAsync(0);
                 }
