@@ -65,7 +65,7 @@ namespace WindToolsWebService.Controllers
 
 		public string GetTempFileName(string guid, string fileName = "ControllerFiles.zip")
 		{
-			return Path.Combine(Path.GetTempPath(), guid.ToString(), fileName);
+			return Path.Combine(Path.GetTempPath(), guid, fileName);
 		}
 
 		private void PrepareNewBulkOperation()
@@ -149,9 +149,7 @@ namespace WindToolsWebService.Controllers
 			{
 				foreach (var generatedData in datas)
 				{
-					string guid = null;
-
-					guid = Guid.NewGuid().ToString();
+					string guid = Guid.NewGuid().ToString();
 
 					//save file to temp drive location
 					Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), guid));
@@ -204,16 +202,16 @@ namespace WindToolsWebService.Controllers
 
 			if (result.IsCumulusBulkUpdatesAvailable)
 			{
-				S3ListResponse success = await PullSync.SyncLocalDirectoryWithCloud(_configurationController.AppConfig.CumulusUpdateSettings.Bucket, GetCumulusBulkUpdateLocalDirectory(), _configurationController.AppConfig.CumulusUpdateSettings.IdentityPoolId, RegionEndpoint.GetBySystemName(_configurationController.AppConfig.CumulusUpdateSettings.RegionEndpoint), _logger);
+				S3ListResponse syncResponse = await PullSync.SyncLocalDirectoryWithCloud(_configurationController.AppConfig.CumulusUpdateSettings.Bucket, GetCumulusBulkUpdateLocalDirectory(), _configurationController.AppConfig.CumulusUpdateSettings.IdentityPoolId, RegionEndpoint.GetBySystemName(_configurationController.AppConfig.CumulusUpdateSettings.RegionEndpoint), _logger);
 
-				if (string.IsNullOrWhiteSpace(success.Error) && (success.S3Objects.Count > 0))
+				if (string.IsNullOrWhiteSpace(syncResponse.Error) && (syncResponse.S3Objects.Count > 0))
 				{
 					StringBuilder sb = new StringBuilder();
 
 					sb.Append($"The following files were updated:");
-					foreach (Amazon.S3.Model.S3Object obj in success.S3Objects)
+					foreach (Amazon.S3.Model.S3Object s3Object in syncResponse.S3Objects)
 					{
-						sb.Append($" {obj.Key},");
+						sb.Append($" {s3Object.Key},");
 					}
 					sb.Remove(sb.Length - 1, 1);
 
@@ -221,7 +219,7 @@ namespace WindToolsWebService.Controllers
 				}
 				else
 				{
-					result.Message = success.Error;
+					result.Message = syncResponse.Error;
 				}
 
 				string errorMessage = null;

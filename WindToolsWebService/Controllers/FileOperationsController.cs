@@ -133,9 +133,9 @@ namespace WindToolsWebService.Controllers
             string key = Guid.NewGuid().ToString();
             Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), key));
 
-            using (FileStream zipMemoryStream = new FileStream(GetTempFileName(key, "ControllerFiles.zip"), FileMode.Create))
+            using (FileStream zipFileStream = new FileStream(GetTempFileName(key, "ControllerFiles.zip"), FileMode.Create))
             {
-                using (ZipArchive zipArchive = new System.IO.Compression.ZipArchive(zipMemoryStream, ZipArchiveMode.Create, false))
+                using (ZipArchive zipArchive = new System.IO.Compression.ZipArchive(zipFileStream, ZipArchiveMode.Create, false))
                 {
                     int filesIndex = 0;
                     foreach (var file in files)
@@ -251,9 +251,9 @@ namespace WindToolsWebService.Controllers
                 }
 
                 //Cleanup
-                foreach (var file in streams)
+                foreach (var stream in streams)
                 {
-                    file.Dispose();
+                    stream.Dispose();
                 }
             }
 
@@ -454,7 +454,7 @@ namespace WindToolsWebService.Controllers
             // Trailing separators make the prefix checks exact, so a folder like "tempX" cannot
             // pass as inside "temp".
             string tempRoot = WithTrailingSeparator(Path.GetFullPath(Path.GetTempPath()));
-            string folder = WithTrailingSeparator(Path.GetFullPath(Path.Combine(tempRoot, guid.ToString())));
+            string folder = WithTrailingSeparator(Path.GetFullPath(Path.Combine(tempRoot, guid)));
             string fullPath = Path.GetFullPath(Path.Combine(folder, fileName));
 
             // Rejects a guid or file name that resolves outside its temp folder, e.g. "..\\x", or
