@@ -45,13 +45,13 @@ namespace RenviRio.Communication
         {
             // The cast is to object so that the overloaded == below is not called with a null
             // operand.
-            var otj = obj as BluetoothClassicDeviceInfo;
-            if((object)otj == null) 
+            var other = obj as BluetoothClassicDeviceInfo;
+            if((object)other == null) 
                 return false;
 
             // Equality covers only MacAddress and Name. IsBound, IsConnected, MatchesFilter and
             // ProtocolStrings are ignored.
-            return this == otj;
+            return this == other;
         }
 
         /// <summary>
