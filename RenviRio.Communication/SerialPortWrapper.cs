@@ -233,7 +233,7 @@ namespace RenviRio.Communication {
                 return size;
             }
             catch (TimeoutException) {
-                _logger.DebugFormat("Serial Port timed out during write", (object)null);
+                _logger.DebugFormat("Serial Port timed out during write");
                 Close();
                 return 0;
             }
