@@ -406,7 +406,7 @@ namespace RenviRio.Communication.BluetoothClassic
 			_transmissionBuffer = data.GetCompletePortion();
 			uint bytesWritten = BluetoothConnection.Send(this._transmissionBuffer.Array, (uint)this._transmissionBuffer.Count);
 			// True only if every byte of the packet's complete portion was written in one call.
-			return (ulong)bytesWritten == (ulong)this._transmissionBuffer.Count;
+			return bytesWritten == this._transmissionBuffer.Count;
 		}
 
 		public override bool Send(byte[] data)
@@ -422,7 +422,7 @@ namespace RenviRio.Communication.BluetoothClassic
 			}
 
 			uint bytesWritten = BluetoothConnection.Send(data, (uint)data.Length);
-			return (ulong)bytesWritten == (ulong)data.Length;
+			return bytesWritten == data.Length;
 		}
 
 		public override void StartReceiver()
