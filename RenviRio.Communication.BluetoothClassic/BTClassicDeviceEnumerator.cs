@@ -108,7 +108,7 @@ namespace RenviRio.Communication.BluetoothClassic
         /// Enables the device (such as the bluetooth service)
         public bool EnableDevice()
         {
-            return _bluetoothClassicAdapter.EnableBluetooth(); ;
+            return _bluetoothClassicAdapter.EnableBluetooth();
         }
 
         public bool DisableDevice()
@@ -133,7 +133,7 @@ namespace RenviRio.Communication.BluetoothClassic
         {
             // Each device's MatchesFilter flag is set only when a valid filter exists; otherwise
             // the flag keeps whatever value the adapter gave it.
-            var availableDevices = _bluetoothClassicAdapter.GetAvailablePairedDevices(); ;
+            var availableDevices = _bluetoothClassicAdapter.GetAvailablePairedDevices();
 
             // Apply filter if one is in place
             if (Filter != null && Filter.HasValidFilters())
