@@ -363,9 +363,9 @@ namespace RenviRio.Communication.BluetoothClassic
 						this.ConnectedDevices.Remove(d);
 						updated = true;
 					}
-					var ConnectedBluetoothDevica = ConnectedBluetoothDevices.Where(x => x.PairedAddress == device.PairedAddress && x.PairedDevice == device.PairedDevice).ToList();
+					var connectedBluetoothDevices = ConnectedBluetoothDevices.Where(x => x.PairedAddress == device.PairedAddress && x.PairedDevice == device.PairedDevice).ToList();
 
-					foreach (var d in ConnectedBluetoothDevica)
+					foreach (var d in connectedBluetoothDevices)
 					{
 						ConnectedBluetoothDevices.Remove(d);
 					}
