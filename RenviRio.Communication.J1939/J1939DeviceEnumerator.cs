@@ -90,7 +90,6 @@ namespace RenviRio.Communication.J1939
                         // = 0x49 give 3 + 584 = 587.
                         var manLowBits = (message.Data[2] & 0xE0) >> 5;
                         var manHighBits = message.Data[3] << 3;
-                        byte addr = saByte;
                         // An address that is already mapped is never replaced, so a second claim
                         // on the same address keeps the first connection. Claims from other
                         // manufacturers are ignored.
@@ -98,14 +97,14 @@ namespace RenviRio.Communication.J1939
                         {
                             break;
                         }
-                        _logger.DebugFormat("A new PELSALIX J1939 device has claimed 0x{0:x} as its source address", addr);
-                        mapping = new J1939DeviceConnection(_logProvider, _client, addr, new TimeSpan(0, 0, 20), new DateTimeWrapper());
+                        _logger.DebugFormat("A new PELSALIX J1939 device has claimed 0x{0:x} as its source address", saByte);
+                        mapping = new J1939DeviceConnection(_logProvider, _client, saByte, new TimeSpan(0, 0, 20), new DateTimeWrapper());
                         mapping.ConnectionStatusChanged += DeviceConnection_ConnectionStatusChanged;
                         mapping.LastReceived = DateTime.Now;
                         mapping.RequestDeviceInformation(false, false);
                         // The mapping is stored only after the status handler is attached and the
                         // first information request is sent.
-                        _j1939ConnectionMapping[addr] = mapping;
+                        _j1939ConnectionMapping[saByte] = mapping;
                         break;
                     // PGN 61184 is proprietary A. Payloads are reassembled only for known
                     // addresses, and only when byte 0 is zero. Frames with any other first byte
