@@ -71,14 +71,14 @@ namespace RenviRio.Communication.J1939
 
         private void _client_J1939MessageReceived(object sender, J1939Message message)
         {
-            IDeviceConnection mapping = null;
+            IDeviceConnection connection = null;
             byte saByte = 0;
 
             if (message.Data != null)
             {
                 // Determine device.
                 saByte = message.SA;
-                _j1939ConnectionMapping.TryGetValue(saByte, out mapping);
+                _j1939ConnectionMapping.TryGetValue(saByte, out connection);
 
                 var pgn = message.PGN;
                 switch (pgn)
@@ -93,24 +93,24 @@ namespace RenviRio.Communication.J1939
                         // An address that is already mapped is never replaced, so a second claim
                         // on the same address keeps the first connection. Claims from other
                         // manufacturers are ignored.
-                        if (_closed || mapping != null || manLowBits + manHighBits != _pelsalixElectronicsManufacturerCode)
+                        if (_closed || connection != null || manLowBits + manHighBits != _pelsalixElectronicsManufacturerCode)
                         {
                             break;
                         }
                         _logger.DebugFormat("A new PELSALIX J1939 device has claimed 0x{0:x} as its source address", saByte);
-                        mapping = new J1939DeviceConnection(_logProvider, _client, saByte, new TimeSpan(0, 0, 20), new DateTimeWrapper());
-                        mapping.ConnectionStatusChanged += DeviceConnection_ConnectionStatusChanged;
-                        mapping.LastReceived = DateTime.Now;
-                        mapping.RequestDeviceInformation(false, false);
+                        connection = new J1939DeviceConnection(_logProvider, _client, saByte, new TimeSpan(0, 0, 20), new DateTimeWrapper());
+                        connection.ConnectionStatusChanged += DeviceConnection_ConnectionStatusChanged;
+                        connection.LastReceived = DateTime.Now;
+                        connection.RequestDeviceInformation(false, false);
                         // The mapping is stored only after the status handler is attached and the
                         // first information request is sent.
-                        _j1939ConnectionMapping[saByte] = mapping;
+                        _j1939ConnectionMapping[saByte] = connection;
                         break;
                     // PGN 61184 is proprietary A. Payloads are reassembled only for known
                     // addresses, and only when byte 0 is zero. Frames with any other first byte
                     // are dropped without logging.
                     case 61184:
-                        if (mapping != null && message.DataLength > 0)
+                        if (connection != null && message.DataLength > 0)
                         {
                             var packet = new ReceivedPacket();
 
@@ -130,8 +130,8 @@ namespace RenviRio.Communication.J1939
                                 {
                                     _logger.Trace("EF00 received a complete message");
                                     packet.ReceiveComplete();
-                                    mapping.LastReceived = System.DateTime.Now;
-                                    mapping.ReceivePacket(packet);
+                                    connection.LastReceived = System.DateTime.Now;
+                                    connection.ReceivePacket(packet);
                                 }
                                 else
                                 {
