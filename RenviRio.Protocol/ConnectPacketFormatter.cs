@@ -29,7 +29,7 @@ namespace RenviRio.Protocol
         /// </summary>
         public void AddData(byte[] keyBytes)
         {
-            if (keyBytes.Length != 16)
+            if (keyBytes.Length != KeySize)
             {
                 throw new ArgumentException("keyBytes is not the right length");
             }

@@ -10,7 +10,7 @@ namespace RenviRio.Protocol
         public override void CreatePacket(byte address)
         {
             // A buffer of 10 bytes holds exactly the 6-byte header and the 4-byte CRC.
-            Packet = new Packet(PacketType, 10);
+            Packet = new Packet(PacketType, Packet.MinimumLength);
             Packet.InitializeHeader(address);
             PacketCrc.ApplyCrc(Packet);
         }

@@ -54,7 +54,7 @@ namespace RenviRio.Protocol
             if (!packet.IsComplete) return calculatedCrc;
             var data = packet.GetAllPacketBytes();
             // The last 4 bytes are excluded because they hold the received CRC.
-            calculatedCrc = Crc32.calculate_crc32(calculatedCrc, ref data, 0, data.Length - 4);
+            calculatedCrc = Crc32.calculate_crc32(calculatedCrc, ref data, 0, data.Length - Packet.CrcLength);
 
             return calculatedCrc;
         }
