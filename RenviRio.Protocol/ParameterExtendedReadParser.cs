@@ -52,7 +52,7 @@ namespace RenviRio.Protocol
                     done = true;
                 else
                 {
-                    if (remaining < 3)
+                    if (remaining < FragmentSize)
                     {
                         stoppedIndex = curIndex;
                         break;
@@ -66,8 +66,8 @@ namespace RenviRio.Protocol
                     }
                     ParameterExtendedReadResponseFragment fragment = new ParameterExtendedReadResponseFragment
                     {
-                        ParameterId = BitConverter.ToUInt16(payload.Array, payload.Offset + curIndex + 0),
-                        ResultCode = payload.Array[payload.Offset + curIndex + 2],
+                        ParameterId = BitConverter.ToUInt16(payload.Array, payload.Offset + curIndex + ParameterIdOffset),
+                        ResultCode = payload.Array[payload.Offset + curIndex + ResultOffset],
                         ValueLength = BitConverter.ToUInt16(payload.Array, payload.Offset + curIndex + 3)
                     };
 

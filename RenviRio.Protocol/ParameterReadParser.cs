@@ -48,7 +48,7 @@ namespace RenviRio.Protocol
                     // the minimum size here is 3 bytes (parameter id, result) 2+1 and only if there are length, and data,
                     // this will exit without recording the value
                     // Stop parsing
-                    if (remaining < 3)
+                    if (remaining < FragmentSize)
                     {
                         stoppedIndex = curIndex;
                         break;
@@ -62,9 +62,9 @@ namespace RenviRio.Protocol
                     }
                     ParameterReadResultFragment fragment = new ParameterReadResultFragment();
 
-                    var paramId = BitConverter.ToUInt16(payload.Array, payload.Offset + curIndex + 0);
+                    var paramId = BitConverter.ToUInt16(payload.Array, payload.Offset + curIndex + ParameterIdOffset);
                     fragment.ParameterId = paramId;
-                    fragment.ResultCode = payload.Array[payload.Offset + curIndex + 2];
+                    fragment.ResultCode = payload.Array[payload.Offset + curIndex + ResultOffset];
                     fragment.ValueLength = payload.Array[payload.Offset + curIndex + 3];
                     ArraySegment<byte> valueBuffer = new ArraySegment<byte>(payload.Array, payload.Offset + curIndex + 4, (Int32)fragment.ValueLength.Value);
                     fragment.AddValue(valueBuffer);

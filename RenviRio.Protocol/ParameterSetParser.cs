@@ -30,7 +30,7 @@ namespace RenviRio.Protocol
                 }
 
                 // we need at least 3 bytes to decode
-                if (3 > bytesRemaining)
+                if (FragmentSize > bytesRemaining)
                 {
                     // we need to record where we stopped
                     stoppedIndex = index;
@@ -41,11 +41,11 @@ namespace RenviRio.Protocol
                 // payload.Offset is added because the payload is a segment inside the whole packet
                 // buffer.
                 result.ParameterId = BitConverter.ToUInt16(payload.Array, payload.Offset + index);
-                result.ResultCode = (ParameterResultCode)payload.Array[payload.Offset + index + 2];
+                result.ResultCode = (ParameterResultCode)payload.Array[payload.Offset + index + ResultOffset];
                 results.Add(result);
 
                 // Move the index past the parameterID + data code
-                index += 3;
+                index += FragmentSize;
             }
 
             //completed, we did not stop
