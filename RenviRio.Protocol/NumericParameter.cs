@@ -84,11 +84,10 @@ namespace RenviRio.Protocol
                     case 1:
                         if (descriptor.Signed)
                         {
-                            newValue = (SByte)0;
                             newValue = (SByte) sized[0];
                         }
                         else
-                            newValue = (Byte) sized[0];
+                            newValue = sized[0];
                         break;
                     case 2:
                         newValue = descriptor.Signed ? BitConverter.ToInt16(sized, 0) : (object) BitConverter.ToUInt16(sized, 0);

@@ -71,7 +71,7 @@ namespace RenviRio.Protocol
                         ValueLength = BitConverter.ToUInt16(payload.Array, payload.Offset + curIndex + 3)
                     };
 
-                    ArraySegment<byte> valueBuffer = new ArraySegment<byte>(payload.Array, payload.Offset + curIndex + 5, (Int32)fragment.ValueLength.Value);
+                    ArraySegment<byte> valueBuffer = new ArraySegment<byte>(payload.Array, payload.Offset + curIndex + 5, fragment.ValueLength.Value);
                     fragment.AddValue(valueBuffer);
                     list.Add(fragment);
                     // Moves past the prefix and the value. A length of 3 advances the index by 8.

@@ -24,7 +24,7 @@ namespace RenviRio.Protocol
         public void AddValue(ArraySegment<Byte> array)
         {
             UInt16 newValueLength = (UInt16)array.Count;
-            if (newValueLength != (Int32?)ValueLength)
+            if (newValueLength != ValueLength)
                 throw new InvalidOperationException("buffer incorrectly sized. Expected the bytes to have matching length");
 
             Value = new Byte[array.Count];

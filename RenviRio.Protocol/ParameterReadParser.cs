@@ -62,11 +62,10 @@ namespace RenviRio.Protocol
                     }
                     ParameterReadResultFragment fragment = new ParameterReadResultFragment();
 
-                    var paramId = BitConverter.ToUInt16(payload.Array, payload.Offset + curIndex + ParameterIdOffset);
-                    fragment.ParameterId = paramId;
+                    fragment.ParameterId = BitConverter.ToUInt16(payload.Array, payload.Offset + curIndex + ParameterIdOffset);
                     fragment.ResultCode = payload.Array[payload.Offset + curIndex + ResultOffset];
                     fragment.ValueLength = payload.Array[payload.Offset + curIndex + 3];
-                    ArraySegment<byte> valueBuffer = new ArraySegment<byte>(payload.Array, payload.Offset + curIndex + 4, (Int32)fragment.ValueLength.Value);
+                    ArraySegment<byte> valueBuffer = new ArraySegment<byte>(payload.Array, payload.Offset + curIndex + 4, fragment.ValueLength.Value);
                     fragment.AddValue(valueBuffer);
                     list.Add(fragment);
                     // Moves past the prefix and the value. A length of 2 advances the index by 6.

@@ -34,7 +34,7 @@ namespace RenviRio.Protocol
         {
             Packet.Append(BitConverter.GetBytes(parameterId));
             Packet.Append(BitConverter.GetBytes(period));
-            Packet.Append((byte)sync_number);
+            Packet.Append(sync_number);
             Packet.UpdateLength();
 
         }

@@ -75,7 +75,7 @@ namespace RenviRio.Protocol
         public override bool Equals(object obj)
         {
             if (obj is SoftwareVersion)
-                return (SoftwareVersion)this == (SoftwareVersion)obj;
+                return this == (SoftwareVersion)obj;
             else
                 return false;
         }
