@@ -125,7 +125,7 @@ namespace RenviRio.Protocol
                     throw new ArgumentException(String.Format("Unexpected packet type found in the validation {0}", packet.Type));
 
             var payloadBytes = packet.GetAllPayloadBytes();
-            var data = new DeviceInfo
+            return new DeviceInfo
             (
                 BitConverter.ToUInt32(payloadBytes, SoftwarePartNumberOffset),
                 ConvertToSoftwareVersion( BitConverter.ToUInt32(payloadBytes, SoftwareVersionOffset)),
@@ -134,8 +134,6 @@ namespace RenviRio.Protocol
                 (HardwarePlatForm) (packet.PayloadSize >= RevisionCLength ? BitConverter.ToUInt32(payloadBytes, PlatformIdOffset) : 0),
                 (HardwareRevision) (packet.PayloadSize >= RevisionBLength ? payloadBytes[HardwareRevisionOffset] : 0)
             );
-
-            return data;
         }
 
         /// <summary>
@@ -150,7 +148,7 @@ namespace RenviRio.Protocol
             var minor = versionBytes[2];
             var major = versionBytes[3];
 
-            var data = new SoftwareVersion
+            return new SoftwareVersion
             {
                 Major = major,
                 Minor = minor,
@@ -158,8 +156,6 @@ namespace RenviRio.Protocol
                 Build = 0
 
             };
-
-            return data;
         }
     }
 }

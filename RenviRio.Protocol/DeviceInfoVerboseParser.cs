@@ -51,7 +51,7 @@ namespace RenviRio.Protocol
                 throw new ArgumentException(string.Format("Pay Load Size should be {0} but got {1} ", PayLoadSize, payloadBytes.Length));
             }
             
-            var data = new DeviceInfo
+            return new DeviceInfo
             (
                 true, //FlagVerboseInformation
                 BitConverter.ToUInt32(payloadBytes, PartNumberOffset),
@@ -76,8 +76,6 @@ namespace RenviRio.Protocol
                 SoftwareVersion.CreatefromBytes(payloadBytes.Slice(CommunicationModule4VersionOffset, 8), string.Empty)
 
             );
-
-            return data;
         }
     }
 }
