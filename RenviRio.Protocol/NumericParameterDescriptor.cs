@@ -32,7 +32,7 @@ namespace RenviRio.Protocol
         /// members of ParameterType, so each group of four runs 1, 2, 4 and 8 bytes, unsigned first.
         /// </summary>
         public NumericParameterDescriptor(NumericParameterType type, UInt32 id, string name)
-            : this((ParameterType)(int)type, id, name, type >= NumericParameterType.Int8, 1 << ((int)type % 4))
+            : this((ParameterType)type, id, name, type >= NumericParameterType.Int8, 1 << ((int)type % 4))
         {
         }
 
