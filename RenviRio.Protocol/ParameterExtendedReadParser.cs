@@ -52,7 +52,7 @@ namespace RenviRio.Protocol
                     done = true;
                 else
                 {
-                    if (remaining < 3)
+                    if (remaining < FragmentSize)
                     {
                         stoppedIndex = curIndex;
                         break;
@@ -66,12 +66,12 @@ namespace RenviRio.Protocol
                     }
                     ParameterExtendedReadResponseFragment fragment = new ParameterExtendedReadResponseFragment
                     {
-                        ParameterId = BitConverter.ToUInt16(payload.Array, payload.Offset + curIndex + 0),
-                        ResultCode = payload.Array[payload.Offset + curIndex + 2],
+                        ParameterId = BitConverter.ToUInt16(payload.Array, payload.Offset + curIndex + ParameterIdOffset),
+                        ResultCode = payload.Array[payload.Offset + curIndex + ResultOffset],
                         ValueLength = BitConverter.ToUInt16(payload.Array, payload.Offset + curIndex + 3)
                     };
 
-                    ArraySegment<byte> valueBuffer = new ArraySegment<byte>(payload.Array, payload.Offset + curIndex + 5, (Int32)fragment.ValueLength.Value);
+                    ArraySegment<byte> valueBuffer = new ArraySegment<byte>(payload.Array, payload.Offset + curIndex + 5, fragment.ValueLength.Value);
                     fragment.AddValue(valueBuffer);
                     list.Add(fragment);
                     // Moves past the prefix and the value. A length of 3 advances the index by 8.

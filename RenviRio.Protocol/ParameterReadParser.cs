@@ -48,7 +48,7 @@ namespace RenviRio.Protocol
                     // the minimum size here is 3 bytes (parameter id, result) 2+1 and only if there are length, and data,
                     // this will exit without recording the value
                     // Stop parsing
-                    if (remaining < 3)
+                    if (remaining < FragmentSize)
                     {
                         stoppedIndex = curIndex;
                         break;
@@ -62,11 +62,10 @@ namespace RenviRio.Protocol
                     }
                     ParameterReadResultFragment fragment = new ParameterReadResultFragment();
 
-                    var paramId = BitConverter.ToUInt16(payload.Array, payload.Offset + curIndex + 0);
-                    fragment.ParameterId = paramId;
-                    fragment.ResultCode = payload.Array[payload.Offset + curIndex + 2];
+                    fragment.ParameterId = BitConverter.ToUInt16(payload.Array, payload.Offset + curIndex + ParameterIdOffset);
+                    fragment.ResultCode = payload.Array[payload.Offset + curIndex + ResultOffset];
                     fragment.ValueLength = payload.Array[payload.Offset + curIndex + 3];
-                    ArraySegment<byte> valueBuffer = new ArraySegment<byte>(payload.Array, payload.Offset + curIndex + 4, (Int32)fragment.ValueLength.Value);
+                    ArraySegment<byte> valueBuffer = new ArraySegment<byte>(payload.Array, payload.Offset + curIndex + 4, fragment.ValueLength.Value);
                     fragment.AddValue(valueBuffer);
                     list.Add(fragment);
                     // Moves past the prefix and the value. A length of 2 advances the index by 6.
