@@ -144,7 +144,7 @@ namespace RenviRio.Parameters
                 result.Add(new ParameterAsyncSetResult { ParameterId = set.ParameterId, LocalResult = localResult, ControllerResult = null });
                 // A nonzero local result means validation failed. If any set fails, nothing is
                 // sent, and the results hold only the local codes.
-                anyLocalResultError |= (localResult != 0);
+                anyLocalResultError |= (localResult != ParameterResult.Success);
             }
 
             if (anyLocalResultError) { return result; }
@@ -172,7 +172,7 @@ namespace RenviRio.Parameters
                 var localResult = GetSetEngine.Parameters.FirstOrDefault(x => x.Description.ParameterId == set.ParameterId)
                     .ValidateSet(set.ParameterObject);
                 result.Add(new ParameterAsyncSetResult { ParameterId = set.ParameterId, LocalResult = localResult, ControllerResult = null });
-                anyLocalResultError |= (localResult != 0);
+                anyLocalResultError |= (localResult != ParameterResult.Success);
             }
 
             if (anyLocalResultError) { return result; }
@@ -259,7 +259,7 @@ namespace RenviRio.Parameters
                 var parameter = GetSetEngine.Parameters.FirstOrDefault(x => x.Description.ParameterId == set.ParameterId);
                 var localResult = parameter.ValidateSetFromString(set.ParameterValueString, out var parameterObject);
                 requests.Add(new ParameterSetRequest { ParameterId = set.ParameterId, ParameterObject = parameterObject });
-                anyLocalResultError |= (localResult != 0);
+                anyLocalResultError |= (localResult != ParameterResult.Success);
             }
 
             if (anyLocalResultError) { return result; }
@@ -286,7 +286,7 @@ namespace RenviRio.Parameters
                 var localResult = GetSetEngine.Parameters.FirstOrDefault(x => x.Description.ParameterId == set.ParameterId)
                     .ValidateSet(set.ParameterObject);
                 result.Add(new ParameterSynchronousSetResult { ParameterId = set.ParameterId, LocalResult = localResult });
-                anyLocalResultError |= (localResult != 0);
+                anyLocalResultError |= (localResult != ParameterResult.Success);
             }
 
             // Nothing is sent unless every parameter passes local validation. The results hold
@@ -315,7 +315,7 @@ namespace RenviRio.Parameters
                 requests.Add(new ParameterSetRequest { ParameterId = set.ParameterId, ParameterObject = parameterObject });
                 result.Add(new ParameterSynchronousSetResult {ParameterId = set.ParameterId, LocalResult = localResult
 });
-                anyLocalResultError |= (localResult != 0);
+                anyLocalResultError |= (localResult != ParameterResult.Success);
             }
 
             if (!anyLocalResultError)
