@@ -804,7 +804,7 @@ namespace RenviRio.Parameters
                         }
 
                         // parameter size + size of header in length-value pair
-                        uint _targetLength = 3 + ParameterHelper.GetEstimateObjectSize(p.Description);
+                        uint _targetLength = ParameterHelper.PARAMETER_WRITE_REQUEST_OVERHEAD + ParameterHelper.GetEstimateObjectSize(p.Description);
                         _currentLength += _targetLength;
 
                         // The estimate is counted before the entry is added. If it would push the

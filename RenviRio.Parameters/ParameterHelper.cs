@@ -291,7 +291,7 @@ namespace RenviRio.Parameters
             {
                 // Each requested parameter reserves 4 bytes of overhead plus its estimated
                 // response size; a string reserves 4 + 255 = 259 bytes.
-                uint objectSize = 4 + (GetEstimateObjectSize(parameter.Description));
+                uint objectSize = PARAMETER_READ_RESPONSE_OVERHEAD + (GetEstimateObjectSize(parameter.Description));
 
                 //Add the amount
                 totalSize += objectSize;
