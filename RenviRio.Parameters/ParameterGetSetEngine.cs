@@ -788,7 +788,7 @@ namespace RenviRio.Parameters
                 {
                     // The running length starts with the 6 bytes of header and checksum that every
                     // packet carries.
-                    uint _currentLength = 6;
+                    uint currentLength = 6;
 
                     var formatter = new ParameterSetFormatter();
                     formatter.CreatePacket(selectedDevice.Address);
@@ -804,14 +804,14 @@ namespace RenviRio.Parameters
                         }
 
                         // parameter size + size of header in length-value pair
-                        uint _targetLength = ParameterHelper.PARAMETER_WRITE_REQUEST_OVERHEAD + ParameterHelper.GetEstimateObjectSize(p.Description);
-                        _currentLength += _targetLength;
+                        uint targetLength = ParameterHelper.PARAMETER_WRITE_REQUEST_OVERHEAD + ParameterHelper.GetEstimateObjectSize(p.Description);
+                        currentLength += targetLength;
 
                         // The estimate is counted before the entry is added. If it would push the
                         // packet past 1700 bytes, the packet so far is sent, and this entry starts
                         // a new packet whose length is 6 plus this entry. A single entry larger
                         // than the limit still goes out alone in a packet of its own.
-                        if (_currentLength > MaxPacketSize)
+                        if (currentLength > MaxPacketSize)
                         {
                             formatter.CompletePacket();
 
@@ -828,7 +828,7 @@ namespace RenviRio.Parameters
                             // create a new packet, then retry adding from this point.
                             formatter.CreatePacket(selectedDevice.Address);
                             // 6: length of header + checksum when sending a packet
-                            _currentLength = 6 + _targetLength;
+                            currentLength = 6 + targetLength;
                         }
 
                         formatter.Add((ushort)p.Description.ParameterId.Id, p.RawBytes);
