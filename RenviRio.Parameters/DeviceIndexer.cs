@@ -46,19 +46,19 @@ namespace RenviRio.Parameters
             {
                 foreach(var indexMap in _indexNameMaps)
                 {
-                    bool test;
+                    bool isMatch;
                     // An exact identifier string takes precedence over the regex. A map with
                     // neither set throws ArgumentNullException from Regex.
                     if (!string.IsNullOrEmpty(indexMap.IdentifierString))
                     {
-                        test = GetDeviceIdentifierString(device, indexMap) == indexMap.IdentifierString;
+                        isMatch = GetDeviceIdentifierString(device, indexMap) == indexMap.IdentifierString;
                     }
                     else
                     {
-                        test = Regex.IsMatch(GetDeviceIdentifierString(device, indexMap), indexMap.IdentifierRegex);
+                        isMatch = Regex.IsMatch(GetDeviceIdentifierString(device, indexMap), indexMap.IdentifierRegex);
                     }
 
-                    if (test && !_deviceIndexLookUp.ContainsKey(device) && !_deviceIndexReverseLookUp.ContainsKey(indexMap.ControllerIndex))
+                    if (isMatch && !_deviceIndexLookUp.ContainsKey(device) && !_deviceIndexReverseLookUp.ContainsKey(indexMap.ControllerIndex))
                     {
                         _deviceIndexLookUp.Add(device, indexMap.ControllerIndex);
                         _deviceIndexReverseLookUp.Add(indexMap.ControllerIndex, device);

@@ -197,10 +197,10 @@ namespace RenviRio.Parameters.ApplicationConfig.AppConfigProvider
             {
                 if (config.ParentCategory != null)
                 {
-                    var parent = appConfig.Configs.Any(
+                    var hasParent = appConfig.Configs.Any(
                                 x => x.Category == config.ParentCategory && x.PageType == config.PageType);
 
-                    if (!parent)
+                    if (!hasParent)
                     {
                         return new AppConfigResult
                         {
