@@ -29,8 +29,7 @@ namespace RenviRio.Parameters.ApplicationConfig.AppConfigProvider
         {
             // appConfig is given the default configuration up front, so a caller gets a usable
             // configuration on every failure path.
-            var defaultConfig = GetDefaultConfiguration();
-            appConfig = defaultConfig;
+            appConfig = GetDefaultConfiguration();
             var appConfigResult = new AppConfigResult();
 
             var parsedNewConfig = ParseConfigFileData(fileData, logger);
@@ -364,9 +363,7 @@ namespace RenviRio.Parameters.ApplicationConfig.AppConfigProvider
             string version, string configDirPath, ILog logger)
         {
             // Builds the same "<Name>_V<Version>.json" name that StoreConfigFile writes.
-            var result = GetAppConfigByFilePath(Path.Combine(configDirPath, configName + "_V" + version + ".json"), logger);
-            
-            return result;
+            return GetAppConfigByFilePath(Path.Combine(configDirPath, configName + "_V" + version + ".json"), logger);
         }
 
         /// <summary>
@@ -375,7 +372,7 @@ namespace RenviRio.Parameters.ApplicationConfig.AppConfigProvider
         /// </summary>
         private static ApplicationConfiguration GetDefaultConfiguration()
         {
-            var defaultConfig = new ApplicationConfiguration
+            return new ApplicationConfiguration
             {
                 WindowTitle = "Wind Tools",
                 Name = "Default",
@@ -400,8 +397,6 @@ namespace RenviRio.Parameters.ApplicationConfig.AppConfigProvider
                     new ApplicationParameterConfig {PageType = PageType.LiveDataPage, Category = "LiveData"}
                 }
             };
-
-            return defaultConfig;
         }
     }
 }
