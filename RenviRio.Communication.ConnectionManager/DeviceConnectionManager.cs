@@ -316,10 +316,8 @@ namespace RenviRio.Communication.ConnectionManager
             // device that matches wins. For example, if no connected device has the requested
             // serial number but two share its name, the earlier one in the list is returned. The
             // result is null when nothing matches or the list is empty.
-            IDeviceConnection device = ConnectedDevices.FirstOrDefault(x => x.DeviceInformation.SerialNumber == deviceInfo.SerialNumber)
+            return ConnectedDevices.FirstOrDefault(x => x.DeviceInformation.SerialNumber == deviceInfo.SerialNumber)
             ?? ConnectedDevices.FirstOrDefault(x => x.DeviceInformation.DeviceName == deviceInfo.DeviceName);
-
-            return device;
         }
 
         /// <summary>
