@@ -55,14 +55,14 @@ namespace RenviRio.Parameters
         /// Use with using(lock.Read()). The token must be disposed on the thread that took the
         /// lock.
         /// </summary>
-        public static IDisposable Read(this ReaderWriterLockSlim obj)
+        public static IDisposable Read(this ReaderWriterLockSlim sync)
         {
-            return new ReadLockToken(obj);
+            return new ReadLockToken(sync);
         }
 
-        public static IDisposable Write(this ReaderWriterLockSlim obj)
+        public static IDisposable Write(this ReaderWriterLockSlim sync)
         {
-            return new WriteLockToken(obj);
+            return new WriteLockToken(sync);
         }
     }
 
