@@ -601,13 +601,11 @@ namespace RenviRio.Parameters
             }
             else if (description.ObjectType == typeof(Byte))
             {
-                byte[] newData = { (Byte)objectData };
-                data = newData;
+                data = new byte[] { (Byte)objectData };
             }
             else if (description.ObjectType == typeof(SByte))
             {
-                byte[] newData = { (byte)((SByte)objectData) };
-                data = newData;
+                data = new byte[] { (byte)((SByte)objectData) };
             }
 
             else if (description.ObjectType == typeof(UInt16))
