@@ -243,13 +243,13 @@ namespace RenviRio.Parameters
 
                         // Needs a boxed double; any other boxed numeric type throws
                         // InvalidCastException.
-                        double workerValue = Math.Round(((double)data) * multiplier);
+                        double scaledValue = Math.Round(((double)data) * multiplier);
 
-                        object castedDouble = ParameterHelper.CastFromDouble(workerValue, Description);
+                        object castedDouble = ParameterHelper.CastFromDouble(scaledValue, Description);
 
                         _bytes = ParameterHelper.ConvertDataObjectToBytes(castedDouble, Description);
 
-                        data = Math.Truncate(workerValue) / multiplier;
+                        data = Math.Truncate(scaledValue) / multiplier;
                     }
                     else if (Description.ParameterType == ParameterType.UserDefinedByteArray)
                     {

@@ -532,8 +532,8 @@ namespace RenviRio.Parameters
                         double scale = Math.Pow(10d, ((double)memberDescription.DecimalPlaces));
                         // This unboxing cast requires the member to be a boxed double; any other
                         // numeric type throws InvalidCastException.
-                        double scaledobject = Math.Round(((double)membersobject) * scale);
-                        segment = ConvertDataObjectToBytes(CastFromDouble(scaledobject, memberDescription), memberDescription);
+                        double scaledValue = Math.Round(((double)membersobject) * scale);
+                        segment = ConvertDataObjectToBytes(CastFromDouble(scaledValue, memberDescription), memberDescription);
                         break;
                     default:
                         result = ParameterResult.ParameterDescriptionNotSupported;
