@@ -357,7 +357,7 @@ namespace RenviRio.Parameters
         /// Converts a parameter byte array to a corresponding basic type
         /// </summary>
         /// <returns></returns>
-        public static object ConvertBytesToBasicTypes(ParameterDescriptor Description, byte[] data)
+        public static object ConvertBytesToBasicTypes(ParameterDescriptor description, byte[] data)
         {
 
             // An object type with no branch below returns a plain object instead of a value.
@@ -366,51 +366,51 @@ namespace RenviRio.Parameters
 
             // BitConverter uses the machine's byte order, so the device and host must share the
             // same endianness.
-            if (Description.ObjectType == typeof(Boolean))
+            if (description.ObjectType == typeof(Boolean))
             {
                 objectData = BitConverter.ToBoolean(data, 0);
             }
-            else if (Description.ObjectType == typeof(Byte))
+            else if (description.ObjectType == typeof(Byte))
             {
                 objectData = data[0];
 
             }
-            else if (Description.ObjectType == typeof(SByte))
+            else if (description.ObjectType == typeof(SByte))
             {
                 objectData = (SByte)data[0];
             }
 
-            else if (Description.ObjectType == typeof(UInt16))
+            else if (description.ObjectType == typeof(UInt16))
             {
 
                 objectData = BitConverter.ToUInt16(data, 0);
             }
-            else if (Description.ObjectType == typeof(Int16))
+            else if (description.ObjectType == typeof(Int16))
             {
 
                 objectData = BitConverter.ToInt16(data, 0);
             }
-            else if (Description.ObjectType == typeof(UInt32))
+            else if (description.ObjectType == typeof(UInt32))
             {
 
                 objectData = BitConverter.ToUInt32(data, 0);
             }
-            else if (Description.ObjectType == typeof(Int32))
+            else if (description.ObjectType == typeof(Int32))
             {
 
                 objectData = BitConverter.ToInt32(data, 0);
             }
-            else if (Description.ObjectType == typeof(UInt64))
+            else if (description.ObjectType == typeof(UInt64))
             {
 
                 objectData = BitConverter.ToUInt64(data, 0);
             }
-            else if (Description.ObjectType == typeof(Int64))
+            else if (description.ObjectType == typeof(Int64))
             {
 
                 objectData = BitConverter.ToInt64(data, 0);
             }
-            else if (Description.ObjectType == typeof(string))
+            else if (description.ObjectType == typeof(string))
             {
                 // Strings are stored as UTF-8 and may be padded with a null terminator; anything
                 // from the first null onward is dropped.
@@ -421,22 +421,22 @@ namespace RenviRio.Parameters
                 objectData = tempString;
             }
 
-            else if (Description.ObjectType == typeof(Single))
+            else if (description.ObjectType == typeof(Single))
             {
 
                 objectData = BitConverter.ToSingle(data, 0);
             }
-            else if (Description.ObjectType == typeof(Double))
+            else if (description.ObjectType == typeof(Double))
             {
 
                 objectData = BitConverter.ToDouble(data, 0);
             }
 
-            if (Description.ParameterType == ParameterType.PrimitiveDouble)
+            if (description.ParameterType == ParameterType.PrimitiveDouble)
             {
                 // PrimitiveDouble values are stored as scaled integers; for example a raw 1234
                 // with 2 decimal places gives 12.34.
-                objectData = Convert.ToDouble(objectData) / Math.Pow(10d, ((double)Description.DecimalPlaces));
+                objectData = Convert.ToDouble(objectData) / Math.Pow(10d, ((double)description.DecimalPlaces));
             }
 
             return objectData;
