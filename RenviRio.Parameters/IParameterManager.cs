@@ -14,7 +14,7 @@ namespace RenviRio.Parameters
         /// steps.
         /// </summary>
         Task<List<ParameterAsyncGetResult>> GetRequest(List<ParameterId> gets, int timeoutmSec = 3000, int delaymSec = 500); 
-        Task<List<ParameterAsyncSetResult>> SetRequest(List<ParameterSetRequest> Sets, int timeoutmSec = 3000, int delaymSec = 500);
+        Task<List<ParameterAsyncSetResult>> SetRequest(List<ParameterSetRequest> sets, int timeoutmSec = 3000, int delaymSec = 500);
         Task<List<ParameterAsyncSetResult>> SetRequestByString(List<ParameterSetByStringRequest> sets, int timeoutmSec = 3000, int delaymSec = 500);
         /// <summary>
         /// Sets each value by string without the bulk set steps and returns results synchronously.
