@@ -250,7 +250,7 @@ namespace RenviRio.Communication.Wifi
                 // several reads keeps growing.
                 if (_currentPacket == null)
                 {
-                    if (b == 67)
+                    if (b == Packet.PacketId0Value)
                     {
                         _currentPacket = new ReceivedPacket();
                     }
