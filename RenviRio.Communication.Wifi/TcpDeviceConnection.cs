@@ -65,7 +65,7 @@ namespace RenviRio.Communication.Wifi
 
             this._sendToUDPRoute = new HashSet<PacketType>();
 
-            base.ConnectionStatusChanged += this.HandleConnectionstatusChanged;
+            base.ConnectionStatusChanged += this.HandleConnectionStatusChanged;
 
             // A null timeout becomes Zero, which turns the timeout check off.
             if (timeout == null)
@@ -430,7 +430,7 @@ namespace RenviRio.Communication.Wifi
                 _localIpAddress = _socket.GetLocalIpBytes();
                 // Subscribe before sending so that the response cannot arrive unheard. The
                 // listener unsubscribes on the first UDPConfigResponse, whatever its result.
-                this.PacketReceived += this.UDPConfigrationResponseListener;
+                this.PacketReceived += this.UDPConfigurationResponseListener;
                 UDPState = UDPConfigurationState.RequestedNoReply;
                 UDPConfigRequestFormatter udpConfigRequest = new UDPConfigRequestFormatter();
                 udpConfigRequest.CreatePacket(base.Address);
@@ -442,11 +442,11 @@ namespace RenviRio.Communication.Wifi
             }
         }
 
-        private void UDPConfigrationResponseListener(IDeviceConnection device, PacketReceivedEventArgs e)
+        private void UDPConfigurationResponseListener(IDeviceConnection device, PacketReceivedEventArgs e)
         {
             if (e.ReceivedPacket.Packet.Type == PacketType.UDPConfigResponse)
             {
-                this.PacketReceived -= this.UDPConfigrationResponseListener;
+                this.PacketReceived -= this.UDPConfigurationResponseListener;
                 if (UDPConfigResponseParser.GetUDPConfigResult(e.ReceivedPacket.Packet))
                 {
                     _logger.Debug("Got successful udp configuration");
@@ -539,7 +539,7 @@ namespace RenviRio.Communication.Wifi
             return true;
         }
 
-        private void HandleConnectionstatusChanged(object sender, bool e)
+        private void HandleConnectionStatusChanged(object sender, bool e)
         {
             // Only an opening status with UDP ConfiguredLocally sends the request. Every other
             // case, including an opening status in any other UDP state, stops UDP receiving. It
