@@ -534,7 +534,7 @@ namespace RenviRio.Communication.Wifi
                         }
                     }
                 }
-            };
+            }
 
             return true;
         }
