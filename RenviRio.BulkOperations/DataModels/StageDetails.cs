@@ -57,11 +57,11 @@ namespace RenviRio.BulkOperations.DataModels
             if (e.StageIndex >= 0 && e.StageIndex < Stages.Count)
             {
                 float totalStageProgress = e.StageIndex >= 0 && e.StageIndex < stageProgress.Count ? stageProgress[e.StageIndex].Steps.Sum(s => s.Progress) : 0.0f;
-                int totalStages = e.StageIndex >= 0 && e.StageIndex < stageProgress.Count ? stageProgress[e.StageIndex].Steps.Count : 0;
+                int stepCount = e.StageIndex >= 0 && e.StageIndex < stageProgress.Count ? stageProgress[e.StageIndex].Steps.Count : 0;
 
                 // This is the mean step progress. For example, 0.2, 0.4 and 0.9 sum to 1.5, and
                 // dividing by three steps gives 0.5.
-                float progress = totalStageProgress > 0 && totalStages > 0 ? totalStageProgress / totalStages : 0.0f;
+                float progress = totalStageProgress > 0 && stepCount > 0 ? totalStageProgress / stepCount : 0.0f;
                 string actualStage = e.StageIndex >= 0 && e.StageIndex < Stages.Count ? Stages[e.StageIndex].Stage : "";
 
                 Stages[e.StageIndex].Progress = Converters.ConvertProgress(progress);
