@@ -194,7 +194,7 @@ namespace RenviRio.BulkOperations
                         StageIndex = stageIndex,
                         StepIndex = stepIndex,
                         StepName = eventArgs.CurrentState.ToString(),
-                        Progress = (float)eventArgs.PercentageComplete / 100f,
+                        Progress = eventArgs.PercentageComplete / 100f,
                         UserMessage = eventArgs.CurrentStatus.ToString()
                     };
                     // A new step closes the previous one first. The previous one counts as a
@@ -214,7 +214,7 @@ namespace RenviRio.BulkOperations
                 else // update status steps
                 {
                     lastUpdate.StepName = eventArgs.CurrentState.ToString();
-                    lastUpdate.Progress = (float)eventArgs.PercentageComplete / 100f;
+                    lastUpdate.Progress = eventArgs.PercentageComplete / 100f;
                     lastUpdate.UserMessage = eventArgs.CurrentStatus.ToString();
                     BulkUpdateProgressEvent?.Invoke(this, lastUpdate);
                 }
@@ -288,7 +288,7 @@ namespace RenviRio.BulkOperations
             };
             FileOpProgressReportHandler fileOperationsStatusHandler = (progress, eventArgs) =>
             {
-                stepUpdate.Progress = (float)progress / 100f;
+                stepUpdate.Progress = progress / 100f;
                 BulkUpdateProgressEvent?.Invoke(this, stepUpdate);
             };
             _fileService.ReportProgress += fileOperationsStatusHandler;
@@ -608,7 +608,7 @@ namespace RenviRio.BulkOperations
             for (int i = 0; i <= _waitInterval; i++)
             {
                 await Task.Delay(_controllerRebootWaitms / _waitInterval);
-                stepUpdate.Progress = (float)i / (float)_waitInterval;
+                stepUpdate.Progress = (float)i / _waitInterval;
                 if (i == _waitInterval)
                 {
                     stepUpdate.StepResult = _success;
