@@ -238,11 +238,11 @@ namespace RenviRio.BulkOperations
                 // before the entry is looked up in the package.
                 reprogramInstruction.FileName = BulkParserHelper.ReplacePlatformIdPrefixWithTargetDevicePlatformId(reprogramInstruction.FileName, device);
                 byte[] programData;
-                using (var fileToSearchIn = zippedFolder.Entries.FirstOrDefault(x => x.Name == reprogramInstruction.FileName)?.Open())
+                using (var programFileStream = zippedFolder.Entries.FirstOrDefault(x => x.Name == reprogramInstruction.FileName)?.Open())
                 {
                     using (var memoryStream = new MemoryStream())
                     {
-                        fileToSearchIn.CopyTo(memoryStream);
+                        programFileStream.CopyTo(memoryStream);
                         programData = memoryStream.ToArray();
                     }
                 }
@@ -556,16 +556,16 @@ namespace RenviRio.BulkOperations
         internal async Task<GeneratedData> ParseConfigFile(ConfigFileInstruction configFileInstruction, ZipArchive zippedFolder, CancellationToken cancellationToken)
         {
             var stageIndex = (int)configFileInstruction.OperationOrder - 1;
-            var fileToSearchIn = zippedFolder.Entries.FirstOrDefault(x => x.Name == configFileInstruction.ConfigFilename);
+            var configEntry = zippedFolder.Entries.FirstOrDefault(x => x.Name == configFileInstruction.ConfigFilename);
             var config = new GeneratedData()
             {
-                DataName = fileToSearchIn.Name,
+                DataName = configEntry.Name,
                 IsConfigFile = true,
                 DataStream = new MemoryStream(),
                 StageIndex = stageIndex
             };
 
-            using (var zippedStream = fileToSearchIn.Open())
+            using (var zippedStream = configEntry.Open())
             {
                 zippedStream.CopyTo(config.DataStream);
             }
