@@ -23,7 +23,7 @@ namespace RenviRio.BulkOperations
         private const string _success = "Success";
         private const string _fail = "Fail";
         private const int _waitForDeviceMS = 500;
-        private const int _waitInterval = 50;
+        private const int _waitSlices = 50;
 
         private readonly IDeviceIndexer _deviceIndexer;
         private readonly IReprogrammer _reprogrammer;
@@ -605,11 +605,11 @@ namespace RenviRio.BulkOperations
         /// </summary>
         private async Task WaitAndSendUpdate(StepUpdateEvent stepUpdate)
         {
-            for (int i = 0; i <= _waitInterval; i++)
+            for (int i = 0; i <= _waitSlices; i++)
             {
-                await Task.Delay(_controllerRebootWaitms / _waitInterval);
-                stepUpdate.Progress = (float)i / _waitInterval;
-                if (i == _waitInterval)
+                await Task.Delay(_controllerRebootWaitms / _waitSlices);
+                stepUpdate.Progress = (float)i / _waitSlices;
+                if (i == _waitSlices)
                 {
                     stepUpdate.StepResult = _success;
                     stepUpdate.StepComplete = true;
