@@ -40,8 +40,8 @@ namespace RenviRio.BulkOperations
         }
 
         /// <summary>
-        /// A set result never carries a value, so Value stays null and is left out of nothing on
-        /// its own; only operation, id and codes are copied.
+        /// A set result never carries a value, so Value stays null; only operation, id and codes
+        /// are copied.
         /// </summary>
         public static ParameterInstructionResult Create(ParameterAsyncSetResult setResult)
         {
