@@ -23,7 +23,7 @@ namespace RenviRio.BulkOperations
         private const string _success = "Success";
         private const string _fail = "Fail";
         private const int _waitForDeviceMS = 500;
-        private const int _waitInterval = 50;
+        private const int _waitSlices = 50;
 
         private readonly IDeviceIndexer _deviceIndexer;
         private readonly IReprogrammer _reprogrammer;
@@ -194,7 +194,7 @@ namespace RenviRio.BulkOperations
                         StageIndex = stageIndex,
                         StepIndex = stepIndex,
                         StepName = eventArgs.CurrentState.ToString(),
-                        Progress = (float)eventArgs.PercentageComplete / 100f,
+                        Progress = eventArgs.PercentageComplete / 100f,
                         UserMessage = eventArgs.CurrentStatus.ToString()
                     };
                     // A new step closes the previous one first. The previous one counts as a
@@ -214,7 +214,7 @@ namespace RenviRio.BulkOperations
                 else // update status steps
                 {
                     lastUpdate.StepName = eventArgs.CurrentState.ToString();
-                    lastUpdate.Progress = (float)eventArgs.PercentageComplete / 100f;
+                    lastUpdate.Progress = eventArgs.PercentageComplete / 100f;
                     lastUpdate.UserMessage = eventArgs.CurrentStatus.ToString();
                     BulkUpdateProgressEvent?.Invoke(this, lastUpdate);
                 }
@@ -238,11 +238,11 @@ namespace RenviRio.BulkOperations
                 // before the entry is looked up in the package.
                 reprogramInstruction.FileName = BulkParserHelper.ReplacePlatformIdPrefixWithTargetDevicePlatformId(reprogramInstruction.FileName, device);
                 byte[] programData;
-                using (var fileToSearchIn = zippedFolder.Entries.FirstOrDefault(x => x.Name == reprogramInstruction.FileName)?.Open())
+                using (var programFileStream = zippedFolder.Entries.FirstOrDefault(x => x.Name == reprogramInstruction.FileName)?.Open())
                 {
                     using (var memoryStream = new MemoryStream())
                     {
-                        fileToSearchIn.CopyTo(memoryStream);
+                        programFileStream.CopyTo(memoryStream);
                         programData = memoryStream.ToArray();
                     }
                 }
@@ -288,7 +288,7 @@ namespace RenviRio.BulkOperations
             };
             FileOpProgressReportHandler fileOperationsStatusHandler = (progress, eventArgs) =>
             {
-                stepUpdate.Progress = (float)progress / 100f;
+                stepUpdate.Progress = progress / 100f;
                 BulkUpdateProgressEvent?.Invoke(this, stepUpdate);
             };
             _fileService.ReportProgress += fileOperationsStatusHandler;
@@ -556,16 +556,16 @@ namespace RenviRio.BulkOperations
         internal async Task<GeneratedData> ParseConfigFile(ConfigFileInstruction configFileInstruction, ZipArchive zippedFolder, CancellationToken cancellationToken)
         {
             var stageIndex = (int)configFileInstruction.OperationOrder - 1;
-            var fileToSearchIn = zippedFolder.Entries.FirstOrDefault(x => x.Name == configFileInstruction.ConfigFilename);
+            var configEntry = zippedFolder.Entries.FirstOrDefault(x => x.Name == configFileInstruction.ConfigFilename);
             var config = new GeneratedData()
             {
-                DataName = fileToSearchIn.Name,
+                DataName = configEntry.Name,
                 IsConfigFile = true,
                 DataStream = new MemoryStream(),
                 StageIndex = stageIndex
             };
 
-            using (var zippedStream = fileToSearchIn.Open())
+            using (var zippedStream = configEntry.Open())
             {
                 zippedStream.CopyTo(config.DataStream);
             }
@@ -605,11 +605,11 @@ namespace RenviRio.BulkOperations
         /// </summary>
         private async Task WaitAndSendUpdate(StepUpdateEvent stepUpdate)
         {
-            for (int i = 0; i <= _waitInterval; i++)
+            for (int i = 0; i <= _waitSlices; i++)
             {
-                await Task.Delay(_controllerRebootWaitms / _waitInterval);
-                stepUpdate.Progress = (float)i / (float)_waitInterval;
-                if (i == _waitInterval)
+                await Task.Delay(_controllerRebootWaitms / _waitSlices);
+                stepUpdate.Progress = (float)i / _waitSlices;
+                if (i == _waitSlices)
                 {
                     stepUpdate.StepResult = _success;
                     stepUpdate.StepComplete = true;
