@@ -15,7 +15,7 @@ namespace RenviRio.FileOperations
 
         public override PacketType PacketType
         {
-            get { return (PacketType)0x18; }
+            get { return PacketType.FileRead; }
         }
 
         public override void CreatePacket(byte address)

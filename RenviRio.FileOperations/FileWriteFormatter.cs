@@ -16,7 +16,7 @@ namespace RenviRio.FileOperations
 
         public override PacketType PacketType
         {
-            get { return (PacketType)0x16; }
+            get { return PacketType.FileWrite; }
         }
 
         public override void CreatePacket(byte address)

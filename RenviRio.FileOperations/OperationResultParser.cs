@@ -11,13 +11,13 @@ namespace RenviRio.FileOperations
 
         /// <summary>
         /// Reads the byte at a fixed offset of 6 in the complete packet, not a payload offset. The
-        /// packet must be of type FileOperationData or this throws.
+        /// packet must be of type FileOperationResponse or this throws.
         /// </summary>
         public static byte GetResult(Packet packet)
         {
             ConfirmPacketType(packet);
             var data = packet.GetCompletePortion();
-            return data.Array[data.Offset + 6];
+            return data.Array[data.Offset + Packet.PayloadOffset];
         }
 
         private static void ConfirmPacketType(Packet packet)

@@ -13,7 +13,7 @@ namespace RenviRio.FileOperations.Formatters
         /// </summary>
         public sealed override PacketType PacketType
         {
-            get { return (PacketType)0x14; }
+            get { return PacketType.FileOperation; }
         }
 
         public abstract FileOperation OperationType { get; }
