@@ -41,8 +41,8 @@ namespace RenviRio.FileOperations
             int endOffset = 0;
             int nameSize = 0;
             ControllerFileInformation fileInformation = null;
-            UInt16 timeStampFine = 0;
-            UInt16 timeStampCourse = 0;
+            UInt16 packedDate = 0;
+            UInt16 packedTime = 0;
 
             if ((packet == null) ||
                 ((GetResultCode(packet) != (byte)FileOperationResultCode.Success) &&
@@ -79,24 +79,24 @@ namespace RenviRio.FileOperations
                 fileInformation.Name = System.Text.Encoding.UTF8.GetString(segment.Array, offset, nameSize);
                 offset += nameSize;
                 fileInformation.Size = BitConverter.ToUInt32(segment.Array, offset + FileInfoSizeOffset);
-                timeStampFine = BitConverter.ToUInt16(segment.Array, offset + FileInfoDateOffset);
-                timeStampCourse = BitConverter.ToUInt16(segment.Array, offset + FileInfoTimeOffset);
+                packedDate = BitConverter.ToUInt16(segment.Array, offset + FileInfoDateOffset);
+                packedTime = BitConverter.ToUInt16(segment.Array, offset + FileInfoTimeOffset);
 
                 // Steps over the terminator and the attribute block to reach the next name.
                 offset += FileAttributesSize;
-                if ((timeStampFine != 0) || (timeStampCourse != 0)) // Assume 0, 0 is an invalid date/time
+                if ((packedDate != 0) || (packedTime != 0)) // Assume 0, 0 is an invalid date/time
                 {
                     try
                     {
                         // FAT-style packing. For example, a date of 0x5A21 gives 1980+45 = 2025,
                         // month 1, day 1, and a time of 0x6000 gives 12:00:00.
                         fileInformation.Timestamp = new DateTime(
-                            ((timeStampFine >> 9) + 1980),      // HiWord bits 15-9 : 7 Bits year Add 1980 as offset
-                            ((timeStampFine >> 5) & 15),        // HiWord bits 8-5  : 4 Bits month	
-                            timeStampFine & 31,                 // HiWord bits 4-0  : 5 Bits day
-                            timeStampCourse >> 11,              // LoWord bits 15-11: 5 Bits hour
-                            (timeStampCourse >> 5) & 63,        // LoWord bits 10-5 : 6 Bits minute	
-                            (timeStampCourse & 31) << 1);       // LoWord bits 4-0  : 5 Bits second / 2
+                            ((packedDate >> 9) + 1980),         // HiWord bits 15-9 : 7 Bits year Add 1980 as offset
+                            ((packedDate >> 5) & 15),           // HiWord bits 8-5  : 4 Bits month	
+                            packedDate & 31,                    // HiWord bits 4-0  : 5 Bits day
+                            packedTime >> 11,                   // LoWord bits 15-11: 5 Bits hour
+                            (packedTime >> 5) & 63,             // LoWord bits 10-5 : 6 Bits minute	
+                            (packedTime & 31) << 1);            // LoWord bits 4-0  : 5 Bits second / 2
                     }
                     catch (ArgumentOutOfRangeException)
                     {
