@@ -186,15 +186,15 @@ namespace RenviRio.FileOperations
                       ((readFileChunkResult.LocalResult == FileOperationsErrorCode.Success) ||
                       (readFileChunkResult.LocalResult == FileOperationsErrorCode.None)))
                 {
-                        ArraySegment<byte> sm;
-                        (readFileChunkResult, sm, readWithOffset) = await RequestRead((uint)fileStream.Length, bytesToRead, cancellationToken, readWithOffset);
+                        ArraySegment<byte> chunk;
+                        (readFileChunkResult, chunk, readWithOffset) = await RequestRead((uint)fileStream.Length, bytesToRead, cancellationToken, readWithOffset);
                         // The remaining byte count is sent as the length of the next request.
-                        bytesToRead -= (uint)sm.Count;
+                        bytesToRead -= (uint)chunk.Count;
                         if (readFileChunkResult.LocalResult == FileOperationsErrorCode.Success)
                         {
                             // An empty successful chunk marks end of file and is the only path to
                             // 100% in a read.
-                            if ((eof = sm.Count == 0))
+                            if ((eof = chunk.Count == 0))
                             {
                                 Progress = 100;
                                 ReportProgress?.Invoke(Progress, reportProgressArguments);
@@ -203,16 +203,16 @@ namespace RenviRio.FileOperations
                             {
                                 // An oversize chunk is not written. The error code ends the loop
                                 // and becomes the reported result.
-                                if (fileStream.Length + sm.Count > fileSize)
+                                if (fileStream.Length + chunk.Count > fileSize)
                                 {
                                     _logger.Info($"File length requested: {bytesToRead}");
-                                    _logger.Error($"Data received [({fileStream.Length}) + ({sm.Count})] exceeds expected file size [{fileSize}]");
+                                    _logger.Error($"Data received [({fileStream.Length}) + ({chunk.Count})] exceeds expected file size [{fileSize}]");
                                     readFileChunkResult.LocalResult = FileOperationsErrorCode.UnexpectedDataReceived;
                                 }
 
                                 else
                                 {
-                                    fileStream.Write(sm.Array, sm.Offset, sm.Count);
+                                    fileStream.Write(chunk.Array, chunk.Offset, chunk.Count);
                                 }
 
                                 // A zero fileSize skips the percentage calculation, avoiding a
@@ -906,12 +906,12 @@ namespace RenviRio.FileOperations
                     {
                         // The task is captured before WhenAny, so the comparison below is made
                         // against the same task instance that was awaited.
-                        var taskCompletionSource = _receiveCompletionSource.Task;
+                        var receiveTask = _receiveCompletionSource.Task;
                         // Whichever finishes first wins: the response set by the PacketReceived
                         // handler, or the operation timeout.
                         var completedTask = await Task.WhenAny(_receiveCompletionSource.Task, Task.Delay(OperationTimeoutMs, delayCancellationTokenSource.Token));
 
-                        if (taskCompletionSource == completedTask)
+                        if (receiveTask == completedTask)
                         {
                             // Cancelling the delay releases its timer once the response has
                             // arrived first.
