@@ -1120,27 +1120,27 @@ namespace RenviRio.FileOperations
             }
 
             bool handlePacket = false;
-            ReceivedPacket p = packetReceivedEventArgs.ReceivedPacket;
-            RequestedFileOperation f = _requestedFileOperation;
+            ReceivedPacket receivedPacket = packetReceivedEventArgs.ReceivedPacket;
+            RequestedFileOperation operation = _requestedFileOperation;
             // The packet type must match the kind of operation pending. For example, a FileManager
             // packet is never delivered to a pending Read or Write.
-            switch (p.Packet.Type)
+            switch (receivedPacket.Packet.Type)
             {
                 // FileManager responses serve open, close, remove, listing and format requests.
                 case PacketType.FileOperationResponse:
                     // packet requests are not handled here, but FileOperationResponse packets are routed to the opertion issuing the file managment request
-                    handlePacket |= (f == RequestedFileOperation.OpenToRead);
-                    handlePacket |= (f == RequestedFileOperation.OpenToWrite);
-                    handlePacket |= (f == RequestedFileOperation.Close);
-                    handlePacket |= (f == RequestedFileOperation.Remove);
-                    handlePacket |= (f == RequestedFileOperation.DirectoryListing);
-                    handlePacket |= (f == RequestedFileOperation.FormatNand);
+                    handlePacket |= (operation == RequestedFileOperation.OpenToRead);
+                    handlePacket |= (operation == RequestedFileOperation.OpenToWrite);
+                    handlePacket |= (operation == RequestedFileOperation.Close);
+                    handlePacket |= (operation == RequestedFileOperation.Remove);
+                    handlePacket |= (operation == RequestedFileOperation.DirectoryListing);
+                    handlePacket |= (operation == RequestedFileOperation.FormatNand);
                     break;
                 case PacketType.FileWriteResponse:
-                    handlePacket |= (f == RequestedFileOperation.Write);
+                    handlePacket |= (operation == RequestedFileOperation.Write);
                     break;
                 case PacketType.FileReadResponse:
-                    handlePacket |= (f == RequestedFileOperation.Read);
+                    handlePacket |= (operation == RequestedFileOperation.Read);
                     break;
             }
 
@@ -1152,15 +1152,15 @@ namespace RenviRio.FileOperations
                 var receiveCompletionSource = _receiveCompletionSource;
                 if (receiveCompletionSource == null)
                 {
-                    _logger.Warn($"Receive event is null. Unhandled [{p.Packet.Type}] packet. ");
+                    _logger.Warn($"Receive event is null. Unhandled [{receivedPacket.Packet.Type}] packet. ");
                 }
                 else if (receiveCompletionSource.Task.IsCanceled)
                 {
-                    _logger.Warn($"Receive event has been cancelled. Unhandled [{p.Packet.Type}] packet");
+                    _logger.Warn($"Receive event has been cancelled. Unhandled [{receivedPacket.Packet.Type}] packet");
                 }
-                else if (!receiveCompletionSource.TrySetResult(p))
+                else if (!receiveCompletionSource.TrySetResult(receivedPacket))
                 {
-                    _logger.Warn($"Unable to set receive event result. Unhandled [{p.Packet.Type}] packet");
+                    _logger.Warn($"Unable to set receive event result. Unhandled [{receivedPacket.Packet.Type}] packet");
                 }
             }
         }
