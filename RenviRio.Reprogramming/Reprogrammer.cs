@@ -509,7 +509,7 @@ namespace RenviRio.Reprogramming
 
             // The erase packet depends on the hardware platform, so the platform comes from the
             // device and not from the file.
-            if (Send(ReprogrammingPacketFactory.GetSectorEracePacket(_targetDevice.Address, platform), _sectorEraseTimeout))
+            if (Send(ReprogrammingPacketFactory.GetSectorErasePacket(_targetDevice.Address, platform), _sectorEraseTimeout))
             {
                 _reprogram.Fire(Trigger.SectorErased);
             }

@@ -39,7 +39,7 @@ namespace RenviRio.Reprogramming.PacketClasses
         /// Platforms from Jrh6 through Alphadrive, by enum order, get an empty erase payload; all
         /// others get the two sector numbers 4 and 5.
         /// </summary>
-        public static Packet GetSectorEracePacket(byte deviceConnectionAddress, HardwarePlatForm targetDevicePlatformId)
+        public static Packet GetSectorErasePacket(byte deviceConnectionAddress, HardwarePlatForm targetDevicePlatformId)
         {
             SectorEraseFormatter packet = new SectorEraseFormatter();
             packet.CreatePacket(deviceConnectionAddress);
