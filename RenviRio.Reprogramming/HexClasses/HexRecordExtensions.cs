@@ -12,7 +12,7 @@ namespace RenviRio.Reprogramming.HexClasses
         /// </summary>
         public static bool IsEmptyDataRecord(this IntelHexStructure record)
         {
-            bool isEmptyDateVal = true;
+            bool isEmpty = true;
             if (record.type != RecordTypeData)
             {
                 return false;
@@ -22,12 +22,12 @@ namespace RenviRio.Reprogramming.HexClasses
             {
                 if (record.data[i] != 0xFF)
                 {
-                    isEmptyDateVal = false;
+                    isEmpty = false;
                     break;
                 }
             }
 
-            return isEmptyDateVal;
+            return isEmpty;
         }
     }
 }
