@@ -31,11 +31,11 @@ namespace RenviRio.Reprogramming.Parsers
             ConfirmPacketType(packet);
             // This reads the complete packet, not only the payload, so the result byte sits at
             // offset 6 and not at ConnectResultOffset.
-            var payloadSegment = packet.GetCompletePortion();
+            var packetSegment = packet.GetCompletePortion();
 
             // The byte is taken from the backing array, so the segment's Offset must be added to
             // it.
-            return payloadSegment.Array[payloadSegment.Offset + 6];
+            return packetSegment.Array[packetSegment.Offset + Packet.PayloadOffset];
         }
 
         private static void ConfirmPacketType(Packet packet)
