@@ -35,9 +35,7 @@ namespace RenviRio.Reprogramming.Parsers
 
             // The first payload byte is cast straight to the enum without a range check, so values
             // that are not defined pass through unchanged.
-            ProgramDataResultCode result = (ProgramDataResultCode)payloadSegment.Array[payloadSegment.Offset];
-
-            return result;
+            return (ProgramDataResultCode)payloadSegment.Array[payloadSegment.Offset];
         }
 
         private static void ConfirmPacketType(Packet packet)

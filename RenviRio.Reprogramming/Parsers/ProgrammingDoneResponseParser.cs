@@ -35,9 +35,7 @@ namespace RenviRio.Reprogramming.Parsers
 
             // The raw byte is returned, and the caller casts it to ProgramDoneResultCode and
             // checks whether it is defined.
-            byte result = payloadSegment.Array[payloadSegment.Offset];
-
-            return result;
+            return payloadSegment.Array[payloadSegment.Offset];
         }
 
         private static void ConfirmPacketType(Packet packet)

@@ -35,9 +35,7 @@ namespace RenviRio.Reprogramming.Parsers
 
             // The first payload byte is cast to the enum without a range check. The caller treats
             // anything other than Success as a failure.
-            EraseSectorResultCode result = (EraseSectorResultCode)payloadSegment.Array[payloadSegment.Offset];
-
-            return result;
+            return (EraseSectorResultCode)payloadSegment.Array[payloadSegment.Offset];
         }
 
         private static void ConfirmPacketType(Packet packet)
