@@ -150,12 +150,12 @@ namespace RenviRio.Communication.Serial
         /// <summary>
         /// Handles an unexpected packet.
         /// </summary>
-        /// <param name="recievedPacket">The unexpected packet.</param>
-        private void ProcessUnroutedPacket(ReceivedPacket recievedPacket)
+        /// <param name="receivedPacket">The unexpected packet.</param>
+        private void ProcessUnroutedPacket(ReceivedPacket receivedPacket)
         {
             _logger.Trace("UnroutedPacketReceived Packet Received (NO CRC CHECK)!");
 
-            UnroutedPacketReceived?.Invoke(this, new PacketReceivedEventArgs(recievedPacket));
+            UnroutedPacketReceived?.Invoke(this, new PacketReceivedEventArgs(receivedPacket));
         }
 
         /// <summary>
