@@ -186,15 +186,15 @@ namespace RenviRio.FileOperations
                       ((readFileChunkResult.LocalResult == FileOperationsErrorCode.Success) ||
                       (readFileChunkResult.LocalResult == FileOperationsErrorCode.None)))
                 {
-                        ArraySegment<byte> sm;
-                        (readFileChunkResult, sm, readWithOffset) = await RequestRead((uint)fileStream.Length, bytesToRead, cancellationToken, readWithOffset);
+                        ArraySegment<byte> chunk;
+                        (readFileChunkResult, chunk, readWithOffset) = await RequestRead((uint)fileStream.Length, bytesToRead, cancellationToken, readWithOffset);
                         // The remaining byte count is sent as the length of the next request.
-                        bytesToRead -= (uint)sm.Count;
+                        bytesToRead -= (uint)chunk.Count;
                         if (readFileChunkResult.LocalResult == FileOperationsErrorCode.Success)
                         {
                             // An empty successful chunk marks end of file and is the only path to
                             // 100% in a read.
-                            if ((eof = sm.Count == 0))
+                            if ((eof = chunk.Count == 0))
                             {
                                 Progress = 100;
                                 ReportProgress?.Invoke(Progress, reportProgressArguments);
@@ -203,16 +203,16 @@ namespace RenviRio.FileOperations
                             {
                                 // An oversize chunk is not written. The error code ends the loop
                                 // and becomes the reported result.
-                                if (fileStream.Length + sm.Count > fileSize)
+                                if (fileStream.Length + chunk.Count > fileSize)
                                 {
                                     _logger.Info($"File length requested: {bytesToRead}");
-                                    _logger.Error($"Data received [({fileStream.Length}) + ({sm.Count})] exceeds expected file size [{fileSize}]");
+                                    _logger.Error($"Data received [({fileStream.Length}) + ({chunk.Count})] exceeds expected file size [{fileSize}]");
                                     readFileChunkResult.LocalResult = FileOperationsErrorCode.UnexpectedDataReceived;
                                 }
 
                                 else
                                 {
-                                    fileStream.Write(sm.Array, sm.Offset, sm.Count);
+                                    fileStream.Write(chunk.Array, chunk.Offset, chunk.Count);
                                 }
 
                                 // A zero fileSize skips the percentage calculation, avoiding a
@@ -906,12 +906,12 @@ namespace RenviRio.FileOperations
                     {
                         // The task is captured before WhenAny, so the comparison below is made
                         // against the same task instance that was awaited.
-                        var taskCompletionSource = _receiveCompletionSource.Task;
+                        var receiveTask = _receiveCompletionSource.Task;
                         // Whichever finishes first wins: the response set by the PacketReceived
                         // handler, or the operation timeout.
                         var completedTask = await Task.WhenAny(_receiveCompletionSource.Task, Task.Delay(OperationTimeoutMs, delayCancellationTokenSource.Token));
 
-                        if (taskCompletionSource == completedTask)
+                        if (receiveTask == completedTask)
                         {
                             // Cancelling the delay releases its timer once the response has
                             // arrived first.
@@ -1120,27 +1120,27 @@ namespace RenviRio.FileOperations
             }
 
             bool handlePacket = false;
-            ReceivedPacket p = packetReceivedEventArgs.ReceivedPacket;
-            RequestedFileOperation f = _requestedFileOperation;
+            ReceivedPacket receivedPacket = packetReceivedEventArgs.ReceivedPacket;
+            RequestedFileOperation operation = _requestedFileOperation;
             // The packet type must match the kind of operation pending. For example, a FileManager
             // packet is never delivered to a pending Read or Write.
-            switch (p.Packet.Type)
+            switch (receivedPacket.Packet.Type)
             {
                 // FileManager responses serve open, close, remove, listing and format requests.
                 case PacketType.FileOperationResponse:
                     // packet requests are not handled here, but FileOperationResponse packets are routed to the opertion issuing the file managment request
-                    handlePacket |= (f == RequestedFileOperation.OpenToRead);
-                    handlePacket |= (f == RequestedFileOperation.OpenToWrite);
-                    handlePacket |= (f == RequestedFileOperation.Close);
-                    handlePacket |= (f == RequestedFileOperation.Remove);
-                    handlePacket |= (f == RequestedFileOperation.DirectoryListing);
-                    handlePacket |= (f == RequestedFileOperation.FormatNand);
+                    handlePacket |= (operation == RequestedFileOperation.OpenToRead);
+                    handlePacket |= (operation == RequestedFileOperation.OpenToWrite);
+                    handlePacket |= (operation == RequestedFileOperation.Close);
+                    handlePacket |= (operation == RequestedFileOperation.Remove);
+                    handlePacket |= (operation == RequestedFileOperation.DirectoryListing);
+                    handlePacket |= (operation == RequestedFileOperation.FormatNand);
                     break;
                 case PacketType.FileWriteResponse:
-                    handlePacket |= (f == RequestedFileOperation.Write);
+                    handlePacket |= (operation == RequestedFileOperation.Write);
                     break;
                 case PacketType.FileReadResponse:
-                    handlePacket |= (f == RequestedFileOperation.Read);
+                    handlePacket |= (operation == RequestedFileOperation.Read);
                     break;
             }
 
@@ -1152,15 +1152,15 @@ namespace RenviRio.FileOperations
                 var receiveCompletionSource = _receiveCompletionSource;
                 if (receiveCompletionSource == null)
                 {
-                    _logger.Warn($"Receive event is null. Unhandled [{p.Packet.Type}] packet. ");
+                    _logger.Warn($"Receive event is null. Unhandled [{receivedPacket.Packet.Type}] packet. ");
                 }
                 else if (receiveCompletionSource.Task.IsCanceled)
                 {
-                    _logger.Warn($"Receive event has been cancelled. Unhandled [{p.Packet.Type}] packet");
+                    _logger.Warn($"Receive event has been cancelled. Unhandled [{receivedPacket.Packet.Type}] packet");
                 }
-                else if (!receiveCompletionSource.TrySetResult(p))
+                else if (!receiveCompletionSource.TrySetResult(receivedPacket))
                 {
-                    _logger.Warn($"Unable to set receive event result. Unhandled [{p.Packet.Type}] packet");
+                    _logger.Warn($"Unable to set receive event result. Unhandled [{receivedPacket.Packet.Type}] packet");
                 }
             }
         }
