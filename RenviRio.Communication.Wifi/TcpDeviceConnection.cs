@@ -376,10 +376,10 @@ namespace RenviRio.Communication.Wifi
 
         public event PacketReceivedEventHandler UnroutedPacketReceived;
 
-        private void ProcessUnroutedPacket(ReceivedPacket recievedPacket)
+        private void ProcessUnroutedPacket(ReceivedPacket receivedPacket)
         {
             _logger.Trace("UnroutedPacketReceived Packet Received (NO CRC CHECK)!");
-            UnroutedPacketReceived?.Invoke(this, new PacketReceivedEventArgs(recievedPacket));
+            UnroutedPacketReceived?.Invoke(this, new PacketReceivedEventArgs(receivedPacket));
         }
 
         public SlaveDeviceConnection CreateSlaveConnection(byte slaveAddress)
