@@ -85,7 +85,7 @@ namespace RenviRio.Protocol
         /// </summary>
         public override int GetHashCode()
         {
-            return Major.GetHashCode() ^ Minor.GetHashCode() ^ Patch.GetHashCode() ^ Build.GetHashCode(); ;
+            return Major.GetHashCode() ^ Minor.GetHashCode() ^ Patch.GetHashCode() ^ Build.GetHashCode();
         }
 
         public static bool operator ==(SoftwareVersion p1, SoftwareVersion p2)
