@@ -292,6 +292,13 @@ namespace RenviRio.BulkOperations
                 BulkUpdateProgressEvent?.Invoke(this, stepUpdate);
             };
             _fileService.ReportProgress += fileOperationsStatusHandler;
+            // A new step on the shared event starts with no result, no progress and not complete.
+            void ResetStepOutcome()
+            {
+                stepUpdate.StepResult = null;
+                stepUpdate.Progress = 0f;
+                stepUpdate.StepComplete = false;
+            }
 
             var device = _deviceIndexer.GetDevice(fileOperationInstruction.ControllerIndex);
             if (device == null)
@@ -311,9 +318,7 @@ namespace RenviRio.BulkOperations
                         stepUpdate.StepIndex = ++currentStepIndex;
                         stepUpdate.StepName = $"Uploading {fileName}";
                         stepUpdate.UserMessage = "In Progress";
-                        stepUpdate.StepResult = null;
-                        stepUpdate.Progress = 0f;
-                        stepUpdate.StepComplete = false;
+                        ResetStepOutcome();
                         if (cancellationToken.IsCancellationRequested)
                         {
                             break;
@@ -353,9 +358,7 @@ namespace RenviRio.BulkOperations
                                 stepUpdate.StepIndex = ++currentStepIndex;
                                 stepUpdate.StepName = $"Downloading {fileName}";
                                 stepUpdate.UserMessage = "In Progress";
-                                stepUpdate.StepResult = null;
-                                stepUpdate.Progress = 0f;
-                                stepUpdate.StepComplete = false;
+                                ResetStepOutcome();
                                 if (cancellationToken.IsCancellationRequested)
                                 {
                                     break;
@@ -403,9 +406,7 @@ namespace RenviRio.BulkOperations
                         stepUpdate.StepIndex = ++currentStepIndex;
                         stepUpdate.StepName = $"Deleteing {fileName}";
                         stepUpdate.UserMessage = "In Progress";
-                        stepUpdate.StepResult = null;
-                        stepUpdate.Progress = 0f;
-                        stepUpdate.StepComplete = false;
+                        ResetStepOutcome();
                         BulkUpdateProgressEvent?.Invoke(this, stepUpdate);
                         if (cancellationToken.IsCancellationRequested)
                         {
@@ -440,8 +441,7 @@ namespace RenviRio.BulkOperations
                             stepUpdate.StepIndex = ++currentStepIndex;
                             stepUpdate.StepName = "Waiting for controller to reboot";
                             stepUpdate.UserMessage = "";
-                            stepUpdate.StepResult = null;
-                            stepUpdate.StepComplete = false;
+                            ResetStepOutcome();
                             device?.Close();
                             await WaitAndSendUpdate(stepUpdate);
                         }
