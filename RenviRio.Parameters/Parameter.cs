@@ -249,7 +249,7 @@ namespace RenviRio.Parameters
 
                         _bytes = ParameterHelper.ConvertDataObjectToBytes(castedDouble, Description);
 
-                        data = Math.Truncate(scaledValue) / multiplier;
+                        data = scaledValue / multiplier;
                     }
                     else if (Description.ParameterType == ParameterType.UserDefinedByteArray)
                     {
