@@ -20,7 +20,6 @@ namespace RenviRio.Communication.Wifi
         private readonly IBackgroundPoll _poller;
         private bool _stopRequested;
         private bool _pollSlaves;
-        private readonly object _updateLock = new object();
 
         public ConcurrentList<IDeviceConnection> ConnectedDevices { get; private set; }
 
@@ -85,7 +84,7 @@ namespace RenviRio.Communication.Wifi
         {
             // Cleared and refilled rather than replaced, so references callers already hold to
             // ConnectedDevices stay live; one update at a time, so two cannot interleave.
-            lock (_updateLock)
+            lock (ConnectedDevices)
             {
                 ConnectedDevices.Clear();
                 ConnectedDevices.AddRange(connectedDevices);
